@@ -163,7 +163,7 @@ namespace Mediatheque.Entity
             this.matricule = matricule;
             this.idWallet = idWallet;
             this.delete = delete;
-            this.updatedAt = lastUpdate;
+            this.dateUpdate = lastUpdate;
             this.isActive = isActive;
             this.fromAutoComplete = fromAutoComplete;
         }
@@ -253,7 +253,7 @@ namespace Mediatheque.Entity
                 checkDate = checkDate,
                 idWallet = (long)reader["wallet_id"],
                 delete = int.Parse(reader["delete"].ToString()),
-                updatedAt = date_update,
+                dateUpdate = date_update,
                 isActive = reader["is_active"].ToString() == "1",
                 id = reader["id"].ToString(),
                 wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null

@@ -43,7 +43,7 @@ namespace Mediatheque.Entity
         private void init(string name, Right right, DateTime lastUpdate, int delete, string id = "-1", string wsId = null)
         {
             this.delete = delete;
-            this.fg = lastUpdate;
+            this.dateUpdate = lastUpdate;
             this.name = name;
             this.right = right;
             this.id = id;
@@ -81,7 +81,7 @@ namespace Mediatheque.Entity
             return new Category()
             {
                 delete = delete,
-                fg = dateUpdate,
+                dateUpdate = dateUpdate,
                 name = reader["name"].ToString(),
                 right = new Right("CATEGORY_" + categoryId.ToString(), true, null),
                 id = categoryId,
@@ -168,7 +168,7 @@ namespace Mediatheque.Entity
 
         public new bool Save(SQLiteTransaction tr = null)
         {
-            this.fg = DateTime.Now;
+            this.dateUpdate = DateTime.Now;
             // An unsaved category with id "-1" goes through Create so its right is made once the
             // real id is known.
             if (id == "-1")

@@ -101,7 +101,7 @@ namespace Mediatheque.Entity
         private void init(string bareCode, Beneficiairy createdBy, DateTime createdAt, Beneficiairy updatedBy, DateTime updatedAt, ref Reference reference, ref Status status, ref Site site, DateTime lastUpdate, int delete, bool fromAutoComplete, string id = "-1", string wsId = null)
         {
             this.delete = delete;
-            this.fg = lastUpdate;
+            this.dateUpdate = lastUpdate;
             this.bareCode = bareCode;
             this.createdBy = createdBy;
             this.createdAt = createdAt;
@@ -130,9 +130,9 @@ namespace Mediatheque.Entity
                 { "reference_id", this.reference.Id.ToString() },
                 { "status_id", this.status.Id.ToString() },
                 { "bar_code", this.bareCode },
-                { "created_at", this.createdAtView },
+                { "created_at", this.createdAt.ToString("yyyy-MM-dd HH:mm:ss") },
                 { "created_by", (createdBy != null ? this.createdBy.Id : null) },
-                { "updated_at", this.updatedAtView },
+                { "updated_at", this.updatedAt.ToString("yyyy-MM-dd HH:mm:ss") },
                 { "updated_by", (updatedBy != null ? this.updatedBy.Id : null) },
                 { "delete", this.delete.ToString() },
                 { "date_update", this.dateUpdateView }
@@ -208,7 +208,7 @@ namespace Mediatheque.Entity
                 dateUpdate = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
             int delete = int.Parse(reader["delete"].ToString());
-            return new Copy() { delete = delete, fg = dateUpdate, bareCode = reader["bar_code"].ToString(), createdBy = createdB, createdAt = dateCreateParse, updatedBy = updatedB, updatedAt = dateUpdateParse, reference = reference, status = status, site = site, id = reader["id"].ToString(), wsId = (reader["ws_id"] != null ? reader["ws_id"].ToString() : null) };
+            return new Copy() { delete = delete, dateUpdate = dateUpdate, bareCode = reader["bar_code"].ToString(), createdBy = createdB, createdAt = dateCreateParse, updatedBy = updatedB, updatedAt = dateUpdateParse, reference = reference, status = status, site = site, id = reader["id"].ToString(), wsId = (reader["ws_id"] != null ? reader["ws_id"].ToString() : null) };
         }
 
         /// <summary>
@@ -290,7 +290,7 @@ namespace Mediatheque.Entity
         {
             // Stamps the modification time before saving so date_update always reflects the latest
             // local save.
-            this.fg = DateTime.Now;
+            this.dateUpdate = DateTime.Now;
             return base.Save(tr);
         }
 

@@ -57,27 +57,27 @@ namespace Mediatheque.Entity
 
             try
             {
-                dateUpdate = new Parameter("date_update", onlyLocal: true);
+                dateUpdate = new Parameter("date_update", isCode: true);
 
                 media = new Mode("media");
                 brico = new Mode("brico");
-                depositCheck = new Parameter("deposit_check", onlyLocal: true);
-                maxLoaning = new Parameter("max_loaning", onlyLocal: true);
-                maxLate = new Parameter("max_late", onlyLocal: true);
+                depositCheck = new Parameter("deposit_check", isCode: true);
+                maxLoaning = new Parameter("max_loaning", isCode: true);
+                maxLate = new Parameter("max_late", isCode: true);
 
-                currentSiteId = (new Parameter("site", onlyLocal: true).value);
+                currentSiteId = (new Parameter("site", isCode: true).value);
                 site = Site.get(currentSiteId);
 
-                url = new Parameter("url", onlyLocal: true);
-                multiPost = new Parameter("multipost", onlyLocal: true);
-                forceBeneficiairiesSync = new Parameter("force_beneficiairies_sync", onlyLocal: true);
-                walletAccountingCode = new Parameter("wallet_accounting_code", onlyLocal: true);
-                beneficiairyAccountingCode = new Parameter("beneficiairy_accounting_code", onlyLocal: true);
-                freeLoaning = new Parameter("free_loaning", onlyLocal: true);
-                wsEnvironment = new Parameter("ws_environment_id", onlyLocal: true);
-                loaningsCallingAgainNumberHours = new Parameter("loanings_calling_again_number_hours", onlyLocal: true);
-                reloaningPeriodDaysNumber = new Parameter("reloaning_period_days_number", onlyLocal: true);
-                alertBeneficiaryWallet = new Parameter("alert_beneficiary_wallet", onlyLocal: true);
+                url = new Parameter("url", isCode: true);
+                multiPost = new Parameter("multipost", isCode: true);
+                forceBeneficiairiesSync = new Parameter("force_beneficiairies_sync", isCode: true);
+                walletAccountingCode = new Parameter("wallet_accounting_code", isCode: true);
+                beneficiairyAccountingCode = new Parameter("beneficiairy_accounting_code", isCode: true);
+                freeLoaning = new Parameter("free_loaning", isCode: true);
+                wsEnvironment = new Parameter("ws_environment_id", isCode: true);
+                loaningsCallingAgainNumberHours = new Parameter("loanings_calling_again_number_hours", isCode: true);
+                reloaningPeriodDaysNumber = new Parameter("reloaning_period_days_number", isCode: true);
+                alertBeneficiaryWallet = new Parameter("alert_beneficiary_wallet", isCode: true);
 
                 // Any required setting missing from the local database means the app cannot run,
                 // so it shuts down. multiPost and site are left out of this check.

@@ -1,4 +1,3 @@
-using ConfigurationReader;
 using System.Collections.Generic;
 using System.Linq;
 using System.Data.SQLite;

@@ -18,7 +18,7 @@ namespace Mediatheque.Entity
         /* Identifiant */
         protected string id = "-1";
         protected string wsId;
-        protected DateTime updatedAt;
+        protected DateTime dateUpdate;
         protected DateTime createdAt;
         protected DateTime modifiedAt;
         protected Beneficiairy createdBy;
@@ -215,7 +215,7 @@ namespace Mediatheque.Entity
             {
                 // Unset dates give "0001-01-01 00:00:00", which the loaders parse back to the same
                 // empty value.
-                return updatedAt.ToString("yyyy-MM-dd HH:mm:ss");
+                return dateUpdate.ToString("yyyy-MM-dd HH:mm:ss");
             }
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using Mediatheque.ObjectStorage;
 using System.Data.SQLite;
 using System.Linq;
 using System.Globalization;
@@ -37,10 +36,10 @@ namespace Mediatheque.Entity
             SQLiteDataReader reader = Load(id, tableName);
             if (reader.Read())
             {
-                // When date_update is empty, fg keeps its default value.
+                // When date_update is empty, dateUpdate keeps its default value.
                 if (reader["date_update"].ToString() != null && reader["date_update"].ToString() != "")
                 {
-                    this.fg = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    this.dateUpdate = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                 }
 
                 this.name = reader["name"].ToString();
@@ -79,7 +78,7 @@ namespace Mediatheque.Entity
         /// </summary>
         public bool Save(SQLiteTransaction tr = null)
         {
-            this.fg = DateTime.Now;
+            this.dateUpdate = DateTime.Now;
             return base.Save(tr);
         }
         public override string TableName
@@ -102,7 +101,7 @@ namespace Mediatheque.Entity
             FreeLoaningReason lr = new FreeLoaningReason()
             {
                 delete = delete,
-                fg = lastUpdate,
+                dateUpdate = lastUpdate,
                 name = reader["name"].ToString(),
                 code = reader["code_reason"].ToString(),
                 enabled = reader["enabled"].ToString() == "1",

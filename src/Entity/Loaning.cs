@@ -183,7 +183,7 @@ namespace Mediatheque.Entity
             String delayComment, long durationNumber, double price, List<LoaningCheck> loaningChecks, DateTime lastUpdate, int delete, string id, string wsId)
         {
             this.delete = delete;
-            fg = lastUpdate;
+            dateUpdate = lastUpdate;
             this.id = id;
             this.wsId = wsId;
             this.createdBy = createdBy;
@@ -226,9 +226,9 @@ namespace Mediatheque.Entity
                 { "return_date", returnDate.ToString("yyyy-MM-dd") },
                 { "deposit_check_amount", null },
                 { "copy_id", copy.Id.ToString() },
-                { "created_at", createdAtView },
+                { "created_at", createdAt.ToString("yyyy-MM-dd HH:mm:ss") },
                 { "created_by", createdBy != null ? createdBy.Id : null },
-                { "updated_at", updatedAtView },
+                { "updated_at", updatedAt.ToString("yyyy-MM-dd HH:mm:ss") },
                 { "updated_by", updatedBy != null ? updatedBy.Id : null },
                 { "comment", comment },
                 { "duration_number", durationNumber.ToString() },
@@ -381,7 +381,7 @@ namespace Mediatheque.Entity
 
             // loaningChecks is left as the empty list from the default constructor; GetAllSyncro
             // fills it afterwards.
-            return new Loaning { delete = delete, fg = sqliteDate, createdAt = createdAt, createdBy = createdBy, updatedAt = updatedAt, updatedBy = updatedBy, startDate = startDate, endDate = endDate, reclaimDate = reclaimDate, expectedReturnDate = expectedReturnDate, returnDate = returnDate, tenant = tenant, copy = copy, reasonDelay = reasonDelay, freeLoaningReason = freeLoaningReason, comment = reader["comment"].ToString(), delayComment = reader["delay_comment"].ToString(), durationNumber = (Int64)reader["duration_number"], durationPrice = purchasePrice, Id = id, wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null };
+            return new Loaning { delete = delete, dateUpdate = sqliteDate, createdAt = createdAt, createdBy = createdBy, updatedAt = updatedAt, updatedBy = updatedBy, startDate = startDate, endDate = endDate, reclaimDate = reclaimDate, expectedReturnDate = expectedReturnDate, returnDate = returnDate, tenant = tenant, copy = copy, reasonDelay = reasonDelay, freeLoaningReason = freeLoaningReason, comment = reader["comment"].ToString(), delayComment = reader["delay_comment"].ToString(), durationNumber = (Int64)reader["duration_number"], durationPrice = purchasePrice, Id = id, wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null };
         }
 
         /// <summary>
@@ -414,14 +414,14 @@ namespace Mediatheque.Entity
         }
 
         /// <summary>
-        /// fg is set to now before saving, so the row's date_update marks this local change for
+        /// dateUpdate is set to now before saving, so the row's date_update marks this local change for
         /// sync. Checks are saved after the loan and are pointed back at it first. The copy is
         /// saved last because its status changes with the loan. Once one save fails, the later
         /// saves are skipped by short-circuit evaluation.
         /// </summary>
         public bool Save(SQLiteTransaction tr = null)
         {
-            fg = DateTime.Now;
+            dateUpdate = DateTime.Now;
             bool isTransaction = base.Save(tr);
             foreach (LoaningCheck loaningCheck in this.loaningChecks)
             {

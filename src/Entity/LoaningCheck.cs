@@ -31,7 +31,7 @@ namespace Mediatheque.Entity
             this.number = number;
             this.loaning = null;
             this.returned = false;
-            this.fg = DateTime.Now;
+            this.dateUpdate = DateTime.Now;
         }
         #endregion
 
@@ -41,7 +41,7 @@ namespace Mediatheque.Entity
         /// </summary>
         private void init(Loaning loaning, long number, bool returned, DateTime lastUpdate, int delete, string id = "-1", string wsId = null)
         {
-            this.fg = lastUpdate;
+            this.dateUpdate = lastUpdate;
             this.loaning = loaning;
             this.number = number;
             this.returned = returned;
@@ -85,12 +85,12 @@ namespace Mediatheque.Entity
 
             if (loaning == null)
             {
-                return new LoaningCheck() { delete = delete, fg = lastUPDate, loaning = Loaning.get(reader["loaning_id"].ToString()),
+                return new LoaningCheck() { delete = delete, dateUpdate = lastUPDate, loaning = Loaning.get(reader["loaning_id"].ToString()),
                     returned = returned, number = (long)reader["number"], id = reader["id"].ToString(),
                     wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null };
             }
 
-            return new LoaningCheck() { delete = delete, fg = lastUPDate, loaning = loaning,
+            return new LoaningCheck() { delete = delete, dateUpdate = lastUPDate, loaning = loaning,
                 returned = returned, number = (long)reader["number"], id = reader["id"].ToString(),
                 wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null };
         }
@@ -100,7 +100,7 @@ namespace Mediatheque.Entity
         /// </summary>
         public new bool Save(SQLiteTransaction tr = null)
         {
-            this.fg = DateTime.Now;
+            this.dateUpdate = DateTime.Now;
             return base.Save(tr);
         }
 

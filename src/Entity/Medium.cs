@@ -98,7 +98,7 @@ public class Medium : Entity
             long endDay, Right right, DateTime lastUpdate, int delete, string id = "-1", string wsId = null)
         {
             this.delete = delete;
-            this.fg = lastUpdate;
+            this.dateUpdate = lastUpdate;
             this.right = right;
             this.name = name;
             this.id = id;
@@ -207,7 +207,7 @@ public class Medium : Entity
             return new Medium()
             {
                 delete = delete,
-                fg = lastUPdate,
+                dateUpdate = lastUPdate,
                 right = right,
                 name = reader["name"].ToString(),
                 code = code,
@@ -286,7 +286,7 @@ public class Medium : Entity
         /// </summary>
         public new bool Save(SQLiteTransaction tr = null)
         {
-            this.fg = DateTime.Now;
+            this.dateUpdate = DateTime.Now;
             if (id == "-1")
             {
                 return Create(tr);

@@ -50,7 +50,7 @@ namespace Mediatheque.Entity
             // isCode false means the argument is the row id; true means it is the setting code.
             if (!isCode)
             {
-                var reader = base.Load(idCode, tableName, "", "id");
+                var reader = Load(idCode, tableName, "", "id");
                 if (reader.Read())
                 {
                     this.code = reader["code"].ToString();

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Linq;
-using Mediatheque.ObjectStorage;
 using System.Data.SQLite;
 using System.Globalization;
 
@@ -69,7 +68,7 @@ namespace Mediatheque.Entity
             this.delete = delete;
             this.id = id;
             this.wsId = wsId;
-            this.fg = lastUpdate;
+            this.dateUpdate = lastUpdate;
 
             // Rights are loaded eagerly, so each profile built here runs one more query.
             this.rights = Right.GetAll("", this);
@@ -126,7 +125,7 @@ namespace Mediatheque.Entity
                 enabled = enabled,
                 delete = reader["delete"].ToString() == "1",
                 jalleviaId = (Int64)reader["jallevia_id"],
-                fg = lastUpdate,
+                dateUpdate = lastUpdate,
                 id = reader["id"].ToString(),
                 wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null
             };

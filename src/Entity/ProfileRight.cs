@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using Mediatheque.ObjectStorage;
 using System.Data.SQLite;
 using System.Globalization;
 
@@ -46,14 +45,14 @@ namespace Mediatheque.Entity
         {
             this.profile = profile;
             this.right = right;
-            this.fg = dateUpdate;
+            this.dateUpdate = dateUpdate;
             this.delete = delete;
             this.id = id;
             this.wsId = wsId;
         }
 
         /// <summary>
-        /// date_update is written from fg directly, so the placeholder stamp is stored unchanged if
+        /// date_update is written from dateUpdate directly, so the placeholder stamp is stored unchanged if
         /// it was never set.
         /// </summary>
         public override Dictionary<string, string> getObjectData(bool withWsFields = false)
@@ -64,7 +63,7 @@ namespace Mediatheque.Entity
                 {"right_id",this.right != null ? this.right.Id : null},
                 {"profile_id", this.profile != null ? this.profile.Id : null},
                 {"delete",this.delete.ToString()},
-                {"date_update", this.fg.ToString("yyyy-MM-dd HH:mm:ss")}
+                {"date_update", this.dateUpdate.ToString("yyyy-MM-dd HH:mm:ss")}
             };
             if (withWsFields)
             {
@@ -89,7 +88,7 @@ namespace Mediatheque.Entity
             }
             ProfileRight pr = new ProfileRight()
             {
-                fg = lastUpdate,
+                dateUpdate = lastUpdate,
                 profile = new Profile(reader["profile_id"].ToString()),
                 right = new Right(reader["right_id"].ToString()),
                 delete = int.Parse(reader["delete"].ToString()),

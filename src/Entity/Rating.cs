@@ -87,7 +87,7 @@ namespace Mediatheque.Entity
             this.reference      = reference;
             this.beneficiary    = beneficiary;
             
-            this.fg         = lastUpdate;
+            this.dateUpdate         = lastUpdate;
             this.id         = id;
             this.wsId       = wsId;
         }
@@ -113,7 +113,7 @@ namespace Mediatheque.Entity
                 { "value",              this.value.ToString()   },
                 { "reference_id",       this.reference.Id       },
                 { "beneficiary_id",     this.beneficiary.Id     },
-                { "date_update",        this.fg.ToString("yyyy-MM-dd HH:mm:ss") }
+                { "date_update",        this.dateUpdate.ToString("yyyy-MM-dd HH:mm:ss") }
             };
 
             // The ws fields carry the website ids of the rating and its linked items, so this
@@ -161,7 +161,7 @@ namespace Mediatheque.Entity
                 value           = int.Parse(reader["value"].ToString()),
                 beneficiary     = beneficiairy,
                 reference       = reference,
-                fg              = fileTime,
+                dateUpdate              = fileTime,
                 id              = reader["id"].ToString(),
                 wsId            = reader["ws_id"]       != null ? reader["ws_id"].ToString()       : null
             };
@@ -228,7 +228,7 @@ namespace Mediatheque.Entity
         {
             // Stamps the local modification time before the create check, so the stored
             // date_update is the moment of saving rather than of construction.
-            fg = DateTime.Now;
+            dateUpdate = DateTime.Now;
 
             // Only a rating whose id is still "-1" is created; any other rating returns false
             // without touching the database, so a saved rating is never updated. The timestamp

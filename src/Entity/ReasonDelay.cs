@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Windows;
-using Mediatheque.ObjectStorage;
 using System.Data.SQLite;
 using System.Linq;
 using System.Globalization;
@@ -37,10 +36,10 @@ namespace Mediatheque.Entity
             SQLiteDataReader reader = Load(id, tableName);
             if (reader.Read())
             {
-                // When date_update is empty, fg keeps its default value.
+                // When date_update is empty, dateUpdate keeps its default value.
                 if (reader["date_update"].ToString() != null && reader["date_update"].ToString() != "")
                 {
-                    this.fg = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    this.dateUpdate = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                 }
 
                 this.name = reader["name"].ToString();
@@ -55,7 +54,7 @@ namespace Mediatheque.Entity
         }
 
         /// <summary>
-        /// date_update comes from fg, which Save sets just before the base save writes it.
+        /// date_update comes from dateUpdate, which Save sets just before the base save writes it.
         /// </summary>
         public override Dictionary<string, string> getObjectData(bool withWsFields = false)
         {
@@ -67,7 +66,7 @@ namespace Mediatheque.Entity
                                         {"code_reason",this.code},
                                         {"enabled",secondID},
                                         {"delete",this.delete.ToString()},
-                                        {"date_update",this.fg.ToString("yyyy-MM-dd HH:mm:ss")}
+                                        {"date_update",this.dateUpdate.ToString("yyyy-MM-dd HH:mm:ss")}
                                     };
             if(withWsFields)
             {
@@ -82,7 +81,7 @@ namespace Mediatheque.Entity
         /// </summary>
         public bool Save(SQLiteTransaction tr = null)
         {
-            this.fg = DateTime.Now;
+            this.dateUpdate = DateTime.Now;
             return base.Save(tr);
         }
 
@@ -107,7 +106,7 @@ namespace Mediatheque.Entity
             ReasonDelay lr = new ReasonDelay()
             {
                 delete = delete,
-                fg = lastUpdate,
+                dateUpdate = lastUpdate,
                 name = reader["name"].ToString(),
                 code = reader["code_reason"].ToString(),
                 enabled = reader["enabled"].ToString() == "1",

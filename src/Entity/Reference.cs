@@ -49,7 +49,6 @@ namespace Mediatheque.Entity
         
         public DateTime updatedAt { get; set; }
         
-        public DateTime lastUpdate { get; set; }
 		
 		public const string loaningLabel = "Location";
 		public const string reservationLabel = "Réservation";
@@ -131,7 +130,7 @@ namespace Mediatheque.Entity
 		          ref Medium medium, ref Reference linkReference, ref Category category,
 		          Dictionary<Tag, string> tags, string type, bool checkCaution, DateTime lastUpdate, string id = "-1", string wsId = null)
 		{
-			this.lastUpdate = lastUpdate;
+			this.dateUpdate = lastUpdate;
             this.name = name;
             this.description = description;
             this.reference = reference;
@@ -250,7 +249,7 @@ namespace Mediatheque.Entity
 			}
 			int delete = Int32.Parse(reader["delete"].ToString());
 
-			return new Reference { delete = delete, lastUpdate = lastUpdate, name = reader["name"].ToString(), description = reader["description"].ToString(), checkCaution = checkCaution, reference = reader["reference"].ToString(), image = image, createdBy = createdBy, createdAt = createdAt, updatedBy = updatedBy, updatedAt = updatedAt, price = price, depositCheckAmount = reader["deposit_check_amount"] != null ? Double.Parse(reader["deposit_check_amount"].ToString()) : 0d, medium = medium, linkReference = linkedReference, category = category, tags = tags, type = reader["type"].ToString(), id = reader["id"].ToString(), wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null };
+			return new Reference { delete = delete, dateUpdate = lastUpdate, name = reader["name"].ToString(), description = reader["description"].ToString(), checkCaution = checkCaution, reference = reader["reference"].ToString(), image = image, createdBy = createdBy, createdAt = createdAt, updatedBy = updatedBy, updatedAt = updatedAt, price = price, depositCheckAmount = reader["deposit_check_amount"] != null ? Double.Parse(reader["deposit_check_amount"].ToString()) : 0d, medium = medium, linkReference = linkedReference, category = category, tags = tags, type = reader["type"].ToString(), id = reader["id"].ToString(), wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null };
 		}
 
 		public static List<Reference> GetAll(string condition = "", string tableJoin = "")
@@ -377,7 +376,7 @@ namespace Mediatheque.Entity
 
         public void Save(SQLiteTransaction tr = null)
         {
-			this.lastUpdate = DateTime.Now;
+			this.dateUpdate = DateTime.Now;
 			if (this.id == "-1")
             {
                 Create(tr);

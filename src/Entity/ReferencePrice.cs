@@ -50,7 +50,7 @@ namespace Mediatheque.Entity
         private void init(string durationType, Double amount, Reference reference, DateTime lastUpdate, int delete, string id = "-1", string wsId = null)
         {      
             this.delete = delete;
-            this.lastUpdate = lastUpdate;
+            this.dateUpdate = lastUpdate;
             this.amount = amount;           
             this.reference = reference;
             this.durationType = durationType;           

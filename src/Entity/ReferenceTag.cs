@@ -52,7 +52,7 @@ namespace Mediatheque.Entity
         /// <param name="id">The identifier.</param>
         public ReferenceTag(string id)
         {
-            var reader = base.Load(id, tableName, "", "id");
+            var reader = Load(id, tableName, "", "id");
             if (reader.Read())
             {
                 DateTime date = new DateTime(1, 1, 1, 1, 1, 1);
@@ -82,7 +82,7 @@ namespace Mediatheque.Entity
         private void init(string value, Reference reference, Tag tag, DateTime lastUpdate, int delete, string id = "-1", string wsId = null)
         {
             this.delete = delete;
-            this.fg = lastUpdate;
+            this.dateUpdate = lastUpdate;
             this.value = value;
             this.reference = reference;
             this.tag = tag;
@@ -102,7 +102,7 @@ namespace Mediatheque.Entity
             return new ReferenceTag()
             {
                 delete = int.Parse(reader["delete"].ToString()),
-                fg = date,
+                dateUpdate = date,
                 value = reader["value"].ToString(),
                 tag = new Tag(reader["tag_id"].ToString()),
                 reference = new Reference(reader["reference_id"].ToString()),
@@ -155,7 +155,7 @@ namespace Mediatheque.Entity
             re.Add("tag_id", tag != null ? tag.Id : null);
             re.Add("delete", delete.ToString());
             // Same format the loaders parse, so a saved date reads back unchanged.
-            re.Add("date_update", fg.ToString("yyyy-MM-dd HH:mm:ss"));
+            re.Add("date_update", dateUpdate.ToString("yyyy-MM-dd HH:mm:ss"));
             if (withWsFields)
             {
                 re.Add("reference_ws_id", reference != null ? reference.WsId : null);

@@ -106,7 +106,7 @@ namespace Mediatheque.Entity
         /// </summary>
         private void init(string name, string code, Profile profile, RightGroup group, DateTime lastUpdate, int delete, string id = "-1", string wsId = null) {
             this.delete = delete;
-            this.fg = lastUpdate;
+            this.dateUpdate = lastUpdate;
             this.name = name;
             this.code = code;
             this.id = id;
@@ -164,7 +164,7 @@ namespace Mediatheque.Entity
             return new Right()
             {
                 delete = deleteRead,
-                fg = datetime,
+                dateUpdate = datetime,
                 name = reader["name"].ToString(),
                 code = reader["code"].ToString(),
                 group = groupRead,
@@ -254,11 +254,11 @@ namespace Mediatheque.Entity
         }
 
         /// <summary>
-        /// fg is set to the current time just before saving, so the stored date_update always shows
+        /// dateUpdate is set to the current time just before saving, so the stored date_update always shows
         /// the last save.
         /// </summary>
         public bool Save(SQLiteTransaction tr = null) {
-            this.fg = DateTime.Now;
+            this.dateUpdate = DateTime.Now;
             return base.Save(tr);
         }
 
@@ -442,7 +442,7 @@ namespace Mediatheque.Entity
         private void init(string name, string code, DateTime lastUpdate, int delete, string id = "-1", string wsId = null) {
 
             this.delete = delete;
-            this.fg = lastUpdate;
+            this.dateUpdate = lastUpdate;
             // value is always reset to false on load.
             this.value = false;
             this.name = name;
@@ -456,7 +456,7 @@ namespace Mediatheque.Entity
                                                                                   {"name",  this.name}, 
                                                                                   {"code",  this.code}, 
                                                                                   {"delete",  this.delete.ToString()}, 
-                                                                                  {"date_update",  this.fg.ToString("yyyy-MM-dd HH:mm:ss")}
+                                                                                  {"date_update",  this.dateUpdate.ToString("yyyy-MM-dd HH:mm:ss")}
             };
             if (withWsFields) {
                 datas.Add("ws_id", this.WsId);
@@ -479,7 +479,7 @@ namespace Mediatheque.Entity
             RightGroup rightGroup = new RightGroup()
             {
                 delete = deleteRead,
-                fg = datetime,
+                dateUpdate = datetime,
                 name = reader["name"].ToString(),
                 code = reader["code"].ToString(),
                 id = reader["id"].ToString(),
@@ -547,7 +547,7 @@ namespace Mediatheque.Entity
         /// The timestamp is refreshed on every save, just as in Right.
         /// </summary>
         public bool Save(SQLiteTransaction tr = null) {
-            this.fg = DateTime.Now;
+            this.dateUpdate = DateTime.Now;
             return base.Save(tr);
         }
 

@@ -107,14 +107,14 @@ namespace Mediatheque.Entity
                 // parse differently on a comma-decimal machine.
                 price = Double.Parse(reader["price"].ToString());
                 quantity = Int32.Parse(reader["quantity"].ToString());
-                DateTime fg = new DateTime(1, 1, 1, 1, 1, 1);
+                DateTime dateUpdate = new DateTime(1, 1, 1, 1, 1, 1);
                 if (reader["date_update"].ToString() != null && reader["date_update"].ToString() != "")
                 {
-                    fg = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    dateUpdate = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                 }
                 int delete = Int32.Parse(reader["delete"].ToString());
 
-                init(cr, cb, up, ub, date, be, co, reader["comment"].ToString(), price, quantity, fg, delete, reader["id"].ToString(),
+                init(cr, cb, up, ub, date, be, co, reader["comment"].ToString(), price, quantity, dateUpdate, delete, reader["id"].ToString(),
                     reader["ws_id"] != null ? reader["ws_id"].ToString() : null);
             }
             reader.Close();
@@ -124,7 +124,7 @@ namespace Mediatheque.Entity
             string comment, double price, int quantity, DateTime lastUpdate, int delete, string id, string wsId)
         {
             this.delete = delete;
-            this.fg = lastUpdate;
+            this.dateUpdate = lastUpdate;
             this.createdAt = create;
             this.createdBy = userC;
             this.updatedAt = update;
@@ -149,9 +149,9 @@ namespace Mediatheque.Entity
                 { "group_id", null },
                 { "date", date.ToString("yyyy-MM-dd HH:mm:ss") },
                 { "copy_id", copy.Id.ToString() },
-                { "created_at", this.createdAtView },
+                { "created_at", this.createdAt.ToString("yyyy-MM-dd HH:mm:ss") },
                 { "created_by", this.createdBy != null ? this.createdBy.Id : null },
-                { "updated_at", this.updatedAtView },
+                { "updated_at", this.updatedAt.ToString("yyyy-MM-dd HH:mm:ss") },
                 { "updated_by", this.updatedBy != null ? this.updatedBy.Id : null },
                 { "comment", this.comment },
                 { "price", this.price.ToString(CultureInfo.CreateSpecificCulture("en-GB")) },
@@ -218,10 +218,10 @@ namespace Mediatheque.Entity
             {
                 co = Copy.get(reader["copy_id"].ToString());
             }
-            DateTime fg = new DateTime(1, 1, 1, 1, 1, 1);
+            DateTime dateUpdate = new DateTime(1, 1, 1, 1, 1, 1);
             if (reader["date_update"].ToString() != null && reader["date_update"].ToString() != "")
             {
-                fg = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                dateUpdate = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             }
             int delete = Int32.Parse(reader["delete"].ToString());
 
@@ -231,7 +231,7 @@ namespace Mediatheque.Entity
             Sale sale = new Sale
             {
                 delete = delete,
-                fg = fg,
+                dateUpdate = dateUpdate,
                 createdAt = cr,
                 createdBy = cb,
                 updatedAt = up,
@@ -257,7 +257,7 @@ namespace Mediatheque.Entity
         {
             // The sync timestamp is stamped before the base save so the stored date_update records
             // this local change.
-            fg = DateTime.Now;
+            dateUpdate = DateTime.Now;
             bool result = base.Save(tr);
             // Non-short-circuit '&' means the copy is saved even when the sale row failed to save,
             // and the result is true only if both saves succeed. The copy cache is cleared only on

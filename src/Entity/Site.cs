@@ -51,12 +51,12 @@ namespace Mediatheque.Entity
             if (reader.Read())
             {
 
-                DateTime fg = new DateTime(1, 1, 1, 1, 1, 1);
+                DateTime dateUpdate = new DateTime(1, 1, 1, 1, 1, 1);
                 if (reader["date_update"].ToString() != null && reader["date_update"].ToString() != "")
                 {
-                    fg = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    dateUpdate = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                 }
-                this.fg = fg;
+                this.dateUpdate = dateUpdate;
 
                 this.delete = Int32.Parse(reader["delete"].ToString());
 
@@ -112,7 +112,7 @@ namespace Mediatheque.Entity
         {
             // The sync timestamp is set before either the insert or the update so it goes out with
             // the row.
-            fg = DateTime.Now;
+            dateUpdate = DateTime.Now;
 
             // An id of "-1" marks a site not yet stored, so it is inserted with Create; any other
             // id updates the existing row through the base save.
@@ -159,10 +159,10 @@ namespace Mediatheque.Entity
         /// <returns>site.</returns>
         public static Site LoadFromReader(SQLiteDataReader reader)
         {
-            DateTime fg = new DateTime(1, 1, 1, 1, 1, 1);
+            DateTime dateUpdate = new DateTime(1, 1, 1, 1, 1, 1);
             if (reader["date_update"].ToString() != null && reader["date_update"].ToString() != "")
             {
-                fg = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                dateUpdate = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             }
             int delete = Int32.Parse(reader["delete"].ToString());
 
@@ -170,7 +170,7 @@ namespace Mediatheque.Entity
             Site site = new Site
             {
                 enabled = reader["enabled"].ToString() == "1",
-                fg = fg,
+                dateUpdate = dateUpdate,
                 delete = delete,
                 id = reader["id"].ToString(),
                 name = reader["name"].ToString(),

@@ -57,7 +57,7 @@ namespace Mediatheque.Entity
         /// <param name="idName">The identifier.</param>
         public Tag(string idName)
         {
-            var reader = base.Load(idName, tableName, "", "id");
+            var reader = Load(idName, tableName, "", "id");
             if (reader.Read())
             {
                 // Placeholder date used when `date_update` is empty, so a row with no update time
@@ -86,7 +86,7 @@ namespace Mediatheque.Entity
         {
             if (isName == false)
             {
-                var reader = base.Load(idName, tableName, "", "id");
+                var reader = Load(idName, tableName, "", "id");
                 if (reader.Read())
                 {
                     DateTime date = new DateTime(1, 1, 1, 1, 1, 1);
@@ -132,7 +132,7 @@ namespace Mediatheque.Entity
         private void init(string name, Mode mode, DateTime lastUpdate, int delete, string id = "-1", string wsId = null)
         {
             this.delete = delete;
-            this.fg = lastUpdate;
+            this.dateUpdate = lastUpdate;
             this.name = name;
             this.mode = mode;
             this.id = id;
@@ -193,7 +193,7 @@ namespace Mediatheque.Entity
         public new bool Save(SQLiteTransaction tr = null)
         {
             // Stamps the update time before saving so the stored date_update reflects this save.
-            this.fg = DateTime.Now;
+            this.dateUpdate = DateTime.Now;
             return base.Save(tr);
         }
         /// <summary>
@@ -213,7 +213,7 @@ namespace Mediatheque.Entity
             return new Tag()
             {
                 delete = delete,
-                fg = date,
+                dateUpdate = date,
                 name = reader["name"].ToString(),
                 mode = new Mode(reader["mode_id"].ToString(), true),
                 id = reader["id"].ToString(),

@@ -73,7 +73,7 @@ namespace Mediatheque.Entity
         /// <param name="id">The identifier.</param>
         public User(string id)
         {
-            var reader = base.Load(id, tableName, "", "id");
+            var reader = Load(id, tableName, "", "id");
             if (reader.Read())
             {
                 DateTime date = new DateTime(1, 1, 1, 1, 1, 1);
@@ -118,7 +118,7 @@ namespace Mediatheque.Entity
             this.enabled = enabled;
             this.login = login;
             this.delete = delete;
-            this.fg = lastUpdate;
+            this.dateUpdate = lastUpdate;
             // The beneficiary arrives here as an id string and is looked up here.
             this.beneficiary = Beneficiairy.get(beneficiary);
             this.id = id;
@@ -170,7 +170,7 @@ namespace Mediatheque.Entity
                 enabled = reader["enabled"].ToString() == "1",
                 beneficiary = Beneficiairy.get(reader["beneficiary_id"].ToString()),
                 delete = int.Parse(reader["delete"].ToString()),
-                fg = date,
+                dateUpdate = date,
                 id = reader["id"].ToString(),
                 wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null
             };
@@ -216,6 +216,14 @@ namespace Mediatheque.Entity
                 System.Windows.Forms.MessageBox.Show(e.Message);
             }
             return re;
+        }
+
+        /// <summary>
+        /// The enabled, undeleted user with a profile whose login and password are these, or null.
+        /// </summary>
+        public static User SignIn(string login, string password)
+        {
+            return GetAll().Find(u => u.login == login && u.password == password && u.enabled && u.delete == 0 && u.profile != null);
         }
 
         /// <summary>

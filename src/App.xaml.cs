@@ -1,0 +1,38 @@
+using Mediatheque.Entity;
+using System;
+using System.Windows;
+using System.Windows.Threading;
+
+namespace Mediatheque
+{
+    /// <summary>
+    /// Logique d'interaction pour App.xaml
+    /// </summary>
+    public partial class App : Application
+    {
+        /// <summary>
+        /// Builds the local database before anything reads a setting, then opens the session.
+        /// </summary>
+        private void Application_Startup(object sender, StartupEventArgs e)
+        {
+            int current = 0, maximum = 0;
+            Migration.CreateMigrationTableIfNotExists();
+            Migration.SqlMigration(ref current, ref maximum);
+            CurrentSession.getInstance();
+
+            // Queued behind the shutdown that the session asks for when a setting is missing, so
+            // the start goes no further then.
+            Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(Start));
+        }
+
+        private void Start()
+        {
+            MainWindow signIn = new MainWindow();
+            if (signIn.ShowDialog() != true)
+            {
+                Shutdown();
+                return;
+            }
+        }
+    }
+}

@@ -1,0 +1,69 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Windows.Controls;
+using Excel = Microsoft.Office.Interop.Excel;
+
+namespace Mediatheque.Tools
+{
+    /// <summary>
+    /// Exports the rows of a list window to a spreadsheet through Excel, then opens it.
+    /// </summary>
+    static class PdfGenerator
+    {
+        /// <summary>
+        /// The property paths written for each row, in the order of the list's columns, by the
+        /// row's type name followed by the mode where one type fills several lists.
+        /// </summary>
+        private static readonly Dictionary<string, string[]> columns = new Dictionary<string, string[]>
+        {
+        };
+
+        public static void ToExcel(List<string> header, ItemCollection items, string mode = "")
+        {
+            Excel.Application excel = new Excel.Application();
+            Excel.Workbook workbook = excel.Workbooks.Add();
+            Excel.Worksheet sheet = (Excel.Worksheet)workbook.ActiveSheet;
+            int row = 1;
+            if (header != null)
+            {
+                for (int c = 0; c < header.Count; c++)
+                {
+                    sheet.Cells[row, c + 1] = header[c];
+                }
+                row++;
+            }
+            foreach (object item in items)
+            {
+                string[] paths = columns[item.GetType().Name + mode];
+                for (int c = 0; c < paths.Length; c++)
+                {
+                    sheet.Cells[row, c + 1] = CellValue(item, paths[c]);
+                }
+                row++;
+            }
+            string file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Export_" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".xlsx");
+            workbook.SaveAs(file);
+            workbook.Close();
+            excel.Quit();
+            Process.Start(file);
+        }
+
+        /// <summary>
+        /// Follows a dotted property path; dates are written as the lists show them.
+        /// </summary>
+        private static string CellValue(object item, string path)
+        {
+            foreach (string name in path.Split('.'))
+            {
+                if (item == null)
+                {
+                    return "";
+                }
+                item = item.GetType().GetProperty(name).GetValue(item);
+            }
+            return item is DateTime date ? date.ToString("dd/MM/yyyy") : Convert.ToString(item);
+        }
+    }
+}
