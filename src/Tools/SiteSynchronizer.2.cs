@@ -69,7 +69,7 @@ namespace Mediatheque.Tools
                                 // Authors of changes are resolved against the beneficiairies table
                                 // by ws_id, not by the "+s" naming rule used for other "_id"
                                 // columns.
-                                SQLiteDataReader reader = Mediatheque.Services.Db.Db.GetAllSyncro(typeof(Entity.Entity), "beneficiairies", "`ws_id` = '" + item[column].ToString().Replace("'", "''") + "'");
+                                SQLiteDataReader reader = Entity.Entity.GetAllSyncro("beneficiairies", "`ws_id` = '" + item[column].ToString().Replace("'", "''") + "'");
                                 while (reader.Read())
                                 {
                                     id = reader["id"].ToString();
@@ -95,7 +95,7 @@ namespace Mediatheque.Tools
                             string tableTow = (tablesName.ContainsKey(table) ? tablesName[table] : table + "s");
 
                             // On récupère l'id local
-                            SQLiteDataReader reader = Mediatheque.Services.Db.Db.GetAllSyncro(typeof(Entity.Entity), tableTow, "`ws_id` = '" + item[column].ToString().Replace("'", "''") + "'");
+                            SQLiteDataReader reader = Entity.Entity.GetAllSyncro(tableTow, "`ws_id` = '" + item[column].ToString().Replace("'", "''") + "'");
                             // When no local row has that ws_id, id stays null and the column is
                             // stored as NULL. When several rows match, the last one read wins.
                             string id = null;
@@ -170,7 +170,7 @@ namespace Mediatheque.Tools
                         if (item[column] != null && !string.IsNullOrEmpty(item[column].ToString()))
                         {
                             // Creators and updaters are resolved in beneficiairies by ws_id.
-                            SQLiteDataReader reader = Mediatheque.Services.Db.Db.GetAllSyncro(typeof(Entity.Entity), "beneficiairies", "`ws_id` = '" + item[column].ToString().Replace("'", "''") + "'");
+                            SQLiteDataReader reader = Entity.Entity.GetAllSyncro("beneficiairies", "`ws_id` = '" + item[column].ToString().Replace("'", "''") + "'");
                             while (reader.Read())
                             {
                                 id = reader["id"].ToString();
@@ -190,7 +190,7 @@ namespace Mediatheque.Tools
                         string tableTwo = (tablesName.ContainsKey(table) ? tablesName[table] : table + "s");
 
                         // On récupère l'id local
-                        SQLiteDataReader reader = Mediatheque.Services.Db.Db.GetAllSyncro(typeof(Entity.Entity), tableTwo, "`ws_id` = '" + item[column].ToString().Replace("'", "''") + "'");
+                        SQLiteDataReader reader = Entity.Entity.GetAllSyncro(tableTwo, "`ws_id` = '" + item[column].ToString().Replace("'", "''") + "'");
                         // With no match the column stays NULL. With several matches the last row
                         // read wins.
                         string id = null;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Data.SQLite;
-using Mediatheque.Entity.Client;
 using Mediatheque.Entity.ConnectionSQL;
 using RestSharp;
 using Newtonsoft.Json.Linq;
@@ -14,7 +13,6 @@ using System.Net.Http.Headers;
 using System.Runtime;
 using System.Windows;
 using System.Windows.Controls;
-using Mediatheque.UserControls;
 using Newtonsoft.Json;
 using Mediatheque.Tools;
 

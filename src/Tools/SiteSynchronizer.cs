@@ -40,7 +40,7 @@ namespace Mediatheque.Tools
 
             return new RestRequest(url, method)
             {
-                RequestFormat = DataFormat.Json
+                RequestFormat = RestSharp.DataFormat.Json
             }; 
         }
 
