@@ -1,4 +1,6 @@
 using Mediatheque.Entity;
+using Mediatheque.Windows;
+using Mediatheque.Windows.Parameters;
 using System;
 using System.Windows;
 using System.Windows.Threading;
@@ -25,8 +27,25 @@ namespace Mediatheque
             Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(Start));
         }
 
+        /// <summary>
+        /// The installer while the program is not set up yet, the central database
+        /// synchronisation, then the sign-in.
+        /// </summary>
         private void Start()
         {
+            if (new Parameter("firstStart", true).value == "1")
+            {
+                GeneralManager installer = new GeneralManager();
+                installer.ShowDialog();
+                if (installer.close)
+                {
+                    Shutdown();
+                    return;
+                }
+            }
+
+            new Synchronizer().ShowDialog();
+
             MainWindow signIn = new MainWindow();
             if (signIn.ShowDialog() != true)
             {
