@@ -10,7 +10,8 @@ using Xunit;
 namespace Mediatheque.Tests
 {
     /// <summary>
-    /// One fresh database file for the test run, built from the migrations the program ships.
+    /// One fresh database file for the test run, the program's own Mediatheque.sqlite beside the
+    /// test assembly, built from the migrations the program ships.
     /// Migration.SqlMigration names a WPF MessageBox, which Mono can't load, so its loop is
     /// followed here.
     /// </summary>
@@ -24,7 +25,7 @@ namespace Mediatheque.Tests
             {
                 return;
             }
-            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "mediatheque-tests.sqlite"));
+            File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Mediatheque.sqlite"));
             Migration.CreateMigrationTableIfNotExists();
             foreach (string script in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Migration"), "*.sql").OrderBy(f => f))
             {
