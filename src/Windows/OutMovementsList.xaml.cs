@@ -8,6 +8,7 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Controls;
 using Excel = Microsoft.Office.Interop.Excel;
+using static Mediatheque.Tools.PdfGenerator;
 
 namespace Mediatheque.Windows
 {

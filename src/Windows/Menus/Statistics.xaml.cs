@@ -1,6 +1,5 @@
 using Mediatheque.Entity;
 using Mediatheque.Tools;
-using Mediatheque.Windows.Statistics;
 using System.Windows;
 
 namespace Mediatheque.Windows.Menus
@@ -17,8 +16,8 @@ namespace Mediatheque.Windows.Menus
         {
             InitializeComponent();
 
-            Background.setIcon(this);
-            Background.setTitle(this);
+            Tools.Background.setIcon(this);
+            Tools.Background.setTitle(this);
             this.refresh();
         }
 
