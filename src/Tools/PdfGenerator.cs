@@ -18,6 +18,10 @@ namespace Mediatheque.Tools
         /// </summary>
         private static readonly Dictionary<string, string[]> columns = new Dictionary<string, string[]>
         {
+            { "Statistic", new[] { "ReferenceNameView", "CopyBarCodeView", "CategoryNameView", "BeneficiairyNameView" } },
+            { "Statisticmost", new[] { "ReferenceNameView", "CopyBarCodeView", "LoaningsNumberView" } },
+            { "Statisticless", new[] { "ReferenceNameView", "CopyBarCodeView", "LoaningsNumberView" } },
+            { "Statisticloanings", new[] { "CopyBarCodeView", "ReferenceNameView", "MediumNameView", "LoaningStartDateView", "StatusView" } },
         };
 
         public static void ToExcel(List<string> header, ItemCollection items, string mode = "")

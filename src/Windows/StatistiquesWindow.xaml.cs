@@ -181,7 +181,7 @@ namespace Mediatheque.Windows
 
             // ToExcel runs on a pool thread so the spinner keeps turning. The await resumes on the
             // UI thread, where hiding it is allowed.
-            Task task = new Task(() => { ToExcel(header, BeneficiairyLoaningList.Items); });
+            Task task = new Task(() => { ToExcel(header, BeneficiairyLoaningList.Items, "loanings"); });
             task.Start();
             await task;
             refreshAnimation.Visibility = Visibility.Hidden;
