@@ -38,8 +38,8 @@ namespace Mediatheque.Windows.LoaningSale
         {
             InitializeComponent();
 
-            Background.setIcon(this);
-            Background.setTitle(this);
+            Mediatheque.Tools.Background.setIcon(this);
+            Mediatheque.Tools.Background.setTitle(this);
 
             selectedEntity = entity;
 

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Mediatheque.Entity;
 using Mediatheque.Tools;
+using static Mediatheque.Tools.PdfGenerator;
 
 namespace Mediatheque.Windows.LoaningSale
 {
