@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using MySql.Data.MySqlClient;
 
 namespace Mediatheque.AutoComplete
 {
@@ -26,7 +25,7 @@ namespace Mediatheque.AutoComplete
             // All words must match, and each one may hit the first name, last name or matricule.
             foreach (string s in filters.Split(' '))
             {
-                string value = MySqlHelper.EscapeString(s);
+                string value = s.Replace("'", "''");
                 filterQueries.Add(" (firstname LIKE '%" + value + "%' OR lastname LIKE '%" + value + "%' OR matricule LIKE '%" + value + "%') ");
             }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using MySql.Data.MySqlClient;
 
 namespace Mediatheque.AutoComplete
 {
@@ -27,7 +26,7 @@ namespace Mediatheque.AutoComplete
             // copies at the session's site qualify.
             foreach (string s in filters.Split(' '))
             {
-                string value = MySqlHelper.EscapeString(s);
+                string value = s.Replace("'", "''");
                 filterQueries.Add(" `site_id` = '" + Entity.CurrentSession.getInstance().site.Id + "' AND (`bar_code` LIKE '%" + value + "%' OR (SELECT `references`.`name` FROM `references` WHERE `references`.`id` = `copies`.`reference_id`) LIKE '%" + value + "%') ");
             }
 

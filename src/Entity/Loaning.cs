@@ -970,9 +970,10 @@ namespace Mediatheque.Entity
         }
       
         /// <summary>
-        /// Charges the tenant's account the rounded total price (durationNumber × durationPrice, to
+        /// Refunds the tenant's account the rounded total price (durationNumber × durationPrice, to
         /// 2 decimals) through the remote sync, and records an accounting entry tied to the debit
-        /// id. Then it frees the copy (status "1") at the current site and closes the loan with
+        /// id; a free loan (a free reason other than "-1") charged nothing and gets no refund. Then
+        /// it frees the copy (status "1") at the current site and closes the loan with
         /// returnDate = now. Nothing is saved here; the caller must call Save.
         /// </summary>
         public void CancelLoaning(Boolean returnCheck, MySqlTransaction trMySql)
@@ -980,8 +981,11 @@ namespace Mediatheque.Entity
             // Rounded to cents before debiting. Example: 3 units × 1.335 gives 4.005, which rounds
             // to 4.0 with banker's rounding.
             double totalPrice = Math.Round(this.durationNumber * this.durationPrice, 2);
-            long id =Mediatheque.Tools.JalleviaSynchronizer.DebitCE(this.tenant,totalPrice,"cancellation",trMySql);
-            Mediatheque.Tools.JalleviaSynchronizer.DebitCEAccountingEntry(this.tenant, totalPrice, this,id,trMySql);
+            if (freeLoaningReason == null || freeLoaningReason.Id == "-1")
+            {
+                long id =Mediatheque.Tools.JalleviaSynchronizer.DebitCE(this.tenant,totalPrice,"cancellation",trMySql);
+                Mediatheque.Tools.JalleviaSynchronizer.DebitCEAccountingEntry(this.tenant, totalPrice, this,id,trMySql);
+            }
             this.copy.Status = Status.get("1");
             this.copy.site = CurrentSession.getInstance().site;
             this.updatedBy = CurrentSession.getInstance().userConnected.beneficiary;
@@ -1241,7 +1245,7 @@ namespace Mediatheque.Entity
             {
                 // The id is quoted by doubling single quotes, because Operation.GetAll takes a raw
                 // condition string. A null Id becomes an empty string.
-                var operations = Operation.GetAll("`operation_id` = '" + (entity.Id ?? "").Replace("'", "''") + "' AND `operation_type` = '" + operationId + "'");
+                var operations = Operation.GetAll("`out_id` = '" + (entity.Id ?? "").Replace("'", "''") + "' AND `operation_type` = '" + operationId + "'");
                 if (operations.Count > 0)
                 {
                     returnPrice = operations.Sum(operation => operation.durationAmount * operation.durationNumber);

@@ -1085,7 +1085,7 @@ namespace Mediatheque.Entity
             double tmpPrice = 0;
             if (!isFree)
             {
-                List<Operation> operations = Operation.GetAll("`operation_id` = '" + entity.Id + "' AND `operation_type` = '" + operationType + "'");
+                List<Operation> operations = Operation.GetAll("`out_id` = '" + entity.Id + "' AND `operation_type` = '" + operationType + "'");
                 if (operations.Count > 0)
                     tmpPrice = operations.Sum(operation => operation.durationAmount * operation.durationNumber);
                 else if (loaning != null)

@@ -18,6 +18,11 @@ namespace Mediatheque.Tools
         /// </summary>
         private static readonly Dictionary<string, string[]> columns = new Dictionary<string, string[]>
         {
+            // LoaningsList: its header leaves out the last column, the return date.
+            { "Loaning", new[] { "ReferenceCopy", "copy.bareCode", "startDate", "endDate" } },
+            // SalesList: its header leaves out the last column, the medium.
+            { "Sale", new[] { "ReferenceCopy", "BareCodeCopy", "DateView", "QuantityView", "PriceView", "TotalPriceView",
+                "BenefMatriculeView", "BenefLastnameView", "BenefFirstnameView", "CategoryCopyView" } },
         };
 
         public static void ToExcel(List<string> header, ItemCollection items, string mode = "")

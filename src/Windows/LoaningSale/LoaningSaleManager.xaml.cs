@@ -417,20 +417,20 @@ namespace Mediatheque.Windows.LoaningSale
                 }
                 else if (copy.reference.type == "Location")
                 {
-                    // La durée du prêt en jours
-                    long numberOfDays = copy.reference.medium.duration;
-
-                    // Date de la sortie
-                    DateTime loaningStartDate = DateTime.Now;
-
-                    // Date de retour maximum
-                    DateTime loaningEndDate = Loaning.ComputeLoaningEndDate(copy, numberOfDays);
-
-                    // Date de retour du support
-                    DateTime loaningReturnDate = new DateTime(1, 1, 1, 1, 1, 1);
-
                     try
                     {
+                        // La durée du prêt : celle saisie, sur laquelle le montant est calculé
+                        long numberOfDays = Int64.Parse(textBoxNumberDuration.Text);
+
+                        // Date de la sortie
+                        DateTime loaningStartDate = DateTime.Now;
+
+                        // Date de retour maximum
+                        DateTime loaningEndDate = Loaning.ComputeLoaningEndDate(copy, numberOfDays);
+
+                        // Date de retour du support
+                        DateTime loaningReturnDate = new DateTime(1, 1, 1, 1, 1, 1);
+
                         loaning = new Loaning()
                         {
                             createdAt = dateNow,
@@ -879,6 +879,7 @@ namespace Mediatheque.Windows.LoaningSale
         {
             labelFreeLoaningReason.Visibility = Visibility.Hidden;
             comboBoxFreeLoaningReasons.Visibility = Visibility.Hidden;
+            comboBoxFreeLoaningReasons.SelectedIndex = -1;
 
             ComputeLoaningOrSalePrices();
         }

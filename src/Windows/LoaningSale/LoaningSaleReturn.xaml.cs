@@ -56,6 +56,9 @@ namespace Mediatheque.Windows.LoaningSale
             {
                 loaning = selectedEntity as Loaning;
                 loanings = Loaning.GetAll("(`return_date` = '" + new DateTime(1, 1, 1).ToString("yyyy-MM-dd") + "' OR `return_date` IS NULL)");
+                // A loan from a beneficiary's list (LoaningSaleManager) comes without its deposit
+                // cheques; the same loan in this list has them.
+                loaning = loanings.Where(l => l.Equals(loaning)).DefaultIfEmpty(loaning).First();
 
                 comboBoxBarCodeSearch.ItemsSource = loanings.OrderBy(c => c.copy.bareCode);
                 comboBoxCopy.ItemsSource = loanings.OrderBy(c => c.NameCopy);

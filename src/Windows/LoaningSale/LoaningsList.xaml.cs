@@ -65,6 +65,7 @@ namespace Mediatheque.Windows.LoaningSale
             loanings = Loaning.GetAll("return_date = '" + new DateTime(1, 1, 1, 0, 0, 0).ToString("yyyy-MM-dd") + "'"); //retourne toutes les locations non terminées
 			List<Beneficiairy> beneficiairies = Beneficiairy.GetAll().OrderBy(x => x.lastname).ToList();
 			beneficiairies.Insert(0, new Beneficiairy() { lastname = "Aucun" });
+			beneficiairiesAutoComplete.Provider = new Mediatheque.AutoComplete.BeneficiairiesSuggestionProvider();
 			beneficiairiesAutoComplete.SelectedItem = "";
 
 			copies = Copy.GetAll();

@@ -42,6 +42,7 @@ namespace Mediatheque.Windows.LoaningSale
       private void InitializeInterface()
         {
             sales = Sale.GetAll();
+            beneficiairiesAutoComplete.Provider = new Mediatheque.AutoComplete.BeneficiairiesSuggestionProvider();
             beneficiairiesAutoComplete.SelectedItem = "";
             copies = Copy.GetAll();
             // Only copies whose reference type is "Vente" go into the barcode list, and the same
