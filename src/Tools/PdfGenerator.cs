@@ -22,6 +22,11 @@ namespace Mediatheque.Tools
             { "Statisticmost", new[] { "ReferenceNameView", "CopyBarCodeView", "LoaningsNumberView" } },
             { "Statisticless", new[] { "ReferenceNameView", "CopyBarCodeView", "LoaningsNumberView" } },
             { "Statisticloanings", new[] { "CopyBarCodeView", "ReferenceNameView", "MediumNameView", "LoaningStartDateView", "StatusView" } },
+            // LoaningsList: its header leaves out the last column, the return date.
+            { "Loaning", new[] { "ReferenceCopy", "copy.bareCode", "startDate", "endDate" } },
+            // SalesList: its header leaves out the last column, the medium.
+            { "Sale", new[] { "ReferenceCopy", "BareCodeCopy", "DateView", "QuantityView", "PriceView", "TotalPriceView",
+                "BenefMatriculeView", "BenefLastnameView", "BenefFirstnameView", "CategoryCopyView" } },
         };
 
         public static void ToExcel(List<string> header, ItemCollection items, string mode = "")

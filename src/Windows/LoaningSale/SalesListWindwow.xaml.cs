@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using Mediatheque.Entity;
 using Mediatheque.Tools;
+using static Mediatheque.Tools.PdfGenerator;
 
 namespace Mediatheque.Windows.LoaningSale
 {
@@ -41,6 +42,7 @@ namespace Mediatheque.Windows.LoaningSale
       private void InitializeInterface()
         {
             sales = Sale.GetAll();
+            beneficiairiesAutoComplete.Provider = new Mediatheque.AutoComplete.BeneficiairiesSuggestionProvider();
             beneficiairiesAutoComplete.SelectedItem = "";
             copies = Copy.GetAll();
             // Only copies whose reference type is "Vente" go into the barcode list, and the same
