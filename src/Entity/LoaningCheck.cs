@@ -33,6 +33,21 @@ namespace Mediatheque.Entity
             this.returned = false;
             this.dateUpdate = DateTime.Now;
         }
+
+        /// <summary>
+        /// Loads one row by id; the multi-site export builds every entity through this
+        /// constructor. When no row matches, the fields keep their defaults.
+        /// </summary>
+        public LoaningCheck(string id)
+        {
+            SQLiteDataReader reader = Entity.Load(id, tableName, "", "id");
+            if (reader.Read())
+            {
+                LoaningCheck check = LoadFromReader(reader);
+                init(check.loaning, check.number, check.returned, check.dateUpdate, check.delete, check.id, check.wsId);
+            }
+            reader.Close();
+        }
         #endregion
 
         #region Private Functions

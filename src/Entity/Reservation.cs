@@ -224,7 +224,6 @@ namespace Mediatheque.Entity
                 { "free_reason_id", freeLoaningReason != null ? freeLoaningReason.Id : null },
                 { "quantity", quantity.ToString() },
                 { "group_id", null },
-                { "reservation_date" , reservationDate.ToString("yyyy-MM-dd") },
                 { "deposit_check_amount" , depositCheckAmount.ToString(CultureInfo.CreateSpecificCulture("en-GB")) },
                 { "delete", this.delete ? "1" : "0" }
             };

@@ -258,10 +258,11 @@ namespace Mediatheque.Tools
                     // An update is about to run while an insert batch may still be open. If rows
                     // were already processed since the last UPDATE, that pending batch is executed
                     // first, with its trailing comma removed, so those rows are not lost when the
-                    // command is replaced.
+                    // command is replaced. A batch just flushed holds only the bare INSERT header
+                    // and is not run.
                     if (!isFirstUpdate)
                     {
-                        if (current != 0)
+                        if (current != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
                         {
                             sqlCmd.CommandText = sqlCmd.CommandText.Substring(0, sqlCmd.CommandText.Length - 1);
                             sqlCmd.ExecuteNonQuery();
@@ -354,10 +355,10 @@ namespace Mediatheque.Tools
                 current += 1;
             }
 
-            // Runs a last partial batch only when the final row was an insert, the batch was not
-            // just flushed at a multiple of 50, and the command holds more than the bare INSERT
-            // header. An empty header would be invalid SQL.
-            if (!isFirstUpdate && current % 50 != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
+            // Runs a last partial batch only when rows were read, the final row was an insert,
+            // and the command holds more than the bare INSERT header (a batch just flushed at a
+            // multiple of 50 holds only the header). An empty header would be invalid SQL.
+            if (!isFirstUpdate && current != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
             {
                 sqlCmd.CommandText = sqlCmd.CommandText.Substring(0, sqlCmd.CommandText.Length - 1);
                 sqlCmd.ExecuteNonQuery();
@@ -479,13 +480,18 @@ namespace Mediatheque.Tools
                 // The indexer throws KeyNotFoundException when the user's profile is not yet
                 // present locally, which stops the whole user sync.
                 string profile_id = listIdProfile[long.Parse(mySqlReader["idrefprofil"].ToString())].ToString();
+                // The central person id is mapped to the local beneficiairy id (SyncBeneficiairies
+                // runs first); a person who is no local beneficiairy leaves beneficiary_id NULL.
+                string beneficiary_id;
+                listIdBeneficiairy.TryGetValue(long.Parse(mySqlReader["idperson"].ToString()), out beneficiary_id);
                 if (listIdBenef.IndexOf((int)mySqlReader["iduser"]) != -1)
                 {
-                    // If an insert batch is still pending, it is executed before the command is
-                    // reused for an update, the same as in SyncBeneficiairies.
+                    // If an insert batch is still pending (more than the bare header), it is
+                    // executed before the command is reused for an update, the same as in
+                    // SyncBeneficiairies.
                     if (!isFirstUpdate)
                     {
-                        if (current != 0)
+                        if (current != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
                         {
                             sqlCmd.CommandText = sqlCmd.CommandText.Substring(0, sqlCmd.CommandText.Length - 1);
                             sqlCmd.ExecuteNonQuery();
@@ -503,7 +509,7 @@ namespace Mediatheque.Tools
 
                     sqlCmd.Parameters.Add(new SQLiteParameter("@login", mySqlReader["login"]));
                     sqlCmd.Parameters.Add(new SQLiteParameter("@password", mySqlReader["password"]));
-                    sqlCmd.Parameters.Add(new SQLiteParameter("@beneficiary_id", mySqlReader["idperson"]));
+                    sqlCmd.Parameters.Add(new SQLiteParameter("@beneficiary_id", beneficiary_id));
                     sqlCmd.Parameters.Add(new SQLiteParameter("@profile_id", profile_id));
                     sqlCmd.Parameters.Add(new SQLiteParameter("@enabled", mySqlReader["enabled"]));
                     sqlCmd.Parameters.Add(new SQLiteParameter("@jallevia_id", mySqlReader["iduser"]));
@@ -527,7 +533,7 @@ namespace Mediatheque.Tools
                     sqlCmd.Parameters.Add(new SQLiteParameter("@" + current + "id", Guid.NewGuid().ToString()));
                     sqlCmd.Parameters.Add(new SQLiteParameter("@" + current + "login", mySqlReader["login"]));
                     sqlCmd.Parameters.Add(new SQLiteParameter("@" + current + "password", mySqlReader["password"]));
-                    sqlCmd.Parameters.Add(new SQLiteParameter("@" + current + "beneficiary_id", mySqlReader["idperson"]));
+                    sqlCmd.Parameters.Add(new SQLiteParameter("@" + current + "beneficiary_id", beneficiary_id));
                     sqlCmd.Parameters.Add(new SQLiteParameter("@" + current + "profile_id", profile_id));
                     sqlCmd.Parameters.Add(new SQLiteParameter("@" + current + "enabled", mySqlReader["enabled"]));
                     sqlCmd.Parameters.Add(new SQLiteParameter("@" + current + "jallevia_id", mySqlReader["iduser"]));
@@ -545,9 +551,9 @@ namespace Mediatheque.Tools
                 current += 1;
             }
 
-            // Final partial batch, sent only if it holds at least one row and the last row was not
-            // an update.
-            if (!isFirstUpdate && current % 50 != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
+            // Final partial batch, sent only if rows were read, it holds at least one row and the
+            // last row was not an update.
+            if (!isFirstUpdate && current != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
             {
                 sqlCmd.CommandText = sqlCmd.CommandText.Substring(0, sqlCmd.CommandText.Length - 1);
                 sqlCmd.ExecuteNonQuery();
@@ -629,10 +635,11 @@ namespace Mediatheque.Tools
                 // ids.
                 if (listIdProfile.IndexOf((int)mySqlReader["idrefprofil"]) != -1)
                 {
-                    // An open insert batch is executed before the command is reused for an update.
+                    // An open insert batch (more than the bare header) is executed before the
+                    // command is reused for an update.
                     if (!isFirstUpdate)
                     {
-                        if (current != 0)
+                        if (current != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
                         {
                             sqlCmd.CommandText = sqlCmd.CommandText.Substring(0, sqlCmd.CommandText.Length - 1);
                             sqlCmd.ExecuteNonQuery();
@@ -683,8 +690,9 @@ namespace Mediatheque.Tools
                 current += 1;
             }
 
-            // Sends the remaining rows unless the command holds only the bare INSERT header.
-            if (!isFirstUpdate && current % 50 != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
+            // Sends the remaining rows, if rows were read, unless the command holds only the
+            // bare INSERT header.
+            if (!isFirstUpdate && current != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
             {
                 sqlCmd.CommandText = sqlCmd.CommandText.Substring(0, sqlCmd.CommandText.Length - 1);
                 sqlCmd.ExecuteNonQuery();

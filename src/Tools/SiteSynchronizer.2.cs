@@ -89,6 +89,12 @@ namespace Mediatheque.Tools
                             // its mapped or "+s" table.
                             if (table == "group")
                                 table = tableName.Remove(tableName.Length - 1);
+                            // out_id names a loaning or a reservation, as operation_type says,
+                            // and entity_group_id the group of loanings or sales, as entity says.
+                            if (table == "out")
+                                table = item["operation_type"].ToString();
+                            if (table == "entity_group")
+                                table = item["entity"].ToString();
 
                             // The tablesName lookup takes priority over the default plural built
                             // by adding "s".
@@ -182,10 +188,15 @@ namespace Mediatheque.Tools
                     else if (column.Contains("_id") && column != "jallevia_id" && column != "wallet_id")
                     {
                         // The table name comes from the column name, with the same rules as the
-                        // UPDATE branch, including the special case for group_id.
+                        // UPDATE branch, including the special cases for group_id, out_id and
+                        // entity_group_id.
                         string table = column.Replace("_id", "");
                         if (table == "group")
                             table = tableName.Remove(tableName.Length - 1);
+                        if (table == "out")
+                            table = item["operation_type"].ToString();
+                        if (table == "entity_group")
+                            table = item["entity"].ToString();
 
                         string tableTwo = (tablesName.ContainsKey(table) ? tablesName[table] : table + "s");
 

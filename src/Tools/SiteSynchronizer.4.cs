@@ -108,9 +108,10 @@ namespace Mediatheque.Tools
 
                                     // Local rows to send are those modified since the last sync or
                                     // never sent (no ws_id), minus the rows just received from the
-                                    // site, so a row is not sent straight back.
+                                    // site (the keys of m1 are site ids, held locally in ws_id), so
+                                    // a row is not sent straight back.
                                     var reader = Mediatheque.Entity.Entity.GetAllSyncro(tableName, "(`date_update` >= '" + last_update.ToString("yyyy-MM-dd HH:mm:ss") + "' OR `ws_id` IS NULL) "
-                                        + (m1.Keys.Count > 0 ? " AND id NOT IN('" + string.Join("', '", m1.Keys) + "')" : "")
+                                        + (m1.Keys.Count > 0 ? " AND IFNULL(`ws_id`, '') NOT IN('" + string.Join("', '", m1.Keys) + "')" : "")
                                         );
 
                                     var constructor = entity.GetConstructor(new Type[] { typeof(string) });

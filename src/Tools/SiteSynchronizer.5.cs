@@ -515,8 +515,8 @@ namespace Mediatheque.Tools{
                                 }
                             },
                             {
-                                // out_id carries no type, so the shown fields do not say which out
-                                // table it refers to.
+                                // out_id names a loaning or a reservation: SendToLocal resolves it
+                                // in the table that operation_type names.
                                 typeof(Operation), new Dictionary<string, string[]>
                                 {
                                     { "operations" , new string[] {

@@ -30,6 +30,7 @@ namespace Mediatheque.Windows
         private String text = "Synchronisation des données. Étape 0 / " + nbTotalStep + ". ";
 
         private DispatcherTimer timer;
+        private Thread thread;
         public bool synchroActive;
 
         /// <summary>
@@ -63,9 +64,10 @@ namespace Mediatheque.Windows
             progress.Maximum = maximum;
             labelProgressTitre.Content = text;
 
-            // synchroActive starts false, so a tick that fires before the worker sets it to true
-            // would close the window.
-            if (this.synchroActive == false)
+            // synchroActive starts false, so the window also waits for the worker thread to end:
+            // a tick that fires before the worker sets the flag (a slow connection) does not close
+            // it, and ShowDialog returns only once the synchronisation is over.
+            if (this.synchroActive == false && !this.thread.IsAlive)
             {
                 this.Close();
             }
@@ -75,7 +77,7 @@ namespace Mediatheque.Windows
         {
             // The work runs on a separate thread so the window stays responsive; progress reaches
             // the screen only through the timer.
-            Thread thread = new Thread(delegate ()
+            thread = new Thread(delegate ()
             {
                 try
                 {
@@ -83,7 +85,7 @@ namespace Mediatheque.Windows
                     m_dbConnection = Entity.ConnectionSQL.ConnectionSQLite.getDbInstance();
                    
                     // Set only after both connections are obtained; if getting them throws, the
-                    // flag stays false and the next tick closes the window.
+                    // flag stays false and the first tick after the thread ends closes the window.
                     this.synchroActive = true;
 
                     getSqlMigration();
