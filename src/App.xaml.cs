@@ -29,7 +29,8 @@ namespace Mediatheque
 
         /// <summary>
         /// The installer while the program is not set up yet, the central database
-        /// synchronisation, then the sign-in.
+        /// synchronisation, the sign-in, the multi-site synchronisation when several posts share
+        /// the data, then the main menu.
         /// </summary>
         private void Start()
         {
@@ -51,6 +52,19 @@ namespace Mediatheque
             {
                 Shutdown();
                 return;
+            }
+
+            // As GeneralManager does when multi-post is switched on: one full pass, then the
+            // recurring one.
+            if (CurrentSession.getInstance().multiPost.value == "1")
+            {
+                Mediatheque.MainWindow.working = true;
+                try
+                {
+                    new SynchronizerMulti().ShowDialog();
+                }
+                catch { }
+                Mediatheque.MainWindow.synchro();
             }
         }
     }
