@@ -28,6 +28,22 @@ namespace Mediatheque.Entity
         public static List<string> importLog = new List<string>();
         public static List<string> errors = new List<string>();
 
+        /// <summary>
+        /// Opens the spreadsheet the user picks and keeps its used range for CompleteImportDataGrid.
+        /// </summary>
+        protected Import()
+        {
+            var openFileDialog = new Microsoft.Win32.OpenFileDialog();
+            openFileDialog.Filter = "Excel files (*.xlsx) | *.xlsx";
+            if (openFileDialog.ShowDialog() == true)
+            {
+                var workbook = new Microsoft.Office.Interop.Excel.Application().Workbooks.Open(openFileDialog.FileName);
+                range = ((Worksheet)workbook.ActiveSheet).UsedRange;
+                importDataRows = new List<ImportRow>();
+                canCompleteImportDataGrid = true;
+            }
+        }
+
         public void CompleteImportDataGrid()
         {
             if (range != null)

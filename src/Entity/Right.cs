@@ -212,11 +212,11 @@ namespace Mediatheque.Entity
             // A Profile takes precedence over a RightGroup. Any other Entity type is ignored and
             // only condition applies.
             if (profile != null && condition != "") {
-                cmd.CommandText += " JOIN `profile_rights` ON `rights`.`id` = `profile_rights`.`right_id`";
+                cmd.CommandText += " JOIN `profile_rights` ON `rights`.`id` = `profile_rights`.`right_id` AND `profile_rights`.`delete` = 0";
                 cmd.CommandText += " WHERE profile_id = @profileId AND " + condition;
                 cmd.Parameters.Add(new SQLiteParameter("@profileId", profile.Id));
             } else if (profile != null) {
-                cmd.CommandText += " JOIN `profile_rights` ON `rights`.`id` = `profile_rights`.`right_id`";
+                cmd.CommandText += " JOIN `profile_rights` ON `rights`.`id` = `profile_rights`.`right_id` AND `profile_rights`.`delete` = 0";
                 cmd.CommandText += " WHERE profile_id = @profileId";
                 cmd.Parameters.Add(new SQLiteParameter("@profileId", profile.Id));
             } else if (rightGroup != null && condition != "") {

@@ -18,7 +18,17 @@ namespace Mediatheque.Tools
         /// </summary>
         private static readonly Dictionary<string, string[]> columns = new Dictionary<string, string[]>
         {
+            { "Reference", new[] { "name", "reference", "type" } },
+            { "Beneficiairy", new[] { "lastname", "firstname", "contractType", "exitDate", "matricule", "DepositCheckView", "CheckNumberView", "CheckDateView" } },
         };
+
+        /// <summary>
+        /// The references of CopyList, under the header its grid shows.
+        /// </summary>
+        public static void ToExcel(ItemCollection items)
+        {
+            ToExcel(new List<string> { "Nom", "Référence", "Type" }, items);
+        }
 
         public static void ToExcel(List<string> header, ItemCollection items, string mode = "")
         {
@@ -37,7 +47,8 @@ namespace Mediatheque.Tools
             foreach (object item in items)
             {
                 string[] paths = columns[item.GetType().Name + mode];
-                for (int c = 0; c < paths.Length; c++)
+                // A header that leaves out the grid's last columns leaves out their values too.
+                for (int c = 0; c < paths.Length && (header == null || c < header.Count); c++)
                 {
                     sheet.Cells[row, c + 1] = CellValue(item, paths[c]);
                 }

@@ -1,6 +1,7 @@
 using Mediatheque.Entity;
 using Mediatheque.Windows.Parameters;
 using Mediatheque.Tools;
+using static Mediatheque.Tools.PdfGenerator;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -46,14 +47,14 @@ namespace Mediatheque.Windows
                 // Remove associated columns
                 dataGrid.Columns.RemoveAt(7);
                 // Removes from the highest index down, 7 then 6 then 5, so each index still points
-                // at BIC, IBAN, then Bank; going the other way would shift the later columns and
-                // remove the wrong ones.
+                // at the cheque date, the cheque number, then the deposit cheque; going the other
+                // way would shift the later columns and remove the wrong ones.
                 dataGrid.Columns.RemoveAt(6);
                 dataGrid.Columns.RemoveAt(5);
 
                 // Add big size to free fisically spent space
                 dataGrid.Columns[1].Width = dataGrid.Columns[1].MaxWidth;
-                // Columns 1 to 3 are widened to their MaxWidth of 250 to use the space the bank
+                // Columns 1 to 3 are widened to their MaxWidth of 250 to use the space the cheque
                 // columns freed.
                 dataGrid.Columns[2].Width = dataGrid.Columns[2].MaxWidth;
                 dataGrid.Columns[3].Width = dataGrid.Columns[3].MaxWidth;
@@ -63,7 +64,7 @@ namespace Mediatheque.Windows
             }
             else // Affiches les informations bancaires
             {
-                // With bank details shown, the edit column is used; otherwise the consult column,
+                // With cheque details shown, the edit column is used; otherwise the consult column,
                 // so exactly one action column is visible.
                 optionButtonModif.Visibility = Visibility.Visible;
             }
@@ -71,6 +72,8 @@ namespace Mediatheque.Windows
             // Change spinner icon
             this.refreshAnimation.Visibility = Visibility.Hidden;
             this.refreshAnimation.Spin = false;
+
+            this.beneficiairiesAutoComplete.Provider = new AutoComplete.BeneficiairiesSuggestionProvider();
 
             // Charge la totalité des bénéficiaires
             this.benef = Beneficiairy.GetAll("", "", false);

@@ -7,6 +7,7 @@ using System.Windows;
 using System.Windows.Controls;
 using Mediatheque.Entity;
 using Mediatheque.Tools;
+using static Mediatheque.Tools.PdfGenerator;
 using MessageBox = System.Windows.Forms.MessageBox;
 
 namespace Mediatheque.Windows {

@@ -16,8 +16,8 @@ namespace Mediatheque.Windows.Menus
         public Parameters()
         {
             InitializeComponent();
-            Background.setIcon(this);
-            Background.setTitle(this);
+            Tools.Background.setIcon(this);
+            Tools.Background.setTitle(this);
             this.refresh();
         }
 
@@ -81,6 +81,15 @@ namespace Mediatheque.Windows.Menus
             else
             {
                 buttonMedia.IsEnabled = true;
+            }
+
+            if (!currentSession.isAuthorized("PARAMETER_REFERENCE"))
+            {
+                buttonRef.IsEnabled = false;
+            }
+            else
+            {
+                buttonRef.IsEnabled = true;
             }
 
             if (!currentSession.isAuthorized("PARAMETER_DELAY"))

@@ -18,8 +18,8 @@ namespace Mediatheque.Windows.Parameters
         public FreeLoaningReasonManager()
         {
             InitializeComponent();
-            Background.setIcon(this);
-            Background.setTitle(this);
+            Tools.Background.setIcon(this);
+            Tools.Background.setTitle(this);
             refresh();
         }
 

@@ -20,8 +20,8 @@ namespace Mediatheque.Windows.Parameters
         public FreeLoaningReasonModifAdd(FreeLoaningReason freeLoaningReason = null)
         {
             InitializeComponent();
-            Background.setIcon(this);
-            Background.setTitle(this);
+            Tools.Background.setIcon(this);
+            Tools.Background.setTitle(this);
 
             // Fields are filled only in edit mode; in add mode the XAML defaults apply, with
             // Activé checked.
@@ -57,7 +57,7 @@ namespace Mediatheque.Windows.Parameters
             this.freeLoaningReason.code = this.textBoxCode.Text;
             this.freeLoaningReason.enabled = (bool)this.checkBoxActivated.IsChecked;
             this.freeLoaningReason.Save();
-            ReasonDelay.reset();
+            FreeLoaningReason.reset();
             // Tells the list window to reload after the dialog closes.
             this.statut = true;
             if (id != "-1")

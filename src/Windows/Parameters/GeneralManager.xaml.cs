@@ -41,15 +41,16 @@ namespace Mediatheque.Windows.Parameters
             
             // Only enabled sites are listed; a disabled current site is appended below so the
             // selection is not lost.
-            comboBoxSite.ItemsSource = Site.GetAll(" enabled = 1 ");
+            System.Collections.Generic.List<Site> sites = Site.GetAll(" enabled = 1 ");
             // Id "-1" is excluded from being appended, so a session with that site Id keeps the
             // combo box on the enabled list alone.
             if(!CurrentSession.getInstance().site.enabled && CurrentSession.getInstance().site.Id != "-1")
             {
-                comboBoxSite.Items.Add(CurrentSession.getInstance().site);
+                sites.Add(CurrentSession.getInstance().site);
             }
+            comboBoxSite.ItemsSource = sites;
             
-            comboBoxSite.SelectedValue = session.site;
+            comboBoxSite.SelectedValue = session.site.Id;
 
             checkBoxActivated.IsChecked = (session.depositCheck.value == "1");
 

@@ -28,8 +28,8 @@ namespace Mediatheque.Windows.Parameters
         {
             InitializeComponent();
 
-            Background.setIcon(this);
-            Background.setTitle(this);
+            Tools.Background.setIcon(this);
+            Tools.Background.setTitle(this);
 
             this.medium = medium;
             InitializeInterface();
@@ -61,8 +61,8 @@ namespace Mediatheque.Windows.Parameters
             {
                 // Stored days are 1-based (1 = Lundi ... 7 = Dimanche) and the combo indexes
                 // 0-based, so a stored 3 selects index 2, Mercredi.
-                this.comboBoxEndDay.SelectedIndex = this.medium.endDay - 1;
-                this.comboBoxStartDay.SelectedIndex = this.medium.startDay - 1;
+                this.comboBoxEndDay.SelectedIndex = (int)this.medium.endDay - 1;
+                this.comboBoxStartDay.SelectedIndex = (int)this.medium.startDay - 1;
 
                 comboBoxStartDay.Visibility = Visibility.Visible;
                 comboBoxEndDay.Visibility = Visibility.Visible;

@@ -17,8 +17,8 @@ namespace Mediatheque.Windows.Parameters
         public ReasonDelayManager()
         {
             InitializeComponent();
-            Background.setIcon(this);
-            Background.setTitle(this);
+            Tools.Background.setIcon(this);
+            Tools.Background.setTitle(this);
             refresh();
         }
 

@@ -424,12 +424,13 @@ namespace Mediatheque.Windows.Parameters
         {
             // Choosing a type always clears the deposit check. The box stays editable only for
             // "Vente".
-            if (((ComboBox)sender).Text.ToString() == "Vente")
+            // Text still holds the previous choice while SelectionChanged runs, so the new item is read.
+            if ((((ComboBox)sender).SelectedItem as ComboBoxItem)?.Content.ToString() == "Vente")
             {
                 checkBoxCheck.IsEnabled = true;                
                 checkBoxCheck.IsChecked = false;
             }
-            else if (((ComboBox)sender).Text.ToString() == "Location")
+            else if ((((ComboBox)sender).SelectedItem as ComboBoxItem)?.Content.ToString() == "Location")
             {
                 checkBoxCheck.IsEnabled = false;
                 checkBoxCheck.IsChecked = false;

@@ -117,6 +117,9 @@ namespace Mediatheque.Windows.Parameters
         /// </summary>
         private void checkedYesNo(object sender, RoutedEventArgs e)
         {
+            // refresh rebuilds the tree, and a group box ticked there by its binding is not loaded
+            // yet: only a user's tick grants the whole group.
+            if (!((System.Windows.Controls.CheckBox)sender).IsLoaded) return;
             if (((System.Windows.Controls.CheckBox)sender).DataContext is Right)
             {
                 if (!selectProfile.rights.Contains(((System.Windows.Controls.CheckBox)sender).DataContext as Right))
