@@ -12,6 +12,11 @@ namespace Mediatheque.Tests
     /// </summary>
     public class ParametersTests
     {
+        /// <summary>
+        /// Barcodes, ids and names that must not repeat carry it: the test database outlives a run.
+        /// </summary>
+        private readonly string run = Guid.NewGuid().ToString("N").Substring(0, 8);
+
         public ParametersTests()
         {
             TestDatabase.Ensure();
@@ -148,26 +153,64 @@ namespace Mediatheque.Tests
             // ReferenceAdd: the reference, then one copy per barcode.
             Reference reference = new Reference { name = "Référence P4", reference = "RP4", type = "Location", medium = medium, tags = new System.Collections.Generic.Dictionary<Tag, string>() };
             reference.Save(null);
-            foreach (string bareCode in new[] { "P4-COPY-1", "P4-COPY-2" })
+            foreach (string bareCode in new[] { "1", "2" })
             {
-                Assert.True(new Copy { reference = reference, bareCode = bareCode, Status = Status.get("1"), site = Site.get("1") }.Save(null));
+                Assert.True(new Copy { reference = reference, bareCode = run + bareCode, Status = Status.get("1"), site = Site.get("1") }.Save(null));
             }
 
             // The reference as CopyList re-reads it after adding a copy hands its copies to
             // ReferenceCopiesList.
             Reference listed = Reference.get(reference.Id);
-            Assert.Equal(new[] { "P4-COPY-1", "P4-COPY-2" }, listed.copies.Select(c => c.BareCode).OrderBy(c => c));
+            Assert.Equal(new[] { run + "1", run + "2" }, listed.copies.Select(c => c.BareCode).OrderBy(c => c));
             Assert.All(listed.copies, c => Assert.Equal("Disponible", c.StatusView));
 
             // CopyModif on one of them.
-            Copy copy = listed.copies.Single(c => c.BareCode == "P4-COPY-2");
-            copy.bareCode = "P4-COPY-3";
+            Copy copy = listed.copies.Single(c => c.BareCode == run + "2");
+            copy.bareCode = run + "3";
             Assert.Equal("", copy.IsValidated()[0]);
             Assert.True(copy.Save(null));
             Copy.reset();
-            Assert.Equal(new[] { "P4-COPY-1", "P4-COPY-3" }, new Reference(reference.Id).copies.Select(c => c.BareCode).OrderBy(c => c));
-            copy.bareCode = "P4-COPY-1";
-            Assert.Equal("P4-COPY-1 est déjà utilisé.", copy.IsValidated()[0]);
+            Assert.Equal(new[] { run + "1", run + "3" }, new Reference(reference.Id).copies.Select(c => c.BareCode).OrderBy(c => c));
+            copy.bareCode = run + "1";
+            Assert.Equal(run + "1 est déjà utilisé.", copy.IsValidated()[0]);
+        }
+
+        private void InsertBeneficiary(string id, string matricule, string firstname, string lastname)
+        {
+            TestDatabase.Execute("INSERT INTO beneficiairies (id, jallevia_id, matricule, firstname, lastname, private_email, exit_date, contract_type, deposit_check, check_number, check_date, wallet_id, is_active, `delete`) " +
+                "VALUES ('" + run + id + "', 0, '" + matricule + "', '" + firstname + "', '" + lastname + "', '', '2030-01-31', 'CDD P4', 0, 0, '0001-01-01', -1, 1, 0)");
+        }
+
+        [Fact]
+        public void BeneficiariesListSuggestsByEveryWordTyped()
+        {
+            InsertBeneficiary("1", "M1", "Jeanne", "Zorbalet" + run);
+            InsertBeneficiary("2", "M2", "Paul", "Zorbalet" + run);
+            var provider = new Mediatheque.AutoComplete.BeneficiairiesSuggestionProvider();
+
+            Assert.Null(provider.GetSuggestions("Zo"));
+            var both = provider.GetSuggestions("zorbalet" + run).Cast<Beneficiairy>().ToList();
+            Assert.Equal(new[] { run + "1", run + "2" }, both.Select(b => b.Id).OrderBy(id => id));
+            var one = provider.GetSuggestions("Zorbalet" + run + " Paul").Cast<Beneficiairy>().Single();
+            // The text GetAutoCompleteRestrictions splits to filter the list.
+            Assert.Equal("M2 | Zorbalet" + run + " | Paul", one.ToString());
+            Assert.Contains("CDD P4", Beneficiairy.GetContractsType());
+        }
+
+        [Fact]
+        public void DepositChequeOfABeneficiaryIsSavedAndListed()
+        {
+            InsertBeneficiary("3", "M3", "Marc", "Quillard");
+            // BeneficiairyModif on the listed beneficiary
+            Beneficiairy beneficiairy = Beneficiairy.GetAll("", "", false).Single(b => b.Id == run + "3");
+            beneficiairy.depositCheck = true;
+            beneficiairy.checkNumber = 7654321;
+            beneficiairy.checkDate = new DateTime(2024, 2, 29);
+            Assert.True(beneficiairy.Save());
+
+            Beneficiairy listed = Beneficiairy.GetAll("", "", false).Single(b => b.Id == run + "3");
+            Assert.Equal(new[] { "Oui", "7654321", "29/02/2024" }, new[] { listed.DepositCheckView, listed.CheckNumberView, listed.CheckDateView });
+            Assert.Equal(new DateTime(2030, 1, 31), listed.exitDate);
         }
 
         /// <summary>
