@@ -27,26 +27,33 @@ namespace Mediatheque.Tools
             // SalesList: its header leaves out the last column, the medium.
             { "Sale", new[] { "ReferenceCopy", "BareCodeCopy", "DateView", "QuantityView", "PriceView", "TotalPriceView",
                 "BenefMatriculeView", "BenefLastnameView", "BenefFirstnameView", "CategoryCopyView" } },
+            { "Reference", new[] { "name", "reference", "type" } },
+            { "Beneficiairy", new[] { "lastname", "firstname", "contractType", "exitDate", "matricule", "DepositCheckView", "CheckNumberView", "CheckDateView" } },
         };
+
+        /// <summary>
+        /// The references of CopyList, under the header its grid shows.
+        /// </summary>
+        public static void ToExcel(ItemCollection items)
+        {
+            ToExcel(new List<string> { "Nom", "Référence", "Type" }, items);
+        }
 
         public static void ToExcel(List<string> header, ItemCollection items, string mode = "")
         {
             Excel.Application excel = new Excel.Application();
             Excel.Workbook workbook = excel.Workbooks.Add();
             Excel.Worksheet sheet = (Excel.Worksheet)workbook.ActiveSheet;
-            int row = 1;
-            if (header != null)
+            for (int c = 0; c < header.Count; c++)
             {
-                for (int c = 0; c < header.Count; c++)
-                {
-                    sheet.Cells[row, c + 1] = header[c];
-                }
-                row++;
+                sheet.Cells[1, c + 1] = header[c];
             }
+            int row = 2;
             foreach (object item in items)
             {
                 string[] paths = columns[item.GetType().Name + mode];
-                for (int c = 0; c < paths.Length; c++)
+                // A header that leaves out the grid's last columns leaves out their values too.
+                for (int c = 0; c < paths.Length && c < header.Count; c++)
                 {
                     sheet.Cells[row, c + 1] = CellValue(item, paths[c]);
                 }
