@@ -1,5 +1,6 @@
 using Mediatheque.Entity;
 using Mediatheque.Windows;
+using Mediatheque.Windows.Menus;
 using Mediatheque.Windows.Parameters;
 using System;
 using System.Windows;
@@ -66,6 +67,12 @@ namespace Mediatheque
                 catch { }
                 Mediatheque.MainWindow.synchro();
             }
+
+            // Home is the main menu: closing it ends the program.
+            Home home = new Home();
+            MainWindow = home;
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
+            home.Show();
         }
     }
 }

@@ -71,6 +71,7 @@ namespace Mediatheque.Tests
 
             Assert.Equal("2024-03-05 10:30:00", TestDatabase.Scalar("SELECT created_at FROM copies WHERE id = '" + copy.Id + "'"));
             Assert.Equal("2024-03-06 10:30:00", TestDatabase.Scalar("SELECT updated_at FROM copies WHERE id = '" + copy.Id + "'"));
+            copy.Delete();
         }
     }
 }
