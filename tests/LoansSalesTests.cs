@@ -4,7 +4,9 @@ using Mediatheque.Entity.ConnectionSQL;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Xunit;
 
 namespace Mediatheque.Tests
@@ -31,15 +33,15 @@ namespace Mediatheque.Tests
         }
 
         /// <summary>
-        /// A medium with the given duration type and limits, one reference of it at a whole price
-        /// (the loan loader parses duration_price in the current culture) and one available copy.
+        /// A medium with the given duration type and limits, one reference of it at the given price
+        /// and one available copy.
         /// </summary>
-        private static Copy NewCopy(string type = "Location", string durationType = "1", long startDay = 0, long endDay = 0, long maxLoaning = 5, long maxLate = 5)
+        private static Copy NewCopy(string type = "Location", string durationType = "1", long startDay = 0, long endDay = 0, long maxLoaning = 5, long maxLate = 5, double price = 2)
         {
             string medium = NewId(), reference = NewId(), copy = NewId();
             TestDatabase.Execute("INSERT INTO mediums (id, name, code, duration_type_id, duration, start_day, end_day, max_loaning, max_late, penalty_duration_type_id, penalty_amount) VALUES ('"
                 + medium + "', 'Support " + medium + "', 'S', '" + durationType + "', 1, " + startDay + ", " + endDay + ", " + maxLoaning + ", " + maxLate + ", '1', '-1')");
-            TestDatabase.Execute("INSERT INTO `references` (id, name, type, price, check_enabled, medium_id) VALUES ('" + reference + "', 'Ref " + reference + "', '" + type + "', 2, 1, '" + medium + "')");
+            TestDatabase.Execute("INSERT INTO `references` (id, name, type, price, check_enabled, medium_id) VALUES ('" + reference + "', 'Ref " + reference + "', '" + type + "', " + price.ToString(CultureInfo.InvariantCulture) + ", 1, '" + medium + "')");
             TestDatabase.Execute("INSERT INTO copies (id, reference_id, bar_code, site_id, status_id) VALUES ('" + copy + "', '" + reference + "', 'CB-" + copy + "', '1', '1')");
             // The medium cache is filled once; the program resets it when a medium is added.
             Medium.reset();
@@ -92,18 +94,33 @@ namespace Mediatheque.Tests
             return TestDatabase.Scalar("SELECT " + column + " FROM " + table + " WHERE id = '" + id + "'");
         }
 
+        /// <summary>On a French Windows, with a price in cents.</summary>
         [Fact]
         public void LoanIsSavedWithItsChequeAndListedForItsBeneficiary()
         {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
+            try
+            {
+                LoanIsListed();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
+        private void LoanIsListed()
+        {
             Beneficiairy tenant = NewBeneficiairy();
-            Copy copy = NewCopy();
+            Copy copy = NewCopy(price: 1.5);
 
             Loaning saved = Lend(tenant, copy, 3, DateTime.Now, cheque: 4521);
 
             Loaning listed = tenant.GetLoanings(NotReturned).Single();
             Assert.Equal(saved.Id, listed.Id);
             Assert.Equal(3, listed.durationNumber);
-            Assert.Equal(2, listed.durationPrice);
+            Assert.Equal(1.5, listed.durationPrice);
             Assert.Equal(DateTime.Today.AddDays(3), listed.endDate);
             Assert.Equal(copy.Id, listed.copy.Id);
             Assert.Equal("2", Column("copies", "status_id", copy.Id));
@@ -182,16 +199,17 @@ namespace Mediatheque.Tests
             Assert.Equal("1", Column("copies", "status_id", sale.copy.Id));
         }
 
+        /// <summary>A 14-day loan started 10 days ago, extended by 7 days, ends 21 days after its start.</summary>
         [Fact]
         public void ExtendedLoanKeepsTheAddedCyclesAndItsNewEndDate()
         {
             Beneficiairy tenant = NewBeneficiairy();
-            Lend(tenant, NewCopy(durationType: "2"), 1, DateTime.Now);
+            Lend(tenant, NewCopy(durationType: "1"), 14, DateTime.Today.AddDays(-10));
 
             // As LoaningExtend.buttonValid_Click does with the loan from the manager's grid.
             Loaning loaning = tenant.GetLoanings(NotReturned).Single();
-            loaning.durationNumber += 2;
-            loaning.endDate = Loaning.ComputeLoaningEndDate(loaning.copy, loaning.durationNumber);
+            loaning.durationNumber += 7;
+            loaning.endDate = Loaning.ComputeLoaningEndDate(loaning.copy, loaning.durationNumber, loaning.startDate);
             loaning.expectedReturnDate = loaning.endDate;
             loaning.updatedAt = DateTime.Now;
             SQLiteTransaction transaction = ConnectionSQLite.getDbInstance().getTransaction();
@@ -199,8 +217,8 @@ namespace Mediatheque.Tests
             transaction.Commit();
 
             Loaning extended = tenant.GetLoanings(NotReturned).Single();
-            Assert.Equal(3, extended.durationNumber);
-            Assert.Equal(DateTime.Today.AddDays(21), extended.endDate);
+            Assert.Equal(21, extended.durationNumber);
+            Assert.Equal(DateTime.Today.AddDays(11), extended.endDate);
             Assert.Equal("2", Column("copies", "status_id", loaning.copy.Id));
         }
 
@@ -241,6 +259,41 @@ namespace Mediatheque.Tests
             // to the cycle day first.
             Assert.Equal(DateTime.Today.AddDays(14), Loaning.ComputeLoaningEndDate(NewCopy(durationType: "4", startDay: today, endDay: today), 2).Date);
             Assert.Equal(DateTime.Today.AddDays(8), Loaning.ComputeLoaningEndDate(NewCopy(durationType: "4", startDay: tomorrow, endDay: tomorrow), 2).Date);
+        }
+
+        /// <summary>
+        /// Cycle days are DayOfWeek numbers, Sunday 0, and a cycle may wrap the weekend: from
+        /// Friday to Monday, a Monday loan of one cycle ends on Friday and a forced Saturday loan
+        /// on Monday; from Sunday to Wednesday, a Sunday loan ends on Wednesday.
+        /// </summary>
+        [Fact]
+        public void CycleEndDatesCountForwardAcrossTheWeekend()
+        {
+            Copy fridayToMonday = NewCopy(durationType: "4", startDay: 5, endDay: 1);
+            Copy sundayToWednesday = NewCopy(durationType: "4", startDay: 0, endDay: 3);
+            DateTime monday = new DateTime(2026, 12, 14);
+
+            Assert.Equal(new DateTime(2026, 12, 18), Loaning.ComputeLoaningEndDate(fridayToMonday, 1, monday));
+            Assert.Equal(new DateTime(2026, 12, 21), Loaning.ComputeLoaningEndDate(fridayToMonday, 1, monday.AddDays(5)));
+            Assert.Equal(new DateTime(2026, 12, 28), Loaning.ComputeLoaningEndDate(fridayToMonday, 2, monday.AddDays(7)));
+            Assert.Equal(new DateTime(2026, 12, 16), Loaning.ComputeLoaningEndDate(sundayToWednesday, 1, monday.AddDays(-1)));
+        }
+
+        /// <summary>
+        /// The Référence filter of LoaningsList and SalesList compares a reference of the list
+        /// with a loan's own, each loaded with its picture.
+        /// </summary>
+        [Fact]
+        public void ReferenceWithAPictureMatchesItsLoans()
+        {
+            Copy copy = NewCopy();
+            TestDatabase.Execute("UPDATE `references` SET image = X'89504E470D0A1A0A' WHERE id = '" + copy.reference.Id + "'");
+            // The list opens on caches loaded after the picture was saved, as after a start.
+            Reference.reset();
+            Copy.reset();
+            Reference listed = Reference.GetAll("", "").Single(r => r.Id == copy.reference.Id);
+
+            Assert.True(Copy.get(copy.Id).reference.Equals(listed));
         }
 
         [Fact]

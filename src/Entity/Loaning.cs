@@ -370,9 +370,7 @@ namespace Mediatheque.Entity
             {
                 copy = Copy.get(reader["copy_id"].ToString());
             }
-            // Unlike the id constructor, this parse uses the current culture. On a culture with a
-            // comma decimal separator, a stored "1.5" reads differently or fails.
-            purchasePrice = Double.Parse(reader["duration_price"].ToString());
+            purchasePrice = Double.Parse(reader["duration_price"].ToString(), CultureInfo.CreateSpecificCulture("en-GB"));
             string id = reader["id"].ToString();
             DateTime sqliteDate = new DateTime(1, 1, 1, 1, 1, 1);
             if (reader["date_update"].ToString() != null && reader["date_update"].ToString() != "")
@@ -1068,34 +1066,38 @@ namespace Mediatheque.Entity
         }
 
         /// <summary>
-        /// Returns now plus a span set by the medium's duration type: "1" adds days, "2" weeks of 7
-        /// days, "3" months counted as 30 days, "4" a weekday cycle; any other id throws. The
-        /// result keeps the current time of day.
+        /// Returns the start (now when none is given) plus a span set by the medium's duration
+        /// type: "1" adds days, "2" weeks of 7 days, "3" months counted as 30 days, "4" a weekday
+        /// cycle; any other id throws. The result keeps the start's time of day.
         /// </summary>
-        public static DateTime ComputeLoaningEndDate(Copy copy, Int64 durationNumber)
+        public static DateTime ComputeLoaningEndDate(Copy copy, Int64 durationNumber, DateTime? from = null)
         {
+            DateTime start = from ?? DateTime.Now;
             if (copy.reference.medium.durationType.Id == "1")
             {
-                return DateTime.Now.AddDays(durationNumber);
+                return start.AddDays(durationNumber);
             }
             else if (copy.reference.medium.durationType.Id == "2")
             {
-                return DateTime.Now.AddDays(durationNumber * 7);
+                return start.AddDays(durationNumber * 7);
             }
             else if (copy.reference.medium.durationType.Id == "3")
             {
-                return DateTime.Now.AddDays(durationNumber * 30);
+                return start.AddDays(durationNumber * 30);
             }
             else if (copy.reference.medium.durationType.Id == "4")
             {
 
                 // Cycle mode: startDay and endDay are DayOfWeek numbers (Sunday = 0). The end date
                 // lands on one of these weekdays, and each unit of durationNumber moves by one
-                // cycle boundary.
+                // cycle boundary. Gaps between days count forward, across the weekend too.
                 int number_day_diff = 0;
                 int startDay = (int)copy.reference.medium.startDay;
                 int endDay = (int)copy.reference.medium.endDay;
-                int dayOfLoaning = (int)DateTime.Now.DayOfWeek;
+                int dayOfLoaning = (int)start.DayOfWeek;
+                // Days since the last startDay, and the length of the startDay to endDay window.
+                int sinceStart = (dayOfLoaning - startDay + 7) % 7;
+                int window = (endDay - startDay + 7) % 7;
                 // With a single cycle day, every unit lasts a full week. The first unit first runs
                 // up to the next cycle day. Example: loan on Wednesday (3), cycle day Monday (1),
                 // 2 units: 7 - 2 = 5 days to Monday, plus 7 for the second unit, so 12 days.
@@ -1103,14 +1105,7 @@ namespace Mediatheque.Entity
                 {
                     if (dayOfLoaning != startDay)
                     {
-                        if (dayOfLoaning > startDay)
-                        {
-                            number_day_diff = 7 - Math.Abs(dayOfLoaning - startDay);
-                        }
-                        else
-                        {
-                            number_day_diff = Math.Abs(dayOfLoaning - startDay);
-                        }
+                        number_day_diff = 7 - sinceStart;
                         number_day_diff += (int)((durationNumber - 1) * 7);
                     }
                     else
@@ -1123,49 +1118,23 @@ namespace Mediatheque.Entity
                 else
                 {
                     // With two cycle days, each pair of units is one full week. An odd unit adds
-                    // the half-cycle that begins with the window the loan day falls in: endDay -
-                    // startDay inside [startDay, endDay), the rest of the week otherwise.
+                    // the half-cycle that begins with the window the loan day falls in: the window
+                    // inside [startDay, endDay), the rest of the week otherwise.
                     number_day_diff = (int)(7 * Math.Floor(durationNumber / 2.0));
                     if (durationNumber % 2 > 0)
                     {
-                        if (dayOfLoaning >= startDay && dayOfLoaning < endDay)
-                        {
-                            number_day_diff += Math.Abs(endDay - startDay);
-                        }
-                        else
-                        {
-                            number_day_diff += 7 - Math.Abs(endDay - startDay);
-                        }
+                        number_day_diff += sinceStart < window ? window : 7 - window;
                     }
                     // A loan made between cycle days is pulled back by the days already elapsed
                     // since the last boundary, so the end still falls on startDay or endDay.
                     // Example: start Monday (1), end Thursday (4), loan Tuesday (2), 1 unit: 3 - 1
                     // = 2 days, ending Thursday.
-                    if (dayOfLoaning != startDay && dayOfLoaning != endDay)
-                    {
-                        if (dayOfLoaning >= startDay && dayOfLoaning < endDay)
-                        {
-                            number_day_diff -= Math.Abs(dayOfLoaning - startDay);
-                        }
-                        else
-                        {
-                            if (endDay > dayOfLoaning)
-                            {
-
-                                number_day_diff -= 7 - Math.Abs(endDay - dayOfLoaning);
-                            }
-                            else
-                            {
-
-                                number_day_diff -= Math.Abs(endDay - dayOfLoaning);
-                            }
-                        }
-                    }
+                    number_day_diff -= sinceStart < window ? sinceStart : sinceStart - window;
 
                 }
-                // Only the date is shifted; the hour comes from DateTime.Now, and getObjectData
+                // Only the date is shifted; the hour comes from the start, and getObjectData
                 // later drops it when it formats with "yyyy-MM-dd".
-                return DateTime.Now.AddDays(number_day_diff);
+                return start.AddDays(number_day_diff);
             }
             throw new Exception("Impossible de calculer la date de fin.");
         }

@@ -648,7 +648,7 @@ namespace Mediatheque.Entity
                 && (other.reference == this.reference)
                 && (other.type == this.type)
 				&& (other.description == this.description)
-				&& other.image == this.image
+				&& (other.GetImageBytes() ?? new byte[0]).SequenceEqual(this.GetImageBytes() ?? new byte[0])
 				&& (other.checkCaution == this.checkCaution);
         }
 

@@ -22,11 +22,9 @@ namespace Mediatheque.Tools
             { "Statisticmost", new[] { "ReferenceNameView", "CopyBarCodeView", "LoaningsNumberView" } },
             { "Statisticless", new[] { "ReferenceNameView", "CopyBarCodeView", "LoaningsNumberView" } },
             { "Statisticloanings", new[] { "CopyBarCodeView", "ReferenceNameView", "MediumNameView", "LoaningStartDateView", "StatusView" } },
-            // LoaningsList: its header leaves out the last column, the return date.
-            { "Loaning", new[] { "ReferenceCopy", "copy.bareCode", "startDate", "endDate" } },
-            // SalesList: its header leaves out the last column, the medium.
+            { "Loaning", new[] { "ReferenceCopy", "copy.bareCode", "startDate", "endDate", "returnDate" } },
             { "Sale", new[] { "ReferenceCopy", "BareCodeCopy", "DateView", "QuantityView", "PriceView", "TotalPriceView",
-                "BenefMatriculeView", "BenefLastnameView", "BenefFirstnameView", "CategoryCopyView" } },
+                "BenefMatriculeView", "BenefLastnameView", "BenefFirstnameView", "CategoryCopyView", "MediumCopyView" } },
             { "Reference", new[] { "name", "reference", "type" } },
             { "Beneficiairy", new[] { "lastname", "firstname", "contractType", "exitDate", "matricule", "DepositCheckView", "CheckNumberView", "CheckDateView" } },
         };

@@ -553,6 +553,7 @@ namespace Mediatheque.Windows.LoaningSale
         /// <param name="e">Evènement CLick sur le bouton "buttonCancel"</param>
         private void buttonCancel_Click(object sender, RoutedEventArgs e)
         {
+            currentBeneficiairy = null;
             InitializeInterface();
             resetCopy();
         }
@@ -791,20 +792,22 @@ namespace Mediatheque.Windows.LoaningSale
         {
             refreshAnimation.Visibility = Visibility.Visible;
 
-            if (!string.IsNullOrEmpty(copiesAutoComplete.Text))
+            // Free text typed without picking from the list is matched to the first available copy
+            // whose barcode or name starts with it; a scanned full barcode selects its exact copy.
+            if (!(copiesAutoComplete.SelectedItem is Copy))
             {
-                // The first available copy whose barcode or name starts with the text wins. A
-                // scanned full barcode therefore selects its exact copy.
-                copiesAutoComplete.SelectedItem = copies.Where(copy =>
-                    copy.status.Id == Status.available &&
-                    (copy.bareCode.StartsWith(copiesAutoComplete.Text, true, cultureInfo) ||
-                    copy.reference.name.StartsWith(copiesAutoComplete.Text, true, cultureInfo))
-                ).FirstOrDefault();
-                
-            }
-            else
-            {
-                copiesAutoComplete.SelectedItem = null;
+                if (!string.IsNullOrEmpty(copiesAutoComplete.Text))
+                {
+                    copiesAutoComplete.SelectedItem = copies.Where(copy =>
+                        copy.status.Id == Status.available &&
+                        (copy.bareCode.StartsWith(copiesAutoComplete.Text, true, cultureInfo) ||
+                        copy.reference.name.StartsWith(copiesAutoComplete.Text, true, cultureInfo))
+                    ).FirstOrDefault();
+                }
+                else
+                {
+                    copiesAutoComplete.SelectedItem = null;
+                }
             }
 
             if (copiesAutoComplete.SelectedItem != null)

@@ -129,6 +129,8 @@ namespace Mediatheque.Windows.LoaningSale
         {
             if (loaning != null)
             {
+                CalculateMontantComplement();
+
                 //Check if late of not
                 var dateDiff = DateTime.Parse(DateTime.Now.ToString("yyyy-MM-dd")) - loaning.endDate;
                 // This late check ignores the week-day adjustment that CalculateMontantComplement
@@ -171,8 +173,7 @@ namespace Mediatheque.Windows.LoaningSale
                     var sqLiteTransaction = ConnectionSQLite.getDbInstance().getTransaction();
                     var mySqlTransaction = ConnectionSQL.getDbInstance("jallevia").getTransaction();
 
-                    // amount comes from the last refresh. Both transactions are opened even when
-                    // only SQLite is written.
+                    // Both transactions are opened even when only SQLite is written.
                     if (amount != 0)
                     {
                         try
@@ -516,6 +517,7 @@ namespace Mediatheque.Windows.LoaningSale
 
                     if (session.depositCheck.value == "1")
                     {
+                        textBoxCautionCheck.Text = loaning.loaningChecks.Count > 0 ? loaning.loaningChecks[0].number.ToString() : "";
                         labelCautionCheck.Visibility = Visibility.Visible;
                         textBoxCautionCheck.Visibility = Visibility.Visible;
                         StackPanelCaution.Visibility = Visibility.Visible;
@@ -573,6 +575,7 @@ namespace Mediatheque.Windows.LoaningSale
         /// </summary>
         private void reset()
         {
+            resWindowPenal = false;
             selectedBeneficiairy = null;
             loaning = null;
             sale = null;
@@ -762,10 +765,14 @@ namespace Mediatheque.Windows.LoaningSale
 
             bool isLate = false;
 
+            // A late return is charged in the penalty's unit; an early one is refunded in the
+            // loan's own unit, the one its price was paid in.
+            string durationTypeId = late > 0 ? loaning.copy.reference.medium.penaltyDurationType.Id : loaning.copy.reference.medium.durationType.Id;
+
             // For week-day cycles, an early return whose start day lies before startDay or after
             // endDay gets 7 days added, so it counts from the next cycle. For example, late = -3
             // becomes 4.
-            if (loaning.copy.reference.medium.penaltyDurationType.Id == "4" /*week days*/)
+            if (durationTypeId == "4" /*week days*/)
             {
                 if ((int)loaning.startDate.DayOfWeek < loaning.copy.reference.medium.startDay && late < 0)
                 {
@@ -809,7 +816,7 @@ namespace Mediatheque.Windows.LoaningSale
             }
 
             this.textComplement = "";
-            switch (loaning.copy.reference.medium.penaltyDurationType.Id)
+            switch (durationTypeId)
             {
                 case "4":
                     // When startDay equals endDay, a cycle is a full week of 7 days. For example,
@@ -829,12 +836,12 @@ namespace Mediatheque.Windows.LoaningSale
                         {
                             if (late < 0)
                             {
-                                // An early return is refunded in whole cycles rounded to the
-                                // nearest one. For example, late = -10 gives round(10 / 7) = 1
-                                // cycle. The test is only true when _price is above 0.
+                                // An early return is refunded in whole unused cycles. For
+                                // example, late = -10 gives floor(10 / 7) = 1 cycle. The test is
+                                // only true when _price is above 0.
                                 if (System.Math.Round(System.Math.Abs((double)late / (double)nb), 3) * _price > 0)
                                 {
-                                    int autoremboursement = (int)System.Math.Round((double)System.Math.Abs((double)late / (double)nb));
+                                    int autoremboursement = (int)System.Math.Floor((double)System.Math.Abs((double)late / (double)nb));
                                     this.amount = System.Math.Abs(autoremboursement * _price);
                                     this.textLate += _price + " € par cycle\n" + autoremboursement + " cycle" + (autoremboursement > 1 ? "s" : "") + " d'avance\n";
                                     this.textLabelComplement = "Montant à rendre ";
@@ -855,11 +862,13 @@ namespace Mediatheque.Windows.LoaningSale
                     else
                     {
                         // When startDay and endDay differ, two cycles are counted for each full
-                        // week of the gap. For example, late = 15 starts at 2 × floor(15 / 7) = 4,
-                        // and because 15 % 7 = 1 one or two more cycles are added below. The
-                        // number added depends on whether today falls inside the startDay to
-                        // endDay window.
-                        int dim_ven = (int)(2 * System.Math.Floor((double)late / 7.0));
+                        // week of the gap. For example, late = 15 starts at 2 × 2 = 4, and because
+                        // 15 % 7 = 1 one or two more cycles are added below. The number added
+                        // depends on whether today falls inside the startDay to endDay window,
+                        // counted forward across the weekend.
+                        int dim_ven = (int)(2 * System.Math.Truncate((double)late / 7.0));
+                        int sinceStart = ((int)System.DateTime.Now.DayOfWeek - (int)loaning.copy.reference.medium.startDay + 7) % 7;
+                        bool todayInWindow = sinceStart > 0 && sinceStart <= ((int)loaning.copy.reference.medium.endDay - (int)loaning.copy.reference.medium.startDay + 7) % 7;
                         // nb is the width of the window in days and is only used as a divisor in
                         // the early-return test. When endDay is below startDay, nb is negative.
                         nb = (int)loaning.copy.reference.medium.endDay - (int)loaning.copy.reference.medium.startDay;
@@ -870,7 +879,7 @@ namespace Mediatheque.Windows.LoaningSale
                             // cycle is added, and otherwise two.
                             if (loaning.copy.reference.medium.startDay == (int)loaning.endDate.DayOfWeek)
                             {
-                                if (System.DateTime.Now.DayOfWeek > (System.DayOfWeek)loaning.copy.reference.medium.startDay && System.DateTime.Now.DayOfWeek <= (System.DayOfWeek)loaning.copy.reference.medium.endDay)
+                                if (todayInWindow)
                                 {
                                     dim_ven += 1;
                                 }
@@ -879,8 +888,7 @@ namespace Mediatheque.Windows.LoaningSale
                                     dim_ven += 2;
                                 }
                             }
-                            else if (System.DateTime.Now.DayOfWeek > (System.DayOfWeek)loaning.copy.reference.medium.startDay
-                                && System.DateTime.Now.DayOfWeek <= (System.DayOfWeek)loaning.copy.reference.medium.endDay)
+                            else if (todayInWindow)
                             {
                                 dim_ven += 2;
                             }
@@ -904,9 +912,9 @@ namespace Mediatheque.Windows.LoaningSale
                         {
                             if (late < 0)
                             {
-                                // For an early return, dim_ven comes from a negative late, so it
-                                // is usually zero or negative. Math.Abs turns the result into a
-                                // positive refund.
+                                // For an early return, dim_ven counts the whole unused weeks of a
+                                // negative late, so it is zero or negative. Math.Abs turns the
+                                // result into a positive refund.
                                 if (System.Math.Round(System.Math.Abs((double)late / (double)nb), 3) * _price > 0)
                                 {
                                     this.amount = System.Math.Abs(dim_ven * _price);
@@ -929,11 +937,10 @@ namespace Mediatheque.Windows.LoaningSale
                     break;
 
                 case "3":
-                    // The months are calendar months between endDate and today, and one is taken
-                    // off when today's day of the month is before the end day. For example,
-                    // endDate 15 Jan and today 14 Mar give 2 - 1 = 1 month. Early returns give a
-                    // negative count, which Abs turns into a positive refund.
-                    int desired_late = (dateNow.Year - loaning.endDate.Year) * 12 + (dateNow.Month - loaning.endDate.Month) + (dateNow.Day >= loaning.endDate.Day ? 0 : -1);
+                    // The months are whole calendar months between endDate and today. For example,
+                    // endDate 15 Jan and today 14 Mar give 2 - 1 = 1 month late; endDate 17 Mar
+                    // and today 16 Feb give -1 month, which Abs turns into a positive refund.
+                    int desired_late = (dateNow.Year - loaning.endDate.Year) * 12 + (dateNow.Month - loaning.endDate.Month) + (late < 0 ? (dateNow.Day > loaning.endDate.Day ? 1 : 0) : (dateNow.Day >= loaning.endDate.Day ? 0 : -1));
 
                     if (isLate)
                     {
@@ -1003,10 +1010,7 @@ namespace Mediatheque.Windows.LoaningSale
             // other paths this one does not apply Abs.
             if (now_start == 0)
             {
-                if (loaning.copy.reference.medium.penaltyDurationType.Id == "3"
-                    || loaning.copy.reference.medium.penaltyDurationType.Id == "2"
-                    || loaning.copy.reference.medium.penaltyDurationType.Id == "1"
-                )
+                if (durationTypeId == "3" || durationTypeId == "2" || durationTypeId == "1")
                 {
                     this.amount = loaning.durationNumber * _price;
                     this.textLate += "Retour le jour même\n";
@@ -1027,6 +1031,8 @@ namespace Mediatheque.Windows.LoaningSale
             scanReader.analyzerBarCode(sender, this.comboBoxBarCodeSearch, e.Key);
             if (scanReader.bareCodeScanEnd && comboBoxBarCodeSearch.SelectedItem != null)
             {
+                scanReader.bareCodeScanEnd = false;
+
                 if (comboBoxBarCodeSearch.SelectedItem is Loaning)
                 {
                     loaning = (Loaning)comboBoxBarCodeSearch.SelectedItem;
@@ -1059,7 +1065,7 @@ namespace Mediatheque.Windows.LoaningSale
             if (scanReader.bareCodeScanEnd && comboBoxBarCodeSearch.SelectedItem != null)
             {
                 // The end-of-scan flag is cleared here so the next key press does not trigger the
-                // same selection again. Window_PreviewKeyUp does not clear it.
+                // same selection again.
                 scanReader.bareCodeScanEnd = false;
 
                 if (comboBoxBarCodeSearch.SelectedItem is Loaning)

@@ -114,10 +114,9 @@ namespace Mediatheque.Windows.LoaningSale
 			}
 			if (endDate != new DateTime(1, 1, 1))
 			{
-				// endDate comes from a DatePicker at midnight, so one day is added to include
-				// loans started during the chosen end day, e.g. end 10/03 keeps a start of 10/03
-				// 14:00 and also a start of exactly 11/03 00:00.
-				selectedLoanings = selectedLoanings.Where(l => l.startDate <= endDate.AddDays(1)).ToList<Loaning>();
+				// endDate comes from a DatePicker at midnight, and loan start dates have no time
+				// part, so loans started on the chosen end day are kept.
+				selectedLoanings = selectedLoanings.Where(l => l.startDate <= endDate).ToList<Loaning>();
 			}
             // Applied to the already-narrowed list; the beneficiary filter is read from the
             // control itself rather than a field.
@@ -125,22 +124,21 @@ namespace Mediatheque.Windows.LoaningSale
 
             if (categorySelect != null)
             {
-                selectedLoanings = selectedLoanings.Where(l => l.copy.reference.category.Equals(categorySelect)).ToList<Loaning>();
+                selectedLoanings = selectedLoanings.Where(l => categorySelect.Equals(l.copy.reference.category)).ToList<Loaning>();
             }
             if (mediumSelect != null)
             {
                 selectedLoanings = selectedLoanings.Where(l => l.copy.reference.medium.Equals(mediumSelect)).ToList<Loaning>();
             }
             // 1 keeps loans returned on or before their end date, 2 keeps late ones. An ongoing
-            // loan has the 0001-01-01 return date, so it always passes the first test and never
-            // the second.
+            // loan has the 0001-01-01 return date and is late once its end date is before today.
             if (allDelay == 1)
             {
-                selectedLoanings = selectedLoanings.Where(l => l.endDate >= l.returnDate).ToList<Loaning>();
+                selectedLoanings = selectedLoanings.Where(l => l.endDate >= (l.returnDate == new DateTime(1, 1, 1) ? DateTime.Today : l.returnDate)).ToList<Loaning>();
             }
             else if (allDelay == 2)
             {
-                selectedLoanings = selectedLoanings.Where(l => l.endDate < l.returnDate).ToList<Loaning>();
+                selectedLoanings = selectedLoanings.Where(l => l.endDate < (l.returnDate == new DateTime(1, 1, 1) ? DateTime.Today : l.returnDate)).ToList<Loaning>();
             }
             if (copySelected != null)
             {
@@ -280,9 +278,9 @@ namespace Mediatheque.Windows.LoaningSale
 			textBoxStartDate.SelectedDate = null;
 			textBoxEndDate.SelectedDate = null;
 			beneficiairiesAutoComplete.SelectedItem = "";
-			// These freshly built objects are not items of the ItemsSource lists, so the displayed
-			// selection only changes if the entity types define matching equality.
-			comboBoxRef.SelectedValue = new Reference() { name = "Aucun" };
+			// The reference box goes back to its "Aucun" item; the other freshly built objects
+			// match their placeholder items by id.
+			comboBoxRef.SelectedIndex = 0;
 			comboBoxBarCode.SelectedValue = new Copy() { reference = new Reference() { name = "Aucun" }, bareCode = "Aucun" };
 			comboBoxBarCode.ItemsSource = copies;
 			comboBoxCategory.IsEnabled = true;
@@ -340,13 +338,15 @@ namespace Mediatheque.Windows.LoaningSale
 				// or contradictory.
 				comboBoxBarCode.ItemsSource = refSelected.copies.OrderBy(x=>x.bareCode).ToList();
 				comboBoxCategory.IsEnabled = false;
-				comboBoxCategory.SelectedValue = refSelected.category;
+				comboBoxCategory.SelectedValue = categorySelect = refSelected.category;
 				comboBoxMedium.IsEnabled = false;
-				comboBoxMedium.SelectedValue = refSelected.medium;
+				comboBoxMedium.SelectedValue = mediumSelect = refSelected.medium;
 			}
 			else
 			{
 				refSelected = null;
+				categorySelect = null;
+				mediumSelect = null;
 				comboBoxBarCode.ItemsSource = copies;
 				comboBoxBarCode.SelectedValue = new Copy() { reference = new Reference() { name = "Aucun" }, bareCode = "Aucun" };
 				comboBoxCategory.IsEnabled = true;
@@ -558,9 +558,7 @@ namespace Mediatheque.Windows.LoaningSale
             refreshAnimation.Spin = true;
 
 			List<string> header = new List<string>();
-			// The last grid column is left out of the exported header, so with the five columns
-			// shown, only the first four headers are sent.
-			for (int i = 0; i < LoaningList.Columns.Count - 1; i++)
+			for (int i = 0; i < LoaningList.Columns.Count; i++)
 			{
 				header.Add(Convert.ToString(LoaningList.Columns[i].Header));
 			}

@@ -83,7 +83,7 @@ namespace Mediatheque.Windows.LoaningSale
             eventualSales = Sale.GetAutoCompleteRestrictions(this.beneficiairiesAutoComplete, eventualSales);
             if(categorySelect != null)
             {
-                eventualSales = eventualSales.Where(l => l.copy.reference.category.Equals(categorySelect)).ToList();
+                eventualSales = eventualSales.Where(l => categorySelect.Equals(l.copy.reference.category)).ToList();
             }
             if(mediumSelect != null)
             {
@@ -186,15 +186,16 @@ namespace Mediatheque.Windows.LoaningSale
                 comboBoxBarCode.ItemsSource = refSelected.copies.OrderBy(x => x.bareCode).ToList();
                 this.comboBoxCategory.IsEnabled = false;
                 // Setting SelectedValue on a disabled box does not fire its LostFocus handler, so
-                // categorySelect and mediumSelect keep their earlier values until the boxes are
-                // re-enabled and lose focus.
-                this.comboBoxCategory.SelectedValue = refSelected.category;
+                // categorySelect and mediumSelect are set here too.
+                this.comboBoxCategory.SelectedValue = categorySelect = refSelected.category;
                 this.comboBoxMedium.IsEnabled = false;
-                this.comboBoxMedium.SelectedValue = refSelected.medium;
+                this.comboBoxMedium.SelectedValue = mediumSelect = refSelected.medium;
             }
             else
             {
                 refSelected = null;
+                categorySelect = null;
+                mediumSelect = null;
                 // Clearing the reference puts back the full barcode list of sale copies and clears
                 // and unlocks the category and medium boxes. A copy that was already picked stays
                 // set until the barcode box loses focus.
@@ -237,8 +238,7 @@ namespace Mediatheque.Windows.LoaningSale
             refreshAnimation.Visibility = Visibility.Visible;
             refreshAnimation.Spin = true;
             List<string> header = new List<string>();
-            // The last grid column is left out of the export header.
-            for (int i = 0; i < SaleList.Columns.Count - 1; i++)
+            for (int i = 0; i < SaleList.Columns.Count; i++)
             {
                 header.Add((Convert.ToString(SaleList.Columns[i].Header)));
 

@@ -127,10 +127,10 @@ namespace Mediatheque.Windows.Parameters
                 int durationNumber = int.Parse(textBoxDurationNumber.Text);
 
                 // The extra cycles are added to the existing count, and the end date is recomputed
-                // from the new total, for example 2 + 3 = 5 cycles.
+                // from the loan's start for the new total, for example 2 + 3 = 5 cycles.
                 loaning.durationNumber += durationNumber;
 
-                loaning.endDate = Loaning.ComputeLoaningEndDate(loaning.copy, loaning.durationNumber);
+                loaning.endDate = Loaning.ComputeLoaningEndDate(loaning.copy, loaning.durationNumber, loaning.startDate);
                 loaning.expectedReturnDate = loaning.endDate;
 
                 //Save the metadata

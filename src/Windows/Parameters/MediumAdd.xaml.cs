@@ -64,9 +64,10 @@ namespace Mediatheque.Windows.Parameters
                     MessageBox.Show("Le jour de fin, du cycle, est obligatoire.", "Erreur");
                     return;
                 }
-                // Combo index 0 (Lundi) becomes 1, so days are stored 1 to 7, Monday to Sunday.
-                endDay = (this.comboBoxEndDay.SelectedIndex + 1);
-                startDay = (this.comboBoxStartDay.SelectedIndex + 1);
+                // Days are stored as DayOfWeek numbers: combo index 0 (Lundi) becomes 1 and 6
+                // (Dimanche) becomes 0.
+                endDay = (this.comboBoxEndDay.SelectedIndex + 1) % 7;
+                startDay = (this.comboBoxStartDay.SelectedIndex + 1) % 7;
             }
 
             if (this.textBoxDuration.Text == "")

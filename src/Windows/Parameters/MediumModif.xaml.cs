@@ -59,10 +59,10 @@ namespace Mediatheque.Windows.Parameters
             // comboBoxDuration_SelectionChanged.
             if (((DurationType)comboBoxDuration.SelectedItem).name == "Cycle(s)")
             {
-                // Stored days are 1-based (1 = Lundi ... 7 = Dimanche) and the combo indexes
-                // 0-based, so a stored 3 selects index 2, Mercredi.
-                this.comboBoxEndDay.SelectedIndex = (int)this.medium.endDay - 1;
-                this.comboBoxStartDay.SelectedIndex = (int)this.medium.startDay - 1;
+                // Stored days are DayOfWeek numbers (0 = Dimanche, 1 = Lundi) and the combo
+                // indexes start at Lundi, so a stored 3 selects index 2, Mercredi, and 0 index 6.
+                this.comboBoxEndDay.SelectedIndex = ((int)this.medium.endDay + 6) % 7;
+                this.comboBoxStartDay.SelectedIndex = ((int)this.medium.startDay + 6) % 7;
 
                 comboBoxStartDay.Visibility = Visibility.Visible;
                 comboBoxEndDay.Visibility = Visibility.Visible;
@@ -199,9 +199,10 @@ namespace Mediatheque.Windows.Parameters
             medium.durationType = durationtype;
             medium.penaltyAmount = PenaltyAmount;
             medium.penaltyDurationType = penaltyDurationtype;
-            // With a non-cycle type both indexes are -1, so start and end days are saved as 0.
-            medium.startDay = this.comboBoxStartDay.SelectedIndex + 1;
-            medium.endDay = this.comboBoxEndDay.SelectedIndex + 1;
+            // Saved as DayOfWeek numbers; with a non-cycle type both indexes are -1, so start and
+            // end days are saved as 0.
+            medium.startDay = (this.comboBoxStartDay.SelectedIndex + 1) % 7;
+            medium.endDay = (this.comboBoxEndDay.SelectedIndex + 1) % 7;
 
             medium.Save();
             // Medium.reset is called right after the save, so later reads do not see the values
