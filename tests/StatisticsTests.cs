@@ -7,6 +7,7 @@ using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Reflection.Emit;
 using System.Xml.Linq;
 using Xunit;
 
@@ -15,7 +16,8 @@ namespace Mediatheque.Tests
     /// <summary>
     /// The statistic queries name a WPF MessageBox in their catch, so Mono can't run them: each job
     /// is followed here from the row load the query hands its rows to (Statistic.LoadFromReader),
-    /// through the columns its window binds, to the cells its Excel export writes.
+    /// through the columns its window binds, to the cells its Excel export writes; the queries'
+    /// own SQL, read from their compiled code, runs on loans saved through Loaning.
     /// </summary>
     public class StatisticsTests
     {
@@ -75,6 +77,129 @@ namespace Mediatheque.Tests
             Assert.Equal(new[] { "now" }, StateFiltered(beneficiary, start, false, true, false));
             Assert.Equal(new[] { "cancel", "end" }, StateFiltered(beneficiary, start, true, false, true));
             Assert.Empty(StateFiltered(beneficiary, start, false, false, false));
+        }
+
+        [Fact]
+        public void BeneficiaryLoansOverlappingTheRangeAreKept()
+        {
+            string beneficiary = NewBeneficiary();
+            Lend(beneficiary, "-1", new DateTime(2023, 1, 2), new DateTime(2023, 1, 9), new DateTime(2023, 1, 9));
+            Loaning running = Lend(beneficiary, "-1", new DateTime(2024, 4, 20), new DateTime(2024, 6, 20), new DateTime(1, 1, 1));
+
+            Assert.Equal(new[] { running.copy.bareCode }, LoansListed(beneficiary, new DateTime(2024, 5, 1), new DateTime(2024, 5, 20), false, true, true).Select(s => s.copybarcode));
+        }
+
+        [Fact]
+        public void BeneficiaryLoansFollowTheTickedStatesWithoutDates()
+        {
+            string beneficiary = NewBeneficiary();
+            Loaning returned = Lend(beneficiary, "-1", new DateTime(2023, 1, 2), new DateTime(2023, 1, 9), new DateTime(2023, 1, 9));
+            Lend(beneficiary, "-1", new DateTime(2024, 4, 20), new DateTime(2024, 6, 20), new DateTime(1, 1, 1));
+
+            Assert.Equal(new[] { returned.copy.bareCode }, LoansListed(beneficiary, new DateTime(1, 1, 1), new DateTime(1, 1, 1), false, false, true).Select(s => s.copybarcode));
+        }
+
+        [Fact]
+        public void LoansOfUncategorisedReferencesAreCountedWithAnEmptyCategory()
+        {
+            // "Aucune" in ReferenceAdd saves -1, the import saves 0.
+            string beneficiary = NewBeneficiary();
+            Loaning none = Lend(beneficiary, "-1", DateTime.Today, DateTime.Today.AddDays(7), new DateTime(1, 1, 1));
+            Loaning imported = Lend(beneficiary, "0", DateTime.Today, DateTime.Today.AddDays(7), new DateTime(1, 1, 1));
+            string[] barcodes = { none.copy.bareCode, imported.copy.bareCode };
+
+            List<Statistic> movements = Query(ProgramSql("getInOrOutMovements", ""), "getInOrOutMovements").Where(s => barcodes.Contains(s.copybarcode)).ToList();
+            Assert.Equal(new[] { "", "" }, movements.Select(s => s.categoryname));
+            // The loans per beneficiary window's default view: this month, ongoing loans.
+            DateTime monthStart = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1);
+            string condition = Condition(monthStart, DateTime.Today, false, true, false);
+            Assert.Equal(2, Query(ProgramSql("getBeneficiairiesList", condition), "getBeneficiairiesList").Single(s => s.BeneficiairyIdView == beneficiary).loaningsnumber);
+            Assert.Equal(2, LoansListed(beneficiary, monthStart, DateTime.Today, false, true, false).Count);
+        }
+
+        private static string NewBeneficiary()
+        {
+            string id = Guid.NewGuid().ToString();
+            TestDatabase.Execute("INSERT INTO beneficiairies (id, firstname, lastname) VALUES ('" + id + "', 'Anne', 'Roux')");
+            return id;
+        }
+
+        /// <summary>A loan of a new copy, saved through Loaning as the loan window saves it.</summary>
+        private static Loaning Lend(string beneficiary, string category, DateTime start, DateTime end, DateTime returned)
+        {
+            string medium = Guid.NewGuid().ToString(), reference = Guid.NewGuid().ToString(), copy = Guid.NewGuid().ToString();
+            TestDatabase.Execute("INSERT INTO mediums (id, name, code, duration_type_id, duration, penalty_duration_type_id, penalty_amount) VALUES ('" + medium + "', 'Outils', 'O', '1', 1, '1', '-1')");
+            TestDatabase.Execute("INSERT INTO `references` (id, name, type, price, check_enabled, medium_id, category_id) VALUES ('" + reference + "', 'Scie', 'Location', 2, 1, '" + medium + "', '" + category + "')");
+            TestDatabase.Execute("INSERT INTO copies (id, reference_id, bar_code, site_id, status_id) VALUES ('" + copy + "', '" + reference + "', 'ST-" + copy + "', '1', '1')");
+            Loaning loaning = new Loaning { createdAt = start, startDate = start, endDate = end, reclaimDate = start, expectedReturnDate = end, returnDate = returned,
+                tenant = Beneficiairy.get(beneficiary), copy = Copy.get(copy), comment = "", delayComment = "", durationNumber = 1, durationPrice = 2 };
+            Assert.True(loaning.Save());
+            return loaning;
+        }
+
+        private static string Condition(DateTime start, DateTime end, bool cancel, bool now, bool ended)
+        {
+            MethodInfo restriction = typeof(Statistic).GetMethod("getDateRestrictionForBeneficiariesLoaning", BindingFlags.NonPublic | BindingFlags.Static);
+            return (string)restriction.Invoke(null, new object[] { start, end,
+                new Dictionary<string, bool> { { "cancelLoaning", cancel }, { "nowLoaning", now }, { "endLoaning", ended } } });
+        }
+
+        /// <summary>A beneficiary's loans as the detail grid of the loans per beneficiary window gets them.</summary>
+        private static List<Statistic> LoansListed(string beneficiary, DateTime start, DateTime end, bool cancel, bool now, bool ended)
+        {
+            string sql = ProgramSql("getBeneficiairyLoaningList", new DateTime(1, 1, 1).ToString("yyyy-MM-dd"), Condition(start, end, cancel, now, ended));
+            return Query(sql, "getBeneficiairyLoaningList", beneficiary);
+        }
+
+        private static List<Statistic> Query(string sql, string from, string beneficiary = null)
+        {
+            SQLiteCommand cmd = ConnectionSQLite.getDbInstance().getSqlLiteCmd();
+            cmd.CommandText = sql;
+            cmd.Parameters.AddWithValue("@beneficiairyId", beneficiary);
+            List<Statistic> rows = new List<Statistic>();
+            using (SQLiteDataReader reader = cmd.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    Statistic stat = new Statistic();
+                    stat.LoadFromReader(reader, from);
+                    rows.Add(stat);
+                }
+            }
+            return rows;
+        }
+
+        /// <summary>
+        /// The SQL a Statistic query method sends: the SQL literals of its compiled code from the
+        /// SELECT on, joined by the values the method puts between them. Mono can't run the method
+        /// itself (its catch names a MessageBox).
+        /// </summary>
+        private static string ProgramSql(string method, params string[] between)
+        {
+            MethodInfo m = typeof(Statistic).GetMethod(method);
+            byte[] il = m.GetMethodBody().GetILAsByteArray();
+            Dictionary<short, OpCode> codes = typeof(OpCodes).GetFields().Select(f => (OpCode)f.GetValue(null)).ToDictionary(c => c.Value);
+            List<string> literals = new List<string>();
+            for (int i = 0; i < il.Length;)
+            {
+                OpCode code = codes[il[i] == 0xFE ? (short)(0xFE00 | il[i + 1]) : il[i]];
+                i += code.Size;
+                if (code == OpCodes.Ldstr)
+                {
+                    literals.Add(m.Module.ResolveString(BitConverter.ToInt32(il, i)));
+                }
+                OperandType t = code.OperandType;
+                i += t == OperandType.InlineNone ? 0 : t == OperandType.ShortInlineBrTarget || t == OperandType.ShortInlineI || t == OperandType.ShortInlineVar ? 1
+                    : t == OperandType.InlineVar ? 2 : t == OperandType.InlineI8 || t == OperandType.InlineR ? 8 : t == OperandType.InlineSwitch ? 4 + 4 * BitConverter.ToInt32(il, i) : 4;
+            }
+            // The date format is an argument of the program's ToString, not a piece of its SQL.
+            literals = literals.SkipWhile(l => !l.StartsWith("SELECT")).Where(l => l != "yyyy-MM-dd").ToList();
+            string sql = literals[0];
+            for (int i = 0; i < between.Length; i++)
+            {
+                sql += between[i] + literals[i + 1];
+            }
+            return sql;
         }
 
         private static List<string> StateFiltered(string beneficiary, DateTime start, bool cancel, bool now, bool end)

@@ -470,7 +470,7 @@ namespace Mediatheque.Entity
             cmd.CommandText = "SELECT `copies`.`bar_code` AS copy_barcode, `references`.`name` AS reference_name, `categories`.`name` AS category_name, `loanings`.`beneficiary_id` AS beneficiairy FROM `references` " +
                               "JOIN `copies` ON (`copies`.`delete` = 0 AND `copies`.`reference_id` = `references`.`id`) " +
                               "JOIN `loanings` ON (`loanings`.`delete` = 0 AND `loanings`.`copy_id` = `copies`.`id` " + dateCondition + ") " +
-                              "JOIN `categories` ON (`categories`.`id` = `references`.`category_id` AND `categories`.`delete` = 0) " +
+                              "LEFT JOIN `categories` ON (`categories`.`id` = `references`.`category_id` AND `categories`.`delete` = 0) " +
                               "WHERE `references`.`delete` = 0 ORDER BY `copies`.`bar_code`";
             try
             {
@@ -499,19 +499,17 @@ namespace Mediatheque.Entity
         {
             string datecondition = "";
 
-            // If neither bound is set, the result is empty, so no date or loan state filter is
-            // applied at all.
+            // If neither bound is set, no date filter is applied; the loan state filter applies
+            // either way.
             if (startDate != new DateTime(1, 1, 1) || endDate != new DateTime(1, 1, 1))
             {
                 datecondition += " AND (";
 
                 if (startDate != new DateTime(1, 1, 1) && endDate != new DateTime(1, 1, 1))
                 {
-                    // With both bounds set, a loan matches if it starts on or after the start
-                    // date, ends on or before the end date, or ends inside the range, so a loan
-                    // meeting just one of these conditions is included.
-                    datecondition += " (`loanings`.`start_date` >= '" + startDate.ToString("yyyy-MM-dd") + "' OR `loanings`.`end_date` <= '" + endDate.ToString("yyyy-MM-dd") + "')" +
-                                                " OR (`loanings`.`end_date` BETWEEN '" + startDate.ToString("yyyy-MM-dd") + "' AND '" + endDate.ToString("yyyy-MM-dd") + "')";
+                    // With both bounds set, a loan matches if it overlaps the range: it starts on
+                    // or before the end date and ends on or after the start date.
+                    datecondition += " (`loanings`.`start_date` <= '" + endDate.ToString("yyyy-MM-dd") + "' AND `loanings`.`end_date` >= '" + startDate.ToString("yyyy-MM-dd") + "')";
                 }
                 else if (startDate != new DateTime(1, 1, 1))
                 {
@@ -523,43 +521,43 @@ namespace Mediatheque.Entity
                 }
 
                 datecondition += ")";
+            }
 
-                List<string> loanings = new List<string>();
+            List<string> loanings = new List<string>();
 
-                foreach (KeyValuePair<string, bool> entry in modeLoanings)
+            foreach (KeyValuePair<string, bool> entry in modeLoanings)
+            {
+                if (entry.Value)
                 {
-                    if (entry.Value)
+                    switch (entry.Key)
                     {
-                        switch (entry.Key)
-                        {
-                            case "cancelLoaning":
-                                loanings.Add("`loanings`.`return_date` = `loanings`.`start_date`");
-                                break;
+                        case "cancelLoaning":
+                            loanings.Add("`loanings`.`return_date` = `loanings`.`start_date`");
+                            break;
 
-                            case "nowLoaning":
-                                // The 0001-01-01 return date stands for a loan not yet returned; a
-                                // start date equal to the return date is a cancelled loan and is
-                                // kept out.
-                                loanings.Add("(`loanings`.`return_date` = '" + new DateTime(1, 1, 1).ToString("yyyy-MM-dd") + "' AND `loanings`.`start_date` != `loanings`.`return_date`)");
-                                break;
+                        case "nowLoaning":
+                            // The 0001-01-01 return date stands for a loan not yet returned; a
+                            // start date equal to the return date is a cancelled loan and is
+                            // kept out.
+                            loanings.Add("(`loanings`.`return_date` = '" + new DateTime(1, 1, 1).ToString("yyyy-MM-dd") + "' AND `loanings`.`start_date` != `loanings`.`return_date`)");
+                            break;
 
-                            case "endLoaning":
-                                loanings.Add("(`loanings`.`return_date` <> '" + new DateTime(1, 1, 1).ToString("yyyy-MM-dd") + "' AND `loanings`.`start_date` != `loanings`.`return_date`)");
-                                break;
-                        }
+                        case "endLoaning":
+                            loanings.Add("(`loanings`.`return_date` <> '" + new DateTime(1, 1, 1).ToString("yyyy-MM-dd") + "' AND `loanings`.`start_date` != `loanings`.`return_date`)");
+                            break;
                     }
                 }
+            }
 
-                // If no loan state is selected, 0=1 matches nothing, so the join yields no loans
-                // instead of ignoring the state filter.
-                if (loanings.Count > 0)
-                {
-                    datecondition += " AND (" + String.Join(" OR ", loanings.ToArray()) + ")";
-                }
-                else
-                {
-                    datecondition += " AND (0=1)";
-                }
+            // If no loan state is selected, 0=1 matches nothing, so the join yields no loans
+            // instead of ignoring the state filter.
+            if (loanings.Count > 0)
+            {
+                datecondition += " AND (" + String.Join(" OR ", loanings.ToArray()) + ")";
+            }
+            else
+            {
+                datecondition += " AND (0=1)";
             }
 
             return datecondition;
@@ -585,7 +583,7 @@ namespace Mediatheque.Entity
                 cmd.CommandText = "SELECT COUNT(`loanings`.`id`) AS nb, `loanings`.`beneficiary_id` AS beneficiairy FROM `references` " +
                                   "JOIN `copies` ON (`copies`.`delete` = 0 AND `copies`.`reference_id` = `references`.`id`) " +
                                   "JOIN `loanings` ON (`loanings`.`delete` = 0 AND `loanings`.`copy_id` = `copies`.`id` " + datecondition + ") " +
-                                  "JOIN `categories` ON (`categories`.`id` = `references`.`category_id` AND `categories`.`delete` = 0) " +
+                                  "LEFT JOIN `categories` ON (`categories`.`id` = `references`.`category_id` AND `categories`.`delete` = 0) " +
                                   "WHERE `references`.`delete` = 0 GROUP BY `loanings`.`beneficiary_id` ORDER BY `copies`.`bar_code`";
 
                 try
@@ -625,7 +623,7 @@ namespace Mediatheque.Entity
                               "(CASE WHEN `loanings`.`start_date` = `loanings`.`return_date` THEN 'Annulé' WHEN `loanings`.`return_date` <> '" + new DateTime(1, 1, 1).ToString("yyyy-MM-dd") + "' AND `loanings`.`start_date` != `loanings`.`return_date` THEN 'Terminé' ELSE 'En cours' END) AS loaning_status FROM `references` " +
                               "JOIN `copies` ON (`copies`.`delete` = 0 AND `copies`.`reference_id` = `references`.`id`) " +
                               "JOIN `loanings` ON (`loanings`.`delete` = 0 AND `loanings`.`copy_id` = `copies`.`id` " + datecondition + ") " +
-                              "JOIN `categories` ON (`categories`.`id` = `references`.`category_id` AND `categories`.`delete` = 0) " +
+                              "LEFT JOIN `categories` ON (`categories`.`id` = `references`.`category_id` AND `categories`.`delete` = 0) " +
                               "JOIN `mediums` ON (`mediums`.`id` = `references`.`medium_id`) " +
                               "JOIN `beneficiairies` ON (`beneficiairies`.`id` = `loanings`.`beneficiary_id` AND `beneficiairies`.`id` = @beneficiairyId) " +
                               "WHERE `references`.`delete` = 0 ORDER BY `copies`.`bar_code`";
