@@ -3,6 +3,7 @@ using Mediatheque.Tools;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
@@ -50,7 +51,7 @@ namespace Mediatheque.Tests
         {
             PrepareSiteSynchronizer();
             string[] fields = null;
-            foreach (Dictionary<Type, Dictionary<string, string[]>> group in SiteSynchronizer.wsControllers["outs"])
+            foreach (Dictionary<Type, Dictionary<string, string[]>> group in SiteSynchronizer.wsControllers.Values.SelectMany(c => c))
             {
                 if (group.ContainsKey(entity))
                 {
@@ -80,7 +81,7 @@ namespace Mediatheque.Tests
         private static string Operation(string wsId, string date, string type, string outWsId)
         {
             return "{\"id\": \"" + wsId + "\", \"date_update\": \"" + date + "\", \"operation_type\": \"" + type + "\", \"duration_type\": \"day\", "
-                + "\"duration_amount\": \"2.5\", \"number\": \"3\", \"out_id\": \"" + outWsId + "\", \"delete\": \"false\"}";
+                + "\"duration_amount\": \"2.5\", \"duration_number\": \"3\", \"out_id\": \"" + outWsId + "\", \"delete\": \"false\"}";
         }
 
         private static string Payment(string wsId, string entity, string groupWsId)
@@ -106,6 +107,8 @@ namespace Mediatheque.Tests
 
             Assert.Equal(loaning, TestDatabase.Scalar("SELECT `out_id` FROM `operations` WHERE `ws_id` = '" + onLoaning + "'"));
             Assert.Equal(reservation, TestDatabase.Scalar("SELECT `out_id` FROM `operations` WHERE `ws_id` = '" + onReservation + "'"));
+            // Operation's loader prices the operation by duration_number.
+            Assert.Equal(3L, TestDatabase.Scalar("SELECT `duration_number` FROM `operations` WHERE `ws_id` = '" + onLoaning + "'"));
 
             // A newer version of a stored row goes through the UPDATE branch, which resolves the
             // same way.
@@ -128,6 +131,31 @@ namespace Mediatheque.Tests
 
             Assert.Equal(loaning, TestDatabase.Scalar("SELECT `entity_group_id` FROM `payments` WHERE `ws_id` = '" + forLoanings + "'"));
             Assert.Equal(sale, TestDatabase.Scalar("SELECT `entity_group_id` FROM `payments` WHERE `ws_id` = '" + forSales + "'"));
+            // registering_date is stored as Payment saves it, so its loader reads it back.
+            Assert.Equal(new DateTime(2024, 3, 3), Mediatheque.Entity.Payment.GetAll("`ws_id` = '" + forSales + "'").Single().registeringDate);
+        }
+
+        [Fact]
+        public void ReceivedCopyAndTagsKeepTheirFixedRows()
+        {
+            string reference = "sync-ref-" + Guid.NewGuid(), referenceWs = Guid.NewGuid().ToString();
+            TestDatabase.Execute("INSERT INTO `references` (id, name, type, ws_id) VALUES ('" + reference + "', 'Ref', 'Location', '" + referenceWs + "')");
+            string copyWs = Guid.NewGuid().ToString();
+
+            Import(typeof(Copy), "copies", "[{\"id\": \"" + copyWs + "\", \"date_update\": \"03/03/2024 10:00:00\", \"reference_id\": \"" + referenceWs + "\", "
+                + "\"bar_code\": \"CB-" + copyWs + "\", \"site_id\": \"\", \"status_id\": \"2\", \"created_by\": \"\", \"created_at\": \"03/03/2024 10:00:00\", "
+                + "\"updated_by\": \"\", \"updated_at\": \"03/03/2024 10:00:00\", \"delete\": \"false\"}]");
+            Import(typeof(ReferenceTag), "reference_tags", "[" + Tag(referenceWs, "1", "Hugo") + ", " + Tag(referenceWs, "3", "Folio") + "]");
+
+            Reference loaded = new Reference(reference);
+            Assert.Equal(new[] { "1", "3" }, loaded.tags.Keys.Select(t => t.Id).OrderBy(t => t));
+            Assert.Equal("2", loaded.copies.Single().status.Id);
+        }
+
+        private static string Tag(string referenceWsId, string tagId, string value)
+        {
+            return "{\"id\": \"" + Guid.NewGuid() + "\", \"date_update\": \"03/03/2024 10:00:00\", \"reference_id\": \"" + referenceWsId + "\", "
+                + "\"tag_id\": \"" + tagId + "\", \"value\": \"" + value + "\", \"delete\": \"false\"}";
         }
 
         /// <summary>

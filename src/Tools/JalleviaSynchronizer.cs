@@ -277,9 +277,6 @@ namespace Mediatheque.Tools
                     sqlCmd.CommandText += "private_email = @private_email,";
                     sqlCmd.CommandText += "exit_date = @exit_date,";
                     sqlCmd.CommandText += "contract_type = @contract_type,";
-                    sqlCmd.CommandText += "deposit_check = @deposit_check,";
-                    sqlCmd.CommandText += "check_number = @check_number,";
-                    sqlCmd.CommandText += "check_date = @check_date,";
                     sqlCmd.CommandText += "matricule = @matricule,";
                     sqlCmd.CommandText += "wallet_id = @wallet_id,";
                     sqlCmd.CommandText += "is_active = @is_active";
@@ -294,11 +291,8 @@ namespace Mediatheque.Tools
                     // expression in `columns`.
                     sqlCmd.Parameters.Add(new SQLiteParameter("@exit_date", mySqlReader["DATE_FORMAT(exit_date, '%Y-%m-%d')"]));
                     sqlCmd.Parameters.Add(new SQLiteParameter("@contract_type", labelContractType));
-                    // Deposit and check fields are not carried by the central database, so they
-                    // are reset to fixed defaults on every update and insert.
-                    sqlCmd.Parameters.Add(new SQLiteParameter("@deposit_check", false));
-                    sqlCmd.Parameters.Add(new SQLiteParameter("@check_number", "0"));
-                    sqlCmd.Parameters.Add(new SQLiteParameter("@check_date", ""));
+                    // Deposit and check fields are recorded here, not centrally, so an update
+                    // leaves them as they are.
                     sqlCmd.Parameters.Add(new SQLiteParameter("@matricule", mySqlReader["matricule"]));
                     sqlCmd.Parameters.Add(new SQLiteParameter("@wallet_id", idWallet));
                     sqlCmd.Parameters.Add(new SQLiteParameter("@is_active", mySqlReader["is_active"]));
@@ -415,8 +409,8 @@ namespace Mediatheque.Tools
             // Holds the local jallevia_id values of users, used to choose between UPDATE and
             // INSERT.
             List<long> listIdBenef = new List<long>();
-            // Maps central profile ids to local profile GUIDs. Dictionary.Add throws if two local
-            // profiles share a jallevia_id.
+            // Maps central profile ids to local profile GUIDs. Local rows sharing a jallevia_id
+            // (the seeded ones carry 0) keep the last one read.
             Dictionary<long, string> listIdProfile = new Dictionary<long, string>();
             Dictionary<long, string> listIdBeneficiairy = new Dictionary<long, string>();
 
@@ -457,7 +451,7 @@ namespace Mediatheque.Tools
 
             while (sqliteReader.Read())
             {
-                listIdProfile.Add((long)sqliteReader["jallevia_id"], sqliteReader["id"].ToString());
+                listIdProfile[(long)sqliteReader["jallevia_id"]] = sqliteReader["id"].ToString();
             }
             sqliteReader.Close();
 
@@ -467,7 +461,7 @@ namespace Mediatheque.Tools
 
             while (sqliteReader.Read())
             {
-                listIdBeneficiairy.Add((long)sqliteReader["jallevia_id"], sqliteReader["id"].ToString());
+                listIdBeneficiairy[(long)sqliteReader["jallevia_id"]] = sqliteReader["id"].ToString();
             }
             sqliteReader.Close();
 
@@ -502,6 +496,7 @@ namespace Mediatheque.Tools
                     /* Update LiteDB */
                     sqlCmd.CommandText = "UPDATE " + Table + " SET ";
                     sqlCmd.CommandText += "login = @login,";
+                    sqlCmd.CommandText += "password = @password,";
                     sqlCmd.CommandText += "beneficiary_id = @beneficiary_id,";
                     sqlCmd.CommandText += "profile_id = @profile_id,";
                     sqlCmd.CommandText += "enabled = @enabled";
@@ -846,7 +841,7 @@ namespace Mediatheque.Tools
         /// Writes four accounting lines for a wallet charge, as two balanced pairs that each share
         /// one entry number. The first pair, in the VE journal, debits the client account and
         /// credits the accounting code of the loan's or sale's medium. The second pair, in the OD
-        /// journal, debits the wallet account and credits client account 411000, and is linked to
+        /// journal, debits the wallet account and credits the client account, and is linked to
         /// `idPayment`. For example, with a MAX(NUMBER) of 120 and a price of 12.50, lines 121/121
         /// and 122/122 each carry 12.50 debit and 12.50 credit.
         /// </summary>
@@ -1054,9 +1049,7 @@ namespace Mediatheque.Tools
             myCom = sql_dbInstance.getSqlCmd(req);
 
             myCom.Parameters.Add(new MySqlParameter("@pIDPayment", idPayment));
-            // The client account is fixed at 411000 here, even when a synchronised client code was
-            // used in the first pair.
-            myCom.Parameters.Add(new MySqlParameter("@pCodeComptable", "411000"));
+            myCom.Parameters.Add(new MySqlParameter("@pCodeComptable", session.beneficiairyAccountingCode.value != null && session.beneficiairyAccountingCode.value != "" ? session.beneficiairyAccountingCode.value : codeCompteClient));
             myCom.Parameters.Add(new MySqlParameter("@pDebit", 0));
             myCom.Parameters.Add(new MySqlParameter("@pCredit", Math.Abs(price)));
             myCom.Parameters.Add(new MySqlParameter("@pDate", DateTime.Now));
@@ -1092,10 +1085,9 @@ namespace Mediatheque.Tools
 
         /// <summary>
         /// The reverse of CreditCEAccountingEntry for a refund ("Remboursement"), with every side
-        /// swapped. The VE pair credits client account 411000 and debits the medium's account. The
-        /// OD pair credits the wallet account 511000 and debits 411000, and is linked to
-        /// `idPayment`. Nothing is written when `price` is 0. The synchronised accounting codes are
-        /// not used here; the accounts are always 411000 and 511000.
+        /// swapped. The VE pair credits the client account and debits the medium's account. The
+        /// OD pair credits the wallet account and debits the client account, and is linked to
+        /// `idPayment`. Nothing is written when `price` is 0.
         /// </summary>
         public static void DebitCEAccountingEntry(Beneficiairy benef, double price, Entity.Entity loaningSale, long idPayment, MySqlTransaction trMySql)
         {
@@ -1134,7 +1126,7 @@ namespace Mediatheque.Tools
             req += " VALUES ( @pCodeComptable, @pLib, @pDebit, @pCredit, @pSource, @pDate, @pCodeJournal, @idSite, @pLibPerson, @pNumber, @pCodeThree, @pCodeThreeType, @pDateCreate, @pDateUpdt)";
 
             /*Compte 411 - client*/
-            string codeCompteClient = "411000";
+            string codeCompteClient = session.beneficiairyAccountingCode.value != null && session.beneficiairyAccountingCode.value != "" ? session.beneficiairyAccountingCode.value : "411000";
 
             myCom = sql_dbInstance.getSqlCmd(req);
 
@@ -1235,7 +1227,7 @@ namespace Mediatheque.Tools
             req += " VALUES (@pIDPayment, @pCodeComptable, @pLib, @pDebit, @pCredit, @pSource, @pDate, @pCodeJournal, @idSite, @pLibPerson, @pNumber, @pCodeThree, @pCodeThreeType, @pDateCreate, @pDateUpdt)";
 
             /*Compte 511 - Porte-monnaie*/
-            string codeComptePorteMonnaie = "511000";
+            string codeComptePorteMonnaie = session.walletAccountingCode.value != null && session.walletAccountingCode.value != "" ? session.walletAccountingCode.value : "511000";
 
             myCom = sql_dbInstance.getSqlCmd(req);
 
@@ -1277,7 +1269,7 @@ namespace Mediatheque.Tools
             myCom = sql_dbInstance.getSqlCmd(req);
 
             myCom.Parameters.Add(new MySqlParameter("@pIDPayment", idPayment));
-            myCom.Parameters.Add(new MySqlParameter("@pCodeComptable", "411000"));
+            myCom.Parameters.Add(new MySqlParameter("@pCodeComptable", codeCompteClient));
             myCom.Parameters.Add(new MySqlParameter("@pDebit", Math.Abs(price)));
             myCom.Parameters.Add(new MySqlParameter("@pCredit", 0));
             myCom.Parameters.Add(new MySqlParameter("@pDate", DateTime.Now));

@@ -40,9 +40,10 @@ namespace Mediatheque.Tools
                         // On prépare le controle de type pour les colonnes.
                         if (column.Contains("_date") || column == "updated_at" || column == "created_at" || column == "dateTime" || column == "date")
                         {
-                            // These four columns keep only the date part. For example, "12/03/2020
-                            // 14:05:00" becomes "2020-03-12". Other date columns keep the time.
-                            if (column == "exit_date" || column == "check_date" || column == "return_date" || column == "loaning_date")
+                            // The "_date" columns keep only the date part, as the entities save them.
+                            // For example, "12/03/2020 14:05:00" becomes "2020-03-12". Other date
+                            // columns keep the time.
+                            if (column.Contains("_date"))
                             {
                                 // Stores the date part only, in "yyyy-MM-dd" form.
                                 command.Parameters.Add(new SQLiteParameter("@" + column, DateTime.Parse(item[column].ToString()).ToString("yyyy-MM-dd")));
@@ -78,8 +79,11 @@ namespace Mediatheque.Tools
 
                             command.Parameters.Add(new SQLiteParameter("@" + column, id));
                         }
-                        else if (column.Contains("_id") && column != "jallevia_id" && column != "wallet_id")
+                        else if (column.Contains("_id") && !new[] { "jallevia_id", "wallet_id", "status_id", "duration_type_id", "penalty_duration_type_id", "tag_id" }.Contains(column))
                         {
+                            // Links to statuses, duration_types and tags are left to the last
+                            // branch: those tables are seeded alike on every post and never
+                            // synchronised, so the links keep their row id as received.
                             // Derives the referenced table from the column name. For example,
                             // "author_id" becomes "author", then "authors" unless tablesName maps
                             // "author" to an irregular plural.
@@ -155,8 +159,8 @@ namespace Mediatheque.Tools
                     // On prépare le contrôle de type pour les colonnes.
                     if (column.Contains("_date") || column == "updated_at" || column == "created_at" || column == "dateTime" || column == "date")
                     {
-                        // These four columns keep only the date part, matching the UPDATE branch.
-                        if (column == "exit_date" || column == "check_date"|| column == "return_date" || column == "loaning_date")
+                        // The "_date" columns keep only the date part, matching the UPDATE branch.
+                        if (column.Contains("_date"))
                         {
                             command.Parameters.Add(new SQLiteParameter("@" + column, DateTime.Parse(item[column].ToString()).ToString("yyyy-MM-dd")));
                         }
@@ -185,7 +189,7 @@ namespace Mediatheque.Tools
 
                         command.Parameters.Add(new SQLiteParameter("@" + column, id));
                     }
-                    else if (column.Contains("_id") && column != "jallevia_id" && column != "wallet_id")
+                    else if (column.Contains("_id") && !new[] { "jallevia_id", "wallet_id", "status_id", "duration_type_id", "penalty_duration_type_id", "tag_id" }.Contains(column))
                     {
                         // The table name comes from the column name, with the same rules as the
                         // UPDATE branch, including the special cases for group_id, out_id and

@@ -142,7 +142,7 @@ namespace Mediatheque.Tools
                                     reader.Close();
                                     // A table name may appear only once across a group, since Add
                                     // throws on a duplicate key.
-                                    datas.Add(tableName, exports);
+                                    datas.Add(tableNameWS, exports);
                                 }
                             }
                         }

@@ -523,7 +523,7 @@ namespace Mediatheque.Tools{
                                             "operation_type", // type
                                             "duration_type", // delay_type
                                             "duration_amount", // delay_value
-                                            "number",
+                                            "duration_number",
                                             "out_id",
                                             "delete" // deleted
                                         }
