@@ -41,8 +41,6 @@ namespace Mediatheque.Tests
                 + medium + "', 'Support " + medium + "', 'S', '" + durationType + "', 1, " + startDay + ", " + endDay + ", " + maxLoaning + ", " + maxLate + ", '1', '-1')");
             TestDatabase.Execute("INSERT INTO `references` (id, name, type, price, check_enabled, medium_id) VALUES ('" + reference + "', 'Ref " + reference + "', '" + type + "', 2, 1, '" + medium + "')");
             TestDatabase.Execute("INSERT INTO copies (id, reference_id, bar_code, site_id, status_id) VALUES ('" + copy + "', '" + reference + "', 'CB-" + copy + "', '1', '1')");
-            // The medium cache is filled once; the program resets it when a medium is added.
-            Medium.reset();
             return Copy.get(copy);
         }
 

@@ -95,6 +95,39 @@ namespace Mediatheque.Tests
             Assert.Equal(1L, RightOf(code, "delete"));
         }
 
+        /// <summary>
+        /// MediumAdd and CategoryAdd save through the entities while the caches are already
+        /// filled; a reference of the new support and category then loads with both, and under
+        /// fr-FR the late fee comes back as saved.
+        /// </summary>
+        [Fact]
+        public void ReferenceOfASupportAndCategoryAddedInTheSessionLoadsWithThem()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
+            try
+            {
+                // Filled as by any earlier screen.
+                Medium.get("1");
+                Category.get("1");
+                DurationType days = DurationType.GetAll().First();
+                Medium medium = new Medium { Name = "Support " + run, code = "S" + run, durationType = days, penaltyAmount = 2.5, penaltyDurationType = days };
+                Assert.True(medium.Save(null));
+                Category category = new Category { Name = "Catégorie " + run };
+                Assert.True(category.Save());
+                Reference reference = new Reference { name = "Référence " + run, reference = run, type = "Location", medium = medium, category = category, tags = new System.Collections.Generic.Dictionary<Tag, string>() };
+                reference.Save(null);
+
+                Reference read = Reference.get(reference.Id);
+                Assert.Equal(new[] { medium.Id, category.Id }, new[] { read.medium.Id, read.category.Id });
+                Assert.Equal(2.5, read.medium.penaltyAmount);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
+
         [Fact]
         public void SitesListedLeaveOutDeletedOnesAndTheSettingsLeaveOutDisabledOnes()
         {

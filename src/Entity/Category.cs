@@ -194,6 +194,8 @@ namespace Mediatheque.Entity
                 RightGroup gp = new RightGroup("CATEGORY", true);
                 Right r = new Right() { group = gp, name = "Accès à la location de la catégorie " + name, code = "CATEGORY_" + id };
                 test = test && r.Save(tr);
+                // The cache is filled again on next use, so references see the new category.
+                reset();
             }
             return test;
         }
@@ -271,8 +273,8 @@ namespace Mediatheque.Entity
 
         public static Category get(string id)
         {
-            // The cache is filled once on first use; ids of deleted or unnamed categories return
-            // null.
+            // The cache is filled on first use and again after a category is created; ids of
+            // deleted or unnamed categories return null.
             if (all == null)
             {
                 all = GetAll("");

@@ -61,7 +61,7 @@ namespace Mediatheque.Entity
                         // ones.
                         for (var k = 1; k <= importColumnsHeading.Count; k++)
                         {
-                            string value = (range.Cells[i, k].Value2 != null ? range.Cells[i, k].Value2.ToString() : "");
+                            string value = (range.Cells[i, k].Value2 != null ? Convert.ToString(range.Cells[i, k].Value2, System.Globalization.CultureInfo.CreateSpecificCulture("en-GB")) : "");
 
                             if ((!string.IsNullOrWhiteSpace(value)))
                             {
@@ -77,8 +77,9 @@ namespace Mediatheque.Entity
                         var index = 1;
                         foreach (KeyValuePair<string, int> heading in importColumnsHeadingName)
                         {
-                            // Empty cells become an empty string rather than null.
-                            string value = (range.Cells[i, heading.Value].Value2 != null ? range.Cells[i, heading.Value].Value2.ToString() : "");
+                            // Empty cells become an empty string rather than null; numbers are
+                            // written in the en-GB form ImportCopies parses them in.
+                            string value = (range.Cells[i, heading.Value].Value2 != null ? Convert.ToString(range.Cells[i, heading.Value].Value2, System.Globalization.CultureInfo.CreateSpecificCulture("en-GB")) : "");
                             importRow.Add(new ImportColumn(index++, "", 0, false, value));
                         }
                         // importDataRows is never created here and must be set before this runs.

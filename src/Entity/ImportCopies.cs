@@ -143,7 +143,7 @@ namespace Mediatheque.Entity
                                     code = supportValue,
                                     enabled = true,
                                     durationType = typeDurationLoan,
-                                    penaltyAmount = double.Parse(priceValue),
+                                    penaltyAmount = double.Parse(priceValue, System.Globalization.CultureInfo.CreateSpecificCulture("en-GB")),
                                     penaltyDurationType = typeDurationLoan,
                                     createdBy = currentUserBeneficiary,
                                     createdAt = now,

@@ -464,12 +464,13 @@ public class Medium : Entity
 
         #region Static
         /// <summary>
-        /// Lazily fills a shared cache of non-deleted media on first use; later database changes
-        /// are not seen until reset or replace.
+        /// Lazily fills a shared cache of non-deleted media on first use, and fills it again when
+        /// the id is not in it, so a medium added since is seen; other changes wait for reset or
+        /// replace.
         /// </summary>
         public static Medium get(string id)
         {
-            if (all == null)
+            if (all == null || !all.Any(m => m.id == id))
             {
                 all = Medium.GetAll();
             }

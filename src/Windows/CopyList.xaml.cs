@@ -184,9 +184,8 @@ namespace Mediatheque.Windows {
             }
 
             if (bareCodeSelected != null) {
-                // A barcode filter matches by the selected copy's reference name, not by Id. Every
-                // reference that shares that name is kept.
-                references = references.Where(reference => reference.name.Equals(bareCodeSelected.reference.name)).ToList();
+                // A barcode filter keeps the selected copy's own reference, matched by Id.
+                references = references.Where(reference => reference.Id == bareCodeSelected.reference.Id).ToList();
             }
 
             if (mediumSelected != null) {

@@ -35,7 +35,6 @@ namespace Mediatheque.Windows.Parameters
             this.textBoxContract.Text = this.beneficiairy.contractType;
             this.textBoxExitDate.Text = this.beneficiairy.ExitDateView;
 
-            this.checkBox.IsChecked = this.beneficiairy.depositCheck;
             // The cheque fields appear only when the session setting is "1" and the beneficiary
             // has a deposit cheque; otherwise the checkbox and its label are hidden too.
             if (CurrentSession.getInstance().depositCheck.value == "1")
@@ -47,6 +46,8 @@ namespace Mediatheque.Windows.Parameters
                     this.labelNumCheck.Visibility = Visibility.Visible;
                     this.labelDateCheck.Visibility = Visibility.Visible;
                 }
+                // Set after the block and only here: its Checked handler shows the cheque fields.
+                this.checkBox.IsChecked = this.beneficiairy.depositCheck;
             }
             else
             {

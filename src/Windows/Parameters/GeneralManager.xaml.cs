@@ -33,7 +33,6 @@ namespace Mediatheque.Windows.Parameters
         Parameter paramJalleviaDatabase = new Parameter("jalleviaDatabase", true);
         Parameter paramJalleviaUID = new Parameter("jalleviaUID", true);
         Parameter paramJalleviaPassword = new Parameter("jalleviaPassword", true);
-        Parameter paramMultiEnvironment = new Parameter("ws_environment_id", true);
 
         public GeneralManager()
         {
@@ -77,7 +76,7 @@ namespace Mediatheque.Windows.Parameters
 
             textBoxJalleviaPassword.Text = Encode.Base64Decode(paramJalleviaPassword.value);
 
-            textBoxMultiEnvironment.Text = paramMultiEnvironment.value;
+            textBoxMultiEnvironment.Text = session.wsEnvironment.value;
         }
 
         private void buttonValid_Click(object sender, RoutedEventArgs e)
@@ -169,13 +168,13 @@ namespace Mediatheque.Windows.Parameters
             paramJalleviaDatabase.value = Encode.Base64Encode(textBoxJalleviaDatabase.Text);
             paramJalleviaUID.value =  Encode.Base64Encode(textBoxJalleviaUID.Text);
             paramJalleviaPassword.value = Encode.Base64Encode(textBoxJalleviaPassword.Text);
-            paramMultiEnvironment.value = textBoxMultiEnvironment.Text;
+            session.wsEnvironment.value = textBoxMultiEnvironment.Text;
             paramJalleviaServeur.Save();
             paramJalleviaPort.Save();
             paramJalleviaDatabase.Save();
             paramJalleviaUID.Save();
             paramJalleviaPassword.Save();
-            paramMultiEnvironment.Save();
+            session.wsEnvironment.Save();
 
             //Is this the first start ?
             if (firstStart.value == "1")
@@ -186,10 +185,7 @@ namespace Mediatheque.Windows.Parameters
                     ConnectionSQL.refreshConfig();
 
                     //Check if connection possible to the beneficiairy database
-                    if (checkBoxMultisite.IsChecked.Value)
-                    {
-                        ConnectionSQL.getDbInstance("jallevia");
-                    }
+                    ConnectionSQL.getDbInstance("jallevia");
                 }
                 catch
                 {

@@ -87,9 +87,9 @@ namespace Mediatheque.Windows.Parameters
             {
                 try
                 {
-                    // The en-GB culture makes the decimal separator a point whatever the machine's
-                    // culture, so "2.50" gives 2.5 and "2,50" gives 250.
-                    penaltyAmount = double.Parse(this.textBoxPenaltyAmount.Text, System.Globalization.CultureInfo.CreateSpecificCulture("en-GB"));
+                    // Read in the current culture, the form MediumModif shows it in: "2,50" gives
+                    // 2.5 on a French machine.
+                    penaltyAmount = double.Parse(this.textBoxPenaltyAmount.Text);
                     if (penaltyAmount < 0)
                     {
                         MessageBox.Show("Le montant de la pénalité doit être supérieur ou égal à 0.", "Erreur");

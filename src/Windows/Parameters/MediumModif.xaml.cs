@@ -134,12 +134,11 @@ namespace Mediatheque.Windows.Parameters
 
             if (checkBoxMediumPenaltiesActivate.IsChecked == true)
             {
-                // Fixed en-GB culture so the amount is read with a dot as decimal separator
-                // whatever the machine's culture: "2.50" gives 2.5.
-                CultureInfo ci = CultureInfo.CreateSpecificCulture("en-GB");
+                // Read in the current culture, the form the box is filled in: "2,50" gives 2.5 on
+                // a French machine.
                 try
                 {
-                    PenaltyAmount = double.Parse(textBoxPenaltyAmount.Text, ci);
+                    PenaltyAmount = double.Parse(textBoxPenaltyAmount.Text);
                     if (PenaltyAmount < 0)
                     {
                         MessageBox.Show("Le montant de la pénalité doit être supérieur ou égal à 0.", "Erreur"); return;

@@ -493,14 +493,14 @@ namespace Mediatheque.Windows.Parameters
 
         private void comboBoxType_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // Sale enables the deposit option and rental disables it; both reset it to unchecked.
+            // Rental enables the deposit option and sale disables it; both reset it to unchecked.
             // Text still holds the previous choice while SelectionChanged runs, so the new item is read.
-            if ((((ComboBox)sender).SelectedItem as ComboBoxItem)?.Content.ToString() == "Vente")
+            if ((((ComboBox)sender).SelectedItem as ComboBoxItem)?.Content.ToString() == "Location")
             {
                 this.checkBoxCheck.IsEnabled = true;
                 this.checkBoxCheck.IsChecked =  false;
             }
-            else if ((((ComboBox)sender).SelectedItem as ComboBoxItem)?.Content.ToString() == "Location")
+            else if ((((ComboBox)sender).SelectedItem as ComboBoxItem)?.Content.ToString() == "Vente")
             {
                 this.checkBoxCheck.IsEnabled = false;
                 this.checkBoxCheck.IsChecked = false;

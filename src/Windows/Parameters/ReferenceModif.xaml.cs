@@ -95,11 +95,6 @@ namespace Mediatheque.Windows.Parameters
                 reference.image.WriteTo(memoryStream);
                 reference.image.WriteTo(oldImage);
 
-                System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(memoryStream);
-                bmp.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Jpeg);
-
-
-
                 BitmapImage img = new BitmapImage();
                 img.BeginInit();
                 // The stream is rewound so that BitmapImage reads it from the start.
@@ -423,14 +418,14 @@ namespace Mediatheque.Windows.Parameters
         private void comboBoxType_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // Choosing a type always clears the deposit check. The box stays editable only for
-            // "Vente".
+            // "Location".
             // Text still holds the previous choice while SelectionChanged runs, so the new item is read.
-            if ((((ComboBox)sender).SelectedItem as ComboBoxItem)?.Content.ToString() == "Vente")
+            if ((((ComboBox)sender).SelectedItem as ComboBoxItem)?.Content.ToString() == "Location")
             {
                 checkBoxCheck.IsEnabled = true;                
                 checkBoxCheck.IsChecked = false;
             }
-            else if ((((ComboBox)sender).SelectedItem as ComboBoxItem)?.Content.ToString() == "Location")
+            else if ((((ComboBox)sender).SelectedItem as ComboBoxItem)?.Content.ToString() == "Vente")
             {
                 checkBoxCheck.IsEnabled = false;
                 checkBoxCheck.IsChecked = false;
