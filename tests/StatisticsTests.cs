@@ -51,6 +51,14 @@ namespace Mediatheque.Tests
             Assert.Equal(new[] { "Scie", "REF-1", "3" }, Cells(row, "Statisticless"));
         }
 
+        /// <summary>LoaningsList and SalesList export every column they show, the last one too.</summary>
+        [Fact]
+        public void LoanAndSaleExportsHoldEveryColumnTheListsShow()
+        {
+            Assert.Equal(ExportPaths("Loaning"), GridPaths("LoaningSale/LoaningsList", "LoaningList").Select(path => path.Split(',')[0]));
+            Assert.Equal(ExportPaths("Sale"), GridPaths("LoaningSale/SalesList", "SaleList"));
+        }
+
         [Fact]
         public void BeneficiaryLoansShowAndExportWhatTheLoanQueryLoads()
         {
