@@ -12,6 +12,13 @@ namespace Mediatheque.Tools
         // Gère le retour d'un objet vers la base SQLite locale
 
         /// <summary>
+        /// "_id" columns stored as received rather than resolved by ws_id. statuses, duration_types
+        /// and tags are seeded alike on every post and never synchronised, so their links keep
+        /// their row id.
+        /// </summary>
+        private static readonly string[] idsKeptAsReceived = { "jallevia_id", "wallet_id", "status_id", "duration_type_id", "penalty_duration_type_id", "tag_id" };
+
+        /// <summary>
         /// Créer ou met à jour l'objet en local SQLite.
         /// </summary>
         protected static void SendToLocal(dynamic item, string[] columnsLocal, string tableName, DateTime localDateUpdate)
@@ -79,11 +86,8 @@ namespace Mediatheque.Tools
 
                             command.Parameters.Add(new SQLiteParameter("@" + column, id));
                         }
-                        else if (column.Contains("_id") && !new[] { "jallevia_id", "wallet_id", "status_id", "duration_type_id", "penalty_duration_type_id", "tag_id" }.Contains(column))
+                        else if (column.Contains("_id") && !idsKeptAsReceived.Contains(column))
                         {
-                            // Links to statuses, duration_types and tags are left to the last
-                            // branch: those tables are seeded alike on every post and never
-                            // synchronised, so the links keep their row id as received.
                             // Derives the referenced table from the column name. For example,
                             // "author_id" becomes "author", then "authors" unless tablesName maps
                             // "author" to an irregular plural.
@@ -189,7 +193,7 @@ namespace Mediatheque.Tools
 
                         command.Parameters.Add(new SQLiteParameter("@" + column, id));
                     }
-                    else if (column.Contains("_id") && !new[] { "jallevia_id", "wallet_id", "status_id", "duration_type_id", "penalty_duration_type_id", "tag_id" }.Contains(column))
+                    else if (column.Contains("_id") && !idsKeptAsReceived.Contains(column))
                     {
                         // The table name comes from the column name, with the same rules as the
                         // UPDATE branch, including the special cases for group_id, out_id and
