@@ -152,6 +152,18 @@ namespace Mediatheque.Tests
             Assert.Equal("2", loaded.copies.Single().status.Id);
         }
 
+        [Fact]
+        public void ReceivedCategoryIsSeenByItsReferencesWithoutARestart()
+        {
+            Category.get("-1");
+            string categoryWs = Guid.NewGuid().ToString(), reference = "sync-ref-" + Guid.NewGuid();
+            Import(typeof(Category), "categories", "[{\"id\": \"" + categoryWs + "\", \"date_update\": \"03/03/2024 10:00:00\", \"name\": \"Reçue\", \"delete\": \"false\"}]");
+            object category = TestDatabase.Scalar("SELECT id FROM `categories` WHERE ws_id = '" + categoryWs + "'");
+            TestDatabase.Execute("INSERT INTO `references` (id, name, type, category_id) VALUES ('" + reference + "', 'Ref', 'Location', '" + category + "')");
+
+            Assert.Equal("Reçue", new Reference(reference).category.name);
+        }
+
         private static string Tag(string referenceWsId, string tagId, string value)
         {
             return "{\"id\": \"" + Guid.NewGuid() + "\", \"date_update\": \"03/03/2024 10:00:00\", \"reference_id\": \"" + referenceWsId + "\", "

@@ -273,9 +273,11 @@ namespace Mediatheque.Entity
 
         public static Category get(string id)
         {
-            // The cache is filled on first use and again after a category is created; ids of
-            // deleted or unnamed categories return null.
-            if (all == null)
+            // The cache is filled on first use, after a category is created, and when an id is
+            // missing from it, as for a category received by the multi-site synchronisation. A
+            // reference with no category carries "-1" or "0". Ids of deleted or unnamed
+            // categories return null.
+            if (all == null || (id != "-1" && id != "0" && !all.Any(c => c.id == id)))
             {
                 all = GetAll("");
             }

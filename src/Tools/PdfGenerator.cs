@@ -22,7 +22,7 @@ namespace Mediatheque.Tools
             { "Statisticmost", new[] { "ReferenceNameView", "CopyBarCodeView", "LoaningsNumberView" } },
             { "Statisticless", new[] { "ReferenceNameView", "CopyBarCodeView", "LoaningsNumberView" } },
             { "Statisticloanings", new[] { "CopyBarCodeView", "ReferenceNameView", "MediumNameView", "LoaningStartDateView", "StatusView" } },
-            { "Loaning", new[] { "ReferenceCopy", "copy.bareCode", "startDate", "endDate", "returnDate" } },
+            { "Loaning", new[] { "ReferenceCopy", "copy.bareCode", "startDate", "endDate", "ReturnDateView" } },
             { "Sale", new[] { "ReferenceCopy", "BareCodeCopy", "DateView", "QuantityView", "PriceView", "TotalPriceView",
                 "BenefMatriculeView", "BenefLastnameView", "BenefFirstnameView", "CategoryCopyView", "MediumCopyView" } },
             { "Reference", new[] { "name", "reference", "type" } },

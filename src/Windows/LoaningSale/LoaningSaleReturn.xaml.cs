@@ -428,7 +428,8 @@ namespace Mediatheque.Windows.LoaningSale
         }
 
         /// <summary>
-        /// Hides every conditional field and then shows the fields for the current loan or sale.
+        /// Hides every conditional field, forgets a refused penalty, and then shows the fields for
+        /// the current loan or sale.
         /// For a loan it recomputes the amount and the late text. Nothing is filled in when no
         /// beneficiary is selected.
         /// </summary>
@@ -453,6 +454,7 @@ namespace Mediatheque.Windows.LoaningSale
             comboBoxCopy.IsEnabled = true;
             textBoxCommentLate.Text = "";
             comboBoxLateReason.SelectedIndex = -1;
+            resWindowPenal = false;
 
             textBoxAmount.Text = "";
             textBoxQuantity.Text = "";
@@ -769,21 +771,6 @@ namespace Mediatheque.Windows.LoaningSale
             // loan's own unit, the one its price was paid in.
             string durationTypeId = late > 0 ? loaning.copy.reference.medium.penaltyDurationType.Id : loaning.copy.reference.medium.durationType.Id;
 
-            // For week-day cycles, an early return whose start day lies before startDay or after
-            // endDay gets 7 days added, so it counts from the next cycle. For example, late = -3
-            // becomes 4.
-            if (durationTypeId == "4" /*week days*/)
-            {
-                if ((int)loaning.startDate.DayOfWeek < loaning.copy.reference.medium.startDay && late < 0)
-                {
-                    late += 7;
-                }
-                else if ((int)loaning.startDate.DayOfWeek > loaning.copy.reference.medium.endDay && late < 0)
-                {
-                    late += 7;
-                }
-            }
-
             // This local isLate hides the field of the same name. The field is only set in
             // buttonValid_Click.
             isLate = (late > 0 && loaning.endDate < dateNow);
@@ -819,6 +806,9 @@ namespace Mediatheque.Windows.LoaningSale
             switch (durationTypeId)
             {
                 case "4":
+                    // An early return refunds each whole cycle not yet begun: one per cycle day
+                    // (startDay or endDay) from today included to endDate excluded.
+                    int unusedCycles = Enumerable.Range(0, System.Math.Max(0, -late)).Count(d => (int)dateNow.AddDays(d).DayOfWeek == loaning.copy.reference.medium.startDay || (int)dateNow.AddDays(d).DayOfWeek == loaning.copy.reference.medium.endDay);
                     // When startDay equals endDay, a cycle is a full week of 7 days. For example,
                     // late = 9 gives ceil(9 / 7) = 2 cycles, and a price of 1.5 € then gives 3 €.
                     if (loaning.copy.reference.medium.startDay == loaning.copy.reference.medium.endDay)
@@ -836,12 +826,10 @@ namespace Mediatheque.Windows.LoaningSale
                         {
                             if (late < 0)
                             {
-                                // An early return is refunded in whole unused cycles. For
-                                // example, late = -10 gives floor(10 / 7) = 1 cycle. The test is
-                                // only true when _price is above 0.
+                                // The test is only true when _price is above 0.
                                 if (System.Math.Round(System.Math.Abs((double)late / (double)nb), 3) * _price > 0)
                                 {
-                                    int autoremboursement = (int)System.Math.Floor((double)System.Math.Abs((double)late / (double)nb));
+                                    int autoremboursement = unusedCycles;
                                     this.amount = System.Math.Abs(autoremboursement * _price);
                                     this.textLate += _price + " € par cycle\n" + autoremboursement + " cycle" + (autoremboursement > 1 ? "s" : "") + " d'avance\n";
                                     this.textLabelComplement = "Montant à rendre ";
@@ -912,14 +900,11 @@ namespace Mediatheque.Windows.LoaningSale
                         {
                             if (late < 0)
                             {
-                                // For an early return, dim_ven counts the whole unused weeks of a
-                                // negative late, so it is zero or negative. Math.Abs turns the
-                                // result into a positive refund.
                                 if (System.Math.Round(System.Math.Abs((double)late / (double)nb), 3) * _price > 0)
                                 {
-                                    this.amount = System.Math.Abs(dim_ven * _price);
+                                    this.amount = System.Math.Abs(unusedCycles * _price);
                                     this.textLate += System.Math.Abs(_price) + " € par cycle\n";
-                                    cycle = System.Math.Abs(dim_ven);
+                                    cycle = unusedCycles;
                                     this.textLate += cycle + " cycle" + (cycle > 1 ? "s" : "") + " d'avance\n";
                                     this.textLabelComplement = "Montant à rendre ";
                                     this.textComplement = _price + " € x " + cycle + " cycles = " + this.amount + " €";
@@ -953,7 +938,7 @@ namespace Mediatheque.Windows.LoaningSale
                     else if (late < 0 && (now_start > 0))
                     {
                         this.textLate += System.Math.Abs(_price) + " € par mois\n";
-                        this.textLate += desired_late + " mois d'avance\n";
+                        this.textLate += System.Math.Abs(desired_late) + " mois d'avance\n";
                         this.textLabelComplement = "Montant à rendre ";
                         this.amount = System.Math.Abs(_price * desired_late);
                         this.textComplement = System.Math.Abs(_price) + " € x " + System.Math.Abs(desired_late) + " mois = " + System.Math.Abs(this.amount) + " €";

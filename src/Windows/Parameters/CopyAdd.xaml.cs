@@ -45,7 +45,7 @@ namespace Mediatheque.Windows.Parameters
             if (reference.linkReference != null && reference.linkReference.Id != "-1")
             {
                 comboBoxLinkRef.ItemsSource = null;
-                comboBoxLinkRef.Items.Add(reference.linkReference.Id);
+                comboBoxLinkRef.Items.Add(reference.linkReference);
                 comboBoxLinkRef.SelectedValue = reference.linkReference.Id;
             }
 

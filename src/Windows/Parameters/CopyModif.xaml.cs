@@ -43,7 +43,7 @@ namespace Mediatheque.Windows.Parameters
             if (copy.reference.linkReference != null && copy.reference.linkReference.Id != "-1")
             {
                 comboBoxLinkRef.ItemsSource = null;
-                comboBoxLinkRef.Items.Add(copy.reference.linkReference.Id);
+                comboBoxLinkRef.Items.Add(copy.reference.linkReference);
                 comboBoxLinkRef.SelectedValue = copy.reference.linkReference.Id;
             }
 
@@ -56,8 +56,8 @@ namespace Mediatheque.Windows.Parameters
             comboBoxType.Text = copy.reference.type;
             if (copy.reference.linkReference != null)
             {
-                // Items holds Id strings, so the Id string itself is selected.
-                comboBoxLinkRef.SelectedItem = copy.reference.linkReference.Id;
+                // Items holds the linked reference itself, so it is selected.
+                comboBoxLinkRef.SelectedItem = copy.reference.linkReference;
             }
 
             textBoxLabel.Text = copy.reference.name;
