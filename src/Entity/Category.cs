@@ -194,8 +194,6 @@ namespace Mediatheque.Entity
                 RightGroup gp = new RightGroup("CATEGORY", true);
                 Right r = new Right() { group = gp, name = "Accès à la location de la catégorie " + name, code = "CATEGORY_" + id };
                 test = test && r.Save(tr);
-                // The cache is filled again on next use, so references see the new category.
-                reset();
             }
             return test;
         }
@@ -273,10 +271,10 @@ namespace Mediatheque.Entity
 
         public static Category get(string id)
         {
-            // The cache is filled on first use, after a category is created, and when an id is
-            // missing from it, as for a category received by the multi-site synchronisation. A
-            // reference with no category carries "-1" or "0". Ids of deleted or unnamed
-            // categories return null.
+            // The cache is filled on first use and again when an id is missing from it, as for a
+            // category created since or received by the multi-site synchronisation. A reference
+            // with no category carries "-1" or "0". Ids of deleted or unnamed categories return
+            // null.
             if (all == null || (id != "-1" && id != "0" && !all.Any(c => c.id == id)))
             {
                 all = GetAll("");
