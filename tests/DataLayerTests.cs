@@ -73,5 +73,44 @@ namespace Mediatheque.Tests
             Assert.Equal("2024-03-06 10:30:00", TestDatabase.Scalar("SELECT updated_at FROM copies WHERE id = '" + copy.Id + "'"));
             copy.Delete();
         }
+
+        /// <summary>
+        /// Loanings and sales look their copy up once per row, so a copy is found again from the
+        /// cache, here one whose status is gone.
+        /// </summary>
+        [Fact]
+        public void CopyWithoutAStatusIsFoundAgain()
+        {
+            Copy copy = new Copy { bareCode = "GET-1", reference = new Reference(), status = new Status(), site = new Site() };
+            Assert.True(copy.Save());
+
+            Assert.Null(Copy.get(copy.Id).status);
+            Assert.Null(Copy.get(copy.Id).status);
+            copy.Delete();
+        }
+
+        /// <summary>
+        /// The multi-site export sends each row as its (string id) constructor and
+        /// getObjectData(true) give it; under fr-FR, as the program runs.
+        /// </summary>
+        [Fact]
+        public void SupplierAndPriceAreExportedAsStored()
+        {
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fr-FR");
+            try
+            {
+                Supplier supplier = new Supplier { name = "Fournisseur" };
+                Assert.True(supplier.Save());
+                Assert.Equal(TestDatabase.Scalar("SELECT date_update FROM suppliers WHERE id = '" + supplier.Id + "'"), new Supplier(supplier.Id).getObjectData(true)["date_update"]);
+
+                TestDatabase.Execute("INSERT INTO references_prices (id, reference_id, duration_type, amount) VALUES ('PRICE-1', '-1', 'jour', 12.5)");
+                Assert.Equal("12.5", new ReferencePrice("PRICE-1").getObjectData(true)["amount"]);
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
+        }
     }
 }

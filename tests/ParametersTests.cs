@@ -37,6 +37,9 @@ namespace Mediatheque.Tests
             string code = "CATEGORY_" + category.Id;
             Assert.Equal(1L, TestDatabase.Scalar("SELECT COUNT(*) FROM rights WHERE code = '" + code + "'"));
             Assert.Equal("CATEGORY", RightOf(code, "group_code"));
+            // Saved again as CategoryAdd left it, it updates that right and adds none.
+            Assert.True(category.Save());
+            Assert.Equal(1L, TestDatabase.Scalar("SELECT COUNT(*) FROM rights WHERE name = 'Accès à la location de la catégorie Catégorie P4'"));
 
             // CategoryManagement lists it; CategoryModif renames the listed one, and its right follows.
             Category listed = Category.GetAll("").Single(c => c.Id == category.Id);
@@ -76,6 +79,9 @@ namespace Mediatheque.Tests
             Assert.True(medium.Save(null));
             string code = "MEDIUM_" + medium.Id;
             Assert.Equal("MEDIUM", RightOf(code, "group_code"));
+            // Saved again as MediumAdd left it, it updates that right and adds none.
+            Assert.True(medium.Save(null));
+            Assert.Equal(1L, TestDatabase.Scalar("SELECT COUNT(*) FROM rights WHERE name = 'Accès à la location du support Support P4'"));
 
             // MediumManager lists it; MediumModif edits the listed one.
             Medium listed = Medium.GetAll().Single(m => m.Id == medium.Id);
@@ -115,12 +121,13 @@ namespace Mediatheque.Tests
                 Assert.True(medium.Save(null));
                 Category category = new Category { Name = "Catégorie " + run };
                 Assert.True(category.Save());
-                Reference reference = new Reference { name = "Référence " + run, reference = run, type = "Location", medium = medium, category = category, tags = new System.Collections.Generic.Dictionary<Tag, string>() };
+                Reference reference = new Reference { name = "Référence " + run, reference = run, type = "Location", medium = medium, category = category, depositCheckAmount = 12.5, tags = new System.Collections.Generic.Dictionary<Tag, string>() };
                 reference.Save(null);
 
                 Reference read = Reference.get(reference.Id);
                 Assert.Equal(new[] { medium.Id, category.Id }, new[] { read.medium.Id, read.category.Id });
                 Assert.Equal(2.5, read.medium.penaltyAmount);
+                Assert.Equal(12.5, read.depositCheckAmount);
             }
             finally
             {
@@ -202,10 +209,45 @@ namespace Mediatheque.Tests
             copy.bareCode = run + "3";
             Assert.Equal("", copy.IsValidated()[0]);
             Assert.True(copy.Save(null));
+            Assert.Equal("", copy.IsValidated()[0]);
             Copy.reset();
             Assert.Equal(new[] { run + "1", run + "3" }, new Reference(reference.Id).copies.Select(c => c.BareCode).OrderBy(c => c));
             copy.bareCode = run + "1";
             Assert.Equal(run + "1 est déjà utilisé.", copy.IsValidated()[0]);
+        }
+
+        /// <summary>
+        /// Deleting a reference (CopyList) is refused while another reference links to it.
+        /// </summary>
+        [Fact]
+        public void ReferenceLinkedToByAnotherIsNotDeleted()
+        {
+            Medium medium = new Medium();
+            Reference linked = new Reference { name = "Lié " + run, reference = "L" + run, type = "Location", medium = medium, tags = new System.Collections.Generic.Dictionary<Tag, string>() };
+            linked.Save(null);
+            new Reference { name = "Liant " + run, reference = "R" + run, type = "Location", medium = medium, linkReference = linked, tags = new System.Collections.Generic.Dictionary<Tag, string>() }.Save(null);
+
+            Assert.False(linked.CanDelete());
+        }
+
+        /// <summary>
+        /// replace reloads one cached entry: a category deleted since leaves the cache, and a cache
+        /// not loaded yet is left alone.
+        /// </summary>
+        [Fact]
+        public void CacheReplaceDropsADeletedCategoryAndWaitsForTheCache()
+        {
+            Category category = new Category { Name = "Catégorie " + run };
+            Assert.True(category.Save());
+            Assert.NotNull(Category.get(category.Id));
+            Assert.True(category.LogicalDelete());
+            Category.replace(category.Id);
+            Assert.Null(Category.get(category.Id));
+
+            Medium.reset();
+            Medium.replace("1");
+            Supplier.reset();
+            Supplier.replace("1");
         }
 
         private void InsertBeneficiary(string id, string matricule, string firstname, string lastname)

@@ -193,6 +193,7 @@ namespace Mediatheque.Entity
             {
                 RightGroup gp = new RightGroup("CATEGORY", true);
                 Right r = new Right() { group = gp, name = "Accès à la location de la catégorie " + name, code = "CATEGORY_" + id };
+                right = r;
                 test = test && r.Save(tr);
             }
             return test;
@@ -221,7 +222,7 @@ namespace Mediatheque.Entity
             {
                 name = value;
                 // When renamed before being saved, the right is built with code "CATEGORY_-1", and
-                // Create later saves a separate right under the real id.
+                // Create later saves a right under the real id in its place.
                 if (right == null || right.Id == "-1")
                 {
                     RightGroup gp = new RightGroup("CATEGORY", true);
@@ -285,7 +286,8 @@ namespace Mediatheque.Entity
 
         /// <summary>
         /// Does nothing when the cache was never loaded. Otherwise it reloads the category and
-        /// resets the reference cache, which holds category instances.
+        /// resets the reference cache, which holds category instances; a category deleted or left
+        /// unnamed since leaves the cache.
         /// </summary>
         public static void replace(string id)
         {
@@ -300,7 +302,10 @@ namespace Mediatheque.Entity
                 c = new Category(id);
                 Reference.reset();
                 all.Remove(c);
-                all.Add(c);
+                if (c.delete == 0 && !string.IsNullOrEmpty(c.name))
+                {
+                    all.Add(c);
+                }
             }
         }
 

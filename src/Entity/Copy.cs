@@ -424,15 +424,15 @@ namespace Mediatheque.Entity
 
             SQLiteCommand cmd = dbInstance.getSqlLiteCmd();
 
-            cmd.CommandText = "SELECT bar_code FROM `copies` WHERE `delete` = 0";
+            cmd.CommandText = "SELECT bar_code FROM `copies` WHERE `delete` = 0 AND id != @id";
+            cmd.Parameters.Add(new SQLiteParameter("@id", this.id));
             SQLiteDataReader reader = cmd.ExecuteReader();
 
             // The empty-barcode check only runs while rows exist and this barcode has not matched
-            // yet; with no live copies in the table, an empty barcode passes.
+            // yet; with no other live copies in the table, an empty barcode passes.
             while (reader.Read() && test)
             {
-                // Comparing against every live copy includes this copy's own row, so re-validating
-                // an unchanged saved copy reports its barcode as taken.
+                // Every other live copy is compared, so an unchanged saved copy keeps its barcode.
                 if (bareCode == reader["bar_code"].ToString())
                 {
                     test = false;
@@ -501,7 +501,7 @@ namespace Mediatheque.Entity
 
         /// <summary>
         /// A cached copy has its reference, site and status fetched again from their own caches, so
-        /// it picks up any replaced instances; this throws if any of them is null.
+        /// it picks up any replaced instances; one that is null stays null.
         /// </summary>
         public static Copy get(string id)
         {
@@ -512,9 +512,9 @@ namespace Mediatheque.Entity
                 all.Add(c);
             } else
             {
-                c.reference = Reference.get(c.reference.Id);
-                c.site = Site.get(c.site.Id);
-                c.status = Mediatheque.Entity.Status.get(c.status.Id);
+                c.reference = c.reference != null ? Reference.get(c.reference.Id) : null;
+                c.site = c.site != null ? Site.get(c.site.Id) : null;
+                c.status = c.status != null ? Mediatheque.Entity.Status.get(c.status.Id) : null;
             }
             return c;
         }

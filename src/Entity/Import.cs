@@ -49,25 +49,24 @@ namespace Mediatheque.Entity
             if (range != null)
             {
                 // Headings map to consecutive numbers counted from 1 over non-blank cells only;
-                // each data row is then read at those numbers.
+                // each data row is then read at the sheet column each heading stands in.
                 importColumnsHeadingName = new Dictionary<string, int>();
+                var headingColumns = new List<int>();
                 for (var i = 1; i <= range.Rows.Count; i++)
                 {
                     if (i == 1)
                     {
                         var j = 1;
-                        // Only as many heading cells are scanned as importColumnsHeading has
-                        // entries, so a sheet with blank headings among them loses the trailing
-                        // ones.
-                        for (var k = 1; k <= importColumnsHeading.Count; k++)
+                        // Every heading cell of the sheet is scanned, blank ones included.
+                        for (var k = 1; k <= range.Columns.Count; k++)
                         {
                             string value = (range.Cells[i, k].Value2 != null ? Convert.ToString(range.Cells[i, k].Value2, System.Globalization.CultureInfo.CreateSpecificCulture("en-GB")) : "");
 
-                            if ((!string.IsNullOrWhiteSpace(value)))
+                            // A heading text already seen is skipped, so its first column is read.
+                            if ((!string.IsNullOrWhiteSpace(value)) && !importColumnsHeadingName.ContainsKey(value))
                             {
-                                // Adding a heading text already seen throws, so a sheet with
-                                // duplicate headings stops here.
                                 importColumnsHeadingName.Add((value), j++);
+                                headingColumns.Add(k);
                             }
                         }
                     }
@@ -79,7 +78,8 @@ namespace Mediatheque.Entity
                         {
                             // Empty cells become an empty string rather than null; numbers are
                             // written in the en-GB form ImportCopies parses them in.
-                            string value = (range.Cells[i, heading.Value].Value2 != null ? Convert.ToString(range.Cells[i, heading.Value].Value2, System.Globalization.CultureInfo.CreateSpecificCulture("en-GB")) : "");
+                            var column = headingColumns[heading.Value - 1];
+                            string value = (range.Cells[i, column].Value2 != null ? Convert.ToString(range.Cells[i, column].Value2, System.Globalization.CultureInfo.CreateSpecificCulture("en-GB")) : "");
                             importRow.Add(new ImportColumn(index++, "", 0, false, value));
                         }
                         // importDataRows is never created here and must be set before this runs.

@@ -55,13 +55,13 @@ namespace Mediatheque.Entity
             // When neither mode is enabled, tags stays null and the per-row tag loop below throws
             // on the first row.
             List<Tag> tags = null;
-            if (currentSession.media.enabled)
-            {
-                tags = Tag.GetAll(currentSession.media.Id);
-            }
-            else if (currentSession.brico.enabled)
+            if (currentSession.brico.enabled)
             {
                 tags = Tag.GetAll(currentSession.brico.Id);
+            }
+            else if (currentSession.media.enabled)
+            {
+                tags = Tag.GetAll(currentSession.media.Id);
             }
             foreach (System.Data.DataRowView row in dataToImport.Items)
             {
@@ -143,7 +143,7 @@ namespace Mediatheque.Entity
                                     code = supportValue,
                                     enabled = true,
                                     durationType = typeDurationLoan,
-                                    penaltyAmount = double.Parse(priceValue, System.Globalization.CultureInfo.CreateSpecificCulture("en-GB")),
+                                    penaltyAmount = string.IsNullOrEmpty(priceValue) ? 0 : double.Parse(priceValue, System.Globalization.CultureInfo.CreateSpecificCulture("en-GB")),
                                     penaltyDurationType = typeDurationLoan,
                                     createdBy = currentUserBeneficiary,
                                     createdAt = now,
@@ -188,9 +188,8 @@ namespace Mediatheque.Entity
                         {
                             category = null;
                         }
-                        // Only the empty string counts as "no linked item"; a missing column gives
-                        // null, which goes on to the lookup.
-                        if (linkReferenceValue != "")
+                        // A blank cell or a missing column means no linked item.
+                        if (!string.IsNullOrEmpty(linkReferenceValue))
                         {
                             var linkReferenceData = Entity.Load(linkReferenceValue, "`references`", " AND `delete` = 0", "`name`");
                             linkReferenceData.Read();
@@ -209,9 +208,9 @@ namespace Mediatheque.Entity
                         {
                             linkReference = null;
                         }
-                        // A blank type is accepted as is; any other value must exactly match an
-                        // entry of typesList, case included.
-                        if (typesList != null && typeValue != "")
+                        // A blank or missing type is accepted as is; any other value must exactly
+                        // match an entry of typesList, case included.
+                        if (typesList != null && !string.IsNullOrEmpty(typeValue))
                         {
                             if (!typesList.Contains(typeValue))
                             {
@@ -225,7 +224,7 @@ namespace Mediatheque.Entity
                             description = descriptionValue,
                             checkCaution = checkCautionValue == "oui",
                             reference = referenceValue,
-                            price = double.Parse(priceValue, System.Globalization.CultureInfo.CreateSpecificCulture("en-GB")),
+                            price = string.IsNullOrEmpty(priceValue) ? 0 : double.Parse(priceValue, System.Globalization.CultureInfo.CreateSpecificCulture("en-GB")),
                             medium = medium,
                             linkReference = linkReference,
                             category = category,
@@ -276,6 +275,7 @@ namespace Mediatheque.Entity
                                     // copy.
                                     continue;
                                 }
+                                statusData.Close();
                                 var siteData = Entity.Load(siteValue, "`sites`", " AND `delete` = 0", "`name`");
                                 siteData.Read();
                                 Site locationSeat;
@@ -288,6 +288,7 @@ namespace Mediatheque.Entity
                                     errors.Add("Le site '" + siteValue + "' n'existe pas.");
                                     continue;
                                 }
+                                siteData.Close();
                                 if (simulation)
                                 {
                                     importLog.Add("L'article avec le code-barres '" + barecodeValue + "' sera créé.");

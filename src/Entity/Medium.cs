@@ -336,6 +336,7 @@ public class Medium : Entity
                 };
 
                 // Success requires both the medium and its right to be stored.
+                right = r;
                 ret = ret && r.Save(tr);
             }
 
@@ -480,10 +481,15 @@ public class Medium : Entity
 
         /// <summary>
         /// Reloads one cached medium from the database and clears the reference cache too; ids not
-        /// already cached are ignored.
+        /// already cached are ignored, as is every id while the cache is not loaded.
         /// </summary>
         public static void replace(string id)
         {
+            if (all == null)
+            {
+                return;
+            }
+
             Medium obj = all.Where(m => m.id == id).ElementAtOrDefault(0);
             if (obj != null)
             {

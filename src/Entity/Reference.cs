@@ -160,7 +160,7 @@ namespace Mediatheque.Entity
 				{ "name", this.name },
 				{ "description", description },
 				{ "reference", this.reference },
-				{ "deposit_check_amount", this.depositCheckAmount.ToString() },
+				{ "deposit_check_amount", this.depositCheckAmount.ToString(CultureInfo.CreateSpecificCulture("en-GB")) },
 				{ "created_by", createdBy != null ? createdBy.Id : null },
 				{ "created_at", createdAt.ToString("yyyy-MM-dd HH:mm:ss") },
 				{ "updated_by", updatedBy != null ? updatedBy.Id : null },
@@ -316,7 +316,7 @@ namespace Mediatheque.Entity
 			SQLiteCommand referenceReader = dbInstance.getSqlLiteCmd();
 			SQLiteCommand copiesDaoReader = dbInstance.getSqlLiteCmd();
 
-			referenceReader.CommandText = "SELECT id FROM `references` WHERE linked_reference_id != @id AND id != @id AND `delete` = 0";
+			referenceReader.CommandText = "SELECT linked_reference_id FROM `references` WHERE linked_reference_id = @id AND id != @id AND `delete` = 0";
 			referenceReader.Parameters.Add(new SQLiteParameter("@id", id));
 			copiesDaoReader.CommandText = "SELECT reference_id FROM `copies` WHERE reference_id = @id AND `delete` = 0";
 			copiesDaoReader.Parameters.Add(new SQLiteParameter("@id", id));
@@ -324,7 +324,7 @@ namespace Mediatheque.Entity
 			SQLiteDataReader refReader = referenceReader.ExecuteReader();
 			while (refReader.Read() && result)
 			{
-				if (id == refReader["id"].ToString()) result = false;
+				if (id == refReader["linked_reference_id"].ToString()) result = false;
 			}
 			refReader.Close();
 

@@ -62,7 +62,7 @@ namespace Mediatheque.Entity
             Dictionary<string, string> data = new Dictionary<string, string> { 
                 { "id", Id }, 
                 { "duration_type", durationType },
-                { "amount", amount.ToString() },
+                { "amount", amount.ToString(CultureInfo.CreateSpecificCulture("en-GB")) },
                 { "reference_id", reference != null ? reference.Id : null },
                 { "delete", delete.ToString() },
                 { "date_update", dateUpdateView },

@@ -75,6 +75,7 @@ namespace Mediatheque.Entity
             this.corresponding = corresponding;
             this.enabled = enabled;
             this.delete = delete;
+            this.dateUpdate = dateUpdate;
         }
 
         public override Dictionary<string, string> getObjectData(bool withWsFields = false)
@@ -312,9 +313,13 @@ namespace Mediatheque.Entity
         {
             all = null;
         }
-        // replace element in the list
+        // replace element in the list; nothing to replace while the list is not loaded
         public static void replace(string id)
         {
+            if (all == null)
+            {
+                return;
+            }
             Supplier el = all.Where(m => m.id == id).ElementAtOrDefault(0);
             if (el != null)
             {
