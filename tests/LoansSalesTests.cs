@@ -197,6 +197,65 @@ namespace Mediatheque.Tests
             Assert.Equal("1", Column("copies", "status_id", sale.copy.Id));
         }
 
+        /// <summary>A sale changed elsewhere after it was cached is reloaded by replace.</summary>
+        [Fact]
+        public void ReplacedSaleTakesItsNewDate()
+        {
+            Sale sale = new Sale { createdAt = DateTime.Now, buyer = NewBeneficiairy(), copy = NewCopy("Vente"), comment = "", price = 2, quantity = 1, date = new DateTime(2026, 3, 2, 10, 0, 0) };
+            sale.copy.Status = Status.get("4");
+            Assert.True(sale.Save());
+            Sale.get(sale.Id);
+
+            Sale changed = Sale.GetAll().Single(s => s.Id == sale.Id);
+            changed.date = new DateTime(2026, 3, 5, 10, 0, 0);
+            Assert.True(changed.Save());
+            Sale.replace(sale.Id);
+
+            Assert.Equal(new DateTime(2026, 3, 5, 10, 0, 0), Sale.get(sale.Id).date);
+        }
+
+        /// <summary>A payment for a sale, loaded by id and saved again, keeps its link and comment.</summary>
+        [Fact]
+        public void PaymentLoadedByIdKeepsItsLinkAndComment()
+        {
+            Payment payment = new Payment { paymentType = Payment.payment, paymentMethod = Payment.cash, entityLabel = Payment.saleEntity, entityGroupId = NewId(), amount = 5, comment = "Acompte", createdAt = DateTime.Now, updatedAt = DateTime.Now };
+            Assert.True(payment.Save());
+
+            Payment loaded = Payment.get(payment.Id);
+            Assert.Equal("Vente", loaded.EntityView);
+            Assert.True(loaded.Save());
+
+            Assert.Equal("sale", Column("payments", "entity", payment.Id));
+            Assert.Equal("Acompte", Column("payments", "comment", payment.Id));
+        }
+
+        [Fact]
+        public void PaymentWithBlankColumnsShowsDashes()
+        {
+            Payment payment = new Payment { createdAt = DateTime.Now, updatedAt = DateTime.Now };
+            Assert.True(payment.Save());
+
+            Payment listed = Payment.GetAll("`id` = '" + payment.Id + "'").Single();
+
+            Assert.Equal("-", listed.EntityView);
+            Assert.Equal("-", listed.PaymentTypeView);
+            Assert.Equal("-", listed.PaymentMethodView);
+        }
+
+        /// <summary>A mode from the cache keeps its code and payment code when saved.</summary>
+        [Fact]
+        public void CachedModeIsSavedWithItsCodes()
+        {
+            string id = NewId();
+            TestDatabase.Execute("INSERT INTO modes (id, name, code, payment_code, enabled) VALUES ('" + id + "', 'Ludothèque', 'ludo', 'jeux', 0)");
+            Mode.reset();
+
+            Assert.True(Mode.get(id).Save());
+
+            Assert.Equal("ludo", Column("modes", "code", id));
+            Assert.Equal("jeux", Column("modes", "payment_code", id));
+        }
+
         /// <summary>A 14-day loan started 10 days ago, extended by 7 days, ends 21 days after its start.</summary>
         [Fact]
         public void ExtendedLoanKeepsTheAddedCyclesAndItsNewEndDate()

@@ -82,8 +82,7 @@ namespace Mediatheque.Entity
 
 
         /// <summary>
-        /// The `delete` column is not read here, so agencies from lists always report delete as
-        /// false, even for rows loaded from the table as deleted.
+        /// Reads the `delete` column as the id constructor does.
         /// </summary>
         public static Agency LoadFromReader(SQLiteDataReader reader)
         {
@@ -95,6 +94,7 @@ namespace Mediatheque.Entity
 
             return new Agency
             {
+                delete = reader["delete"].ToString() == "1",
                 dateUpdate = date_update,
                 name = reader["name"].ToString(),
                 id = reader["id"].ToString(),
@@ -237,6 +237,11 @@ namespace Mediatheque.Entity
         // replace element in the list
         public static void replace(string id)
         {
+            if (all == null)
+            {
+                return;
+            }
+
             Agency el = all.Where(m => m.id == id).ElementAtOrDefault(0);
             if (el != null)
             {

@@ -161,8 +161,8 @@ namespace Mediatheque.Entity
                 // en-GB, matching the way getObjectData writes it.
                 purchasePrice = Double.Parse(reader["duration_price"].ToString(), CultureInfo.CreateSpecificCulture("en-GB"));
 
-                // Called before init has set this.id, so the query runs with a null id and returns
-                // no checks.
+                // The checks are queried by this.id, which init sets again below.
+                this.id = reader["id"].ToString();
                 List<LoaningCheck> loaningChecks = GetLoaningCheck();
 
                 // A date_update of 0001-01-01 01:01:01 marks a row that has never had a sync
@@ -939,11 +939,12 @@ namespace Mediatheque.Entity
             return ((other.Id == id) && other.copy.bareCode == copy.bareCode && other.tenant.Id == tenant.Id && other.startDate == startDate);
         }
         /// <summary>
-        /// Throws if copy, tenant, bar code or Id is null.
+        /// Built from the fields Equals always compares. Throws if copy, tenant, bar code or the
+        /// tenant's Id is null.
         /// </summary>
         public override int GetHashCode()
         {
-            return copy.bareCode.GetHashCode() + tenant.GetHashCode() + startDate.GetHashCode() + Id.GetHashCode();
+            return copy.bareCode.GetHashCode() + tenant.Id.GetHashCode() + startDate.GetHashCode();
         }
 
         /// <summary>
@@ -1051,16 +1052,15 @@ namespace Mediatheque.Entity
         }
 
         /// <summary>
-        /// The entry is removed through Equals, which compares id, bar code, tenant and start date,
-        /// all from a fresh load. If those fields changed, the old entry stays and both are listed.
+        /// The cached entry is removed, then a fresh load is cached in its place.
         /// </summary>
         public static void replace(string id)
         {
             Loaning loaning = all.Where(b => b.id == id).ElementAtOrDefault(0);
             if (loaning != null)
             {
-                loaning = new Loaning(id);
                 all.Remove(loaning);
+                loaning = new Loaning(id);
                 all.Add(loaning);
             }
         }

@@ -109,8 +109,7 @@ namespace Mediatheque.Entity
         }
 
         /// <summary>
-        /// Here code is filled from payment_code and paymentCode stays unset, unlike the
-        /// constructors.
+        /// Reads code and payment_code as the constructors do.
         /// </summary>
         public static Mode LoadFromReader(SQLiteDataReader reader)
         {
@@ -118,7 +117,8 @@ namespace Mediatheque.Entity
             {
                 id = reader["id"].ToString(),
                 name = reader["name"].ToString(),
-                code = reader["payment_code"].ToString(),
+                code = reader["code"].ToString(),
+                paymentCode = reader["payment_code"].ToString(),
                 enabled = reader["enabled"].ToString() == "1",
                 wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null
             };
@@ -175,6 +175,11 @@ namespace Mediatheque.Entity
         /// </summary>
         public static void replace(string id)
         {
+            if (all == null)
+            {
+                return;
+            }
+
             Mode obj = all.Where(m => m.id == id).ElementAtOrDefault(0);
             if (obj != null)
             {

@@ -234,6 +234,7 @@ namespace Mediatheque.Entity
         /// <summary>
         /// Rendre inutilisable un élément en metatageant la suppression
         /// Meta data de suppression :
+        ///     - `delete` = 1
         ///     - `deleted_by` = ID utilisateur connecté
         ///     - `date_update` = datetime now()
         /// </summary>
@@ -245,9 +246,8 @@ namespace Mediatheque.Entity
             if (id != "-1")
             {
                 SQLiteCommand SQLCmd = dbInstance.getSqlLiteCmd();
-                // Only deleted_by and date_update change; the `delete` column is not set here, so
-                // GetAll still returns this row.
-                SQLCmd.CommandText = "UPDATE " + TableName + " SET `deleted_by` = @deletedBy, `date_update` = '" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "' ";
+                // Sets the `delete` flag that GetAll filters on, with deleted_by and date_update.
+                SQLCmd.CommandText = "UPDATE " + TableName + " SET `delete` = 1, `deleted_by` = @deletedBy, `date_update` = '" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "' ";
                 SQLCmd.CommandText += " WHERE id = @id";
                 // A user must be connected, because the beneficiary id of the current session is
                 // read directly.

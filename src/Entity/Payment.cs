@@ -84,10 +84,9 @@ namespace Mediatheque.Entity
                     method = reader["payment_method"].ToString();
                 if (reader["entity_group_id"].ToString() != null && reader["entity_group_id"].ToString() != "")
                     entityGroupId = reader["entity_group_id"].ToString();
-                // This constructor reads the link label from "entity_label", while LoadFromReader
-                // and getObjectData use the "entity" column.
-                if (reader["entity_label"].ToString() != null && reader["entity_label"].ToString() != "")
-                    entityLabel = reader["entity_label"].ToString();
+                // The link label is the "entity" column, as in LoadFromReader and getObjectData.
+                if (reader["entity"].ToString() != null && reader["entity"].ToString() != "")
+                    entityLabel = reader["entity"].ToString();
                 // double.Parse and int.Parse use the current culture; text such as "12.5" parses
                 // differently under a culture with a comma decimal separator, and non-numeric text
                 // throws.
@@ -101,6 +100,8 @@ namespace Mediatheque.Entity
                     fiscalResidence = reader["cheque_fiscal_residence"].ToString();
                 if (reader["cheque_deposit_slip"].ToString() != null && reader["cheque_deposit_slip"].ToString() != "")
                     chequeDepositSlip = reader["cheque_deposit_slip"].ToString();
+                if (reader["comment"].ToString() != null && reader["comment"].ToString() != "")
+                    this.comment = reader["comment"].ToString();
                 if (reader["registered"].ToString() != null && reader["registered"].ToString() != "")
                     registered = int.Parse(reader["registered"].ToString());
                 // Convert.ToDateTime also uses the current culture, unlike LoadFromReader, which
@@ -407,7 +408,7 @@ namespace Mediatheque.Entity
             {
                 SQLiteCommand cmd = Entity.dbInstance.getSqlLiteCmd();
                 CurrentSession session = CurrentSession.getInstance();
-                cmd.CommandText = "UPDATE " + this.TableName + " SET `deleted_by` = @deletedBy, " +
+                cmd.CommandText = "UPDATE " + this.TableName + " SET `delete` = 1, `deleted_by` = @deletedBy, " +
                     "`date_update` = '" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "'";
                 cmd.CommandText += " WHERE id = @id";
                 cmd.Parameters.Add(new SQLiteParameter("@deletedBy", session.userConnected.beneficiary.Id));
@@ -481,9 +482,8 @@ namespace Mediatheque.Entity
         {
             get
             {
-                // ContainsKey throws on a null key, so a payment with no entity label throws here
-                // instead of showing "-".
-                if (!Payment.entitiesLabel.ContainsKey(this.entityLabel)) return "-";
+                // A payment with no entity label shows "-", as ContainsKey throws on a null key.
+                if (this.entityLabel == null || !Payment.entitiesLabel.ContainsKey(this.entityLabel)) return "-";
                 return Payment.entitiesLabel[this.entityLabel];
             }
         }
@@ -492,7 +492,7 @@ namespace Mediatheque.Entity
         {
             get
             {
-                if (!Payment.paymentTypes.ContainsKey(this.paymentType)) return "-";
+                if (this.paymentType == null || !Payment.paymentTypes.ContainsKey(this.paymentType)) return "-";
                 return Payment.paymentTypes[this.paymentType];
             }
         }
@@ -506,7 +506,7 @@ namespace Mediatheque.Entity
         {
             get
             {
-                if (!Payment.paymentMethods.ContainsKey(this.paymentMethod)) return "-";
+                if (this.paymentMethod == null || !Payment.paymentMethods.ContainsKey(this.paymentMethod)) return "-";
                 return Payment.paymentMethods[this.paymentMethod];
             }
         }

@@ -329,11 +329,16 @@ namespace Mediatheque.Entity
 
         /// <summary>
         /// Reloads one profile from the database into the cache; ids not already cached are
-        /// ignored. Remove relies on id equality to drop the old instance. Throws if the cache is
-        /// null.
+        /// ignored, as is every id while the cache is null. Remove relies on id equality to drop
+        /// the old instance.
         /// </summary>
         public static void replace(String id)
         {
+            if (all == null)
+            {
+                return;
+            }
+
             Profile p = all.Where(b => b.id == id).ElementAtOrDefault(0);
             if (p != null)
             {

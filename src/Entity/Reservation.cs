@@ -318,8 +318,8 @@ namespace Mediatheque.Entity
             if (benef == null && reader["beneficiary_id"].ToString() != null && reader["beneficiary_id"].ToString() != "") tmpBeneficiary = Beneficiairy.get(reader["beneficiary_id"].ToString());
             else tmpBeneficiary = benef;
             if (!reader.IsDBNull(reader.GetOrdinal("free_reason_id"))) tmpFreeLoaningReason = FreeLoaningReason.get(reader["free_reason_id"].ToString());
-            // Unlike the id constructor, the price here is parsed with the current culture.
-            tmpPrice = Double.Parse(reader["price"].ToString());
+            // Parsed with en-GB, as in the id constructor and as getObjectData writes it.
+            tmpPrice = Double.Parse(reader["price"].ToString(), CultureInfo.CreateSpecificCulture("en-GB"));
             if (reader["status"].ToString() != null && reader["status"].ToString() != "") tmpStatus = reader["status"].ToString();
             if (reader["group_id"].ToString() != null && reader["group_id"].ToString() != "") tmpGroupId = reader["group_id"].ToString();
             if (reader["deposit_check_amount"].ToString() != null && reader["deposit_check_amount"].ToString() != "") tmpDepositCheckAmount = double.Parse(reader["deposit_check_amount"].ToString());
@@ -750,14 +750,14 @@ namespace Mediatheque.Entity
                     "AND ((`reclaim_date` BETWEEN '" + reclaimDate.ToString("yyyy-MM-dd") +
                     "' AND '" + returnDate.ToString("yyyy-MM-dd") + "') OR " +
                     "(`return_date` BETWEEN '" + reclaimDate.ToString("yyyy-MM-dd") +
-                    "' AND '" + returnDate.ToString("yyyy-MM-dd") + "')) AND `created_at` < '" + createdAt.ToString("yyyy-MM-dd HH:mm:ss") + "' " +
-                    "AND `reference_id` = @referenceId", new Dictionary<string, object> { { "@id", Id }, { "@referenceId", reference.Id } }).Select(reservation => reservation.quantity).Sum();
+                    "' AND '" + returnDate.ToString("yyyy-MM-dd") + "') OR (@reclaimDate BETWEEN `reclaim_date` AND `return_date`)) AND `created_at` < '" + createdAt.ToString("yyyy-MM-dd HH:mm:ss") + "' " +
+                    "AND `reference_id` = @referenceId", new Dictionary<string, object> { { "@id", Id }, { "@referenceId", reference.Id }, { "@reclaimDate", reclaimDate.ToString("yyyy-MM-dd") } }).Select(reservation => reservation.quantity).Sum();
             }
         }
 
         /// <summary>
-        /// Queue position among waiting reservations for the same reference whose reclaim or return
-        /// date falls inside this one's window and that were created earlier. Each earlier group
+        /// Queue position among waiting reservations for the same reference whose window overlaps
+        /// this one's and that were created earlier. Each earlier group
         /// counts once, and the result starts at 1. Returns 0 when this is not waiting or starts
         /// before today.
         /// </summary>
@@ -773,8 +773,8 @@ namespace Mediatheque.Entity
                         "AND ((`reclaim_date` BETWEEN '" + reclaimDate.ToString("yyyy-MM-dd") +
                         "' AND '" + returnDate.ToString("yyyy-MM-dd") + "') OR " +
                         "(`return_date` BETWEEN '" + reclaimDate.ToString("yyyy-MM-dd") +
-                        "' AND '" + returnDate.ToString("yyyy-MM-dd") + "')) AND `created_at` < '" + createdAt.ToString("yyyy-MM-dd HH:mm:ss") + "' AND " +
-                        "`reference_id` = @referenceId", new Dictionary<string, object> { { "@id", Id }, { "@referenceId", reference.Id } })
+                        "' AND '" + returnDate.ToString("yyyy-MM-dd") + "') OR (@reclaimDate BETWEEN `reclaim_date` AND `return_date`)) AND `created_at` < '" + createdAt.ToString("yyyy-MM-dd HH:mm:ss") + "' AND " +
+                        "`reference_id` = @referenceId", new Dictionary<string, object> { { "@id", Id }, { "@referenceId", reference.Id }, { "@reclaimDate", reclaimDate.ToString("yyyy-MM-dd") } })
                     .Select(reservation => reservation.groupId).Distinct().Count() + 1;
                 }
 
@@ -826,7 +826,7 @@ namespace Mediatheque.Entity
                         
                         // Example: 3 free copies, 2 reserved ahead, quantity 1 gives priority.
                         // With 2 reserved ahead and quantity 4, it does not.
-                        if (references.Count >= referenceNumberReserved && references.Count >= quantity)
+                        if (references.Count >= referenceNumberReserved + quantity)
                             return true;
                     }
                 }

@@ -628,8 +628,8 @@ namespace Mediatheque.Entity
 
             if (sale != null)
             {
-                sale = new Sale(id);
                 all.Remove(sale);
+                sale = new Sale(id);
                 all.Add(sale);
             }
         }

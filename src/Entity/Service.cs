@@ -239,6 +239,11 @@ namespace Mediatheque.Entity
         // replace element in the list
         public static void replace(string id)
         {
+            if (all == null)
+            {
+                return;
+            }
+
             Service el = all.Where(m => m.id == id).ElementAtOrDefault(0);
             if (el != null)
             {

@@ -140,9 +140,8 @@ namespace Mediatheque.Entity
             re.Add("enabled", enabled ? "1" : "0");
             re.Add("delete", delete.ToString());
             re.Add("date_update", dateUpdateView);
-            // Unlike profile, beneficiary is read with no null check, so a user without one throws
-            // here.
-            re.Add("beneficiary_id", beneficiary.Id.ToString());
+            // Without a beneficiary, beneficiary_id is written as null.
+            re.Add("beneficiary_id", beneficiary != null ? beneficiary.Id : null);
             if (withWsFields)
             {
                 re.Add("profile_ws_id", profile != null ? profile.WsId : null);

@@ -487,8 +487,9 @@ CREATE TABLE IF NOT EXISTS `operations` (
 	PRIMARY KEY(`id`)
 );
 
--- Payment.GetAll filters on deleted_by IS NULL. entity_label is read by the Payment(id)
--- constructor, `entity` by the loader and getObjectData. registering_date is 'yyyy-MM-dd'.
+-- Payment.GetAll filters on deleted_by IS NULL. `entity` is read by the Payment(id)
+-- constructor and the loader and written by getObjectData; entity_label is read by none.
+-- registering_date is 'yyyy-MM-dd'.
 CREATE TABLE IF NOT EXISTS `payments` (
 	`id` TEXT NOT NULL,
 	`beneficiary_id` TEXT,
