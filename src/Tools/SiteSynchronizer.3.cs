@@ -45,11 +45,12 @@ namespace Mediatheque.Tools
                 {
                     MessageBox.Show(ex.Message);
                     ms.WriteTo(new MemoryStream());
+                    // A failed download leaves the stored image as it is.
+                    return;
                 }
 
 
-                // A failed download leaves the stream empty, so the image column is set to NULL.
-                // Any payload of 4 bytes or fewer is treated the same way.
+                // A payload of 4 bytes or fewer sets the image column to NULL.
                 if (ms != null && ms.Length > 4)
                 {
                     cmdImageUpdate.Parameters.Add(new SQLiteParameter("@image", ms.ToArray()));

@@ -45,14 +45,15 @@ namespace Mediatheque.Tools
                 
                 var SQLiteCMD = local.getSqlLiteCmd();
                               
-                Dictionary<string, List<dynamic>> datas = new Dictionary<string, List<dynamic>>();
-
-                Dictionary<dynamic, byte[]> files = new Dictionary<dynamic, byte[]>();
-                
                 var jsser = new JavaScriptSerializer();
 
                 foreach (Dictionary<Type, Dictionary<string, string[]>> dbToListTable in controller.Value)
                 {
+                    // Each group sends only its own rows and images.
+                    Dictionary<string, List<dynamic>> datas = new Dictionary<string, List<dynamic>>();
+
+                    Dictionary<dynamic, byte[]> files = new Dictionary<dynamic, byte[]>();
+
                     foreach(KeyValuePair<Type, Dictionary<string, string[]>> entityAndTables in dbToListTable)
                     {
                         try
@@ -154,9 +155,14 @@ namespace Mediatheque.Tools
                         }
                     }
                     
-                    // Sent once per group after all its entities, so datas and files build up
-                    // across groups and earlier tables are sent again.
+                    // Sent once per group after all its entities.
                     var resp = SendToMultiSite(controller.Key, datas);
+                    // A failed send stops the pass, so the caller keeps its last sync date and the
+                    // rows are sent again next time.
+                    if (resp == null)
+                    {
+                        throw new Exception("L'envoi des données au site a échoué.");
+                    }
 
                     //on check si l'envoi s'est bien passé
                     if (resp != null && resp.Content != "[]")
@@ -206,6 +212,12 @@ namespace Mediatheque.Tools
                         }
                     }                    
                 }
+            }
+            else
+            {
+                // A site that can't be reached stops the pass, so the caller keeps its last sync
+                // date and asks again for the same changes next time.
+                throw new Exception("Le site ne répond pas (" + response.StatusCode + ").");
             }
         }
     }

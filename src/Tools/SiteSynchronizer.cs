@@ -77,17 +77,22 @@ namespace Mediatheque.Tools
                 // "/app/x/files?environment_id=…".
                 var request = buildRequest(string.Format(getWSPostUrl(), controller + "/files"), Method.POST);
 
-                foreach (var item in files)
+                foreach (var item in files ?? new Dictionary<dynamic, byte[]>())
                 {
                     // Each key must expose WsId, which names both the form field and the file. For
                     // example, WsId 42 gives "image_42" and "image_42.jpg".
                     request.AddFile("image_" + item.Key.WsId, item.Value, "image_" + item.Key.WsId + ".jpg", "image/jpg");
                 }
                 
-                // With no files, no request is sent.
+                // With no files, no request is sent. A refused upload or a network failure is
+                // shown like an exception.
                 if (request.Files.Count > 0)
                 {
-                    client.Execute(request);
+                    IRestResponse response = client.Execute(request);
+                    if (!response.IsSuccessful)
+                    {
+                        throw new Exception(response.ErrorMessage ?? "L'envoi des images a échoué (" + (int)response.StatusCode + " " + response.StatusDescription + ").");
+                    }
                 }
                
             }
