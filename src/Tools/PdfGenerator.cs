@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Windows.Controls;
+using System.Collections;
 using Excel = Microsoft.Office.Interop.Excel;
 
 namespace Mediatheque.Tools
@@ -32,12 +32,12 @@ namespace Mediatheque.Tools
         /// <summary>
         /// The references of CopyList, under the header its grid shows.
         /// </summary>
-        public static void ToExcel(ItemCollection items)
+        public static void ToExcel(IEnumerable items)
         {
             ToExcel(new List<string> { "Nom", "Référence", "Type" }, items);
         }
 
-        public static void ToExcel(List<string> header, ItemCollection items, string mode = "")
+        public static void ToExcel(List<string> header, IEnumerable items, string mode = "")
         {
             Excel.Application excel = new Excel.Application();
             Excel.Workbook workbook = excel.Workbooks.Add();

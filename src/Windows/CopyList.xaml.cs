@@ -399,8 +399,9 @@ namespace Mediatheque.Windows {
             refreshAnimation.Visibility = Visibility.Visible;
             refreshAnimation.Spin = true;
             // Takes the grid's current items, so the export follows the active filters and name
-            // order.
-            await Task.Run(() => ToExcel(referencesDataGrid.Items));   
+            // order; they are copied here, on the UI thread that owns the grid.
+            var items = referencesDataGrid.Items.Cast<object>().ToList();
+            await Task.Run(() => ToExcel(items));   
             refreshAnimation.Visibility = Visibility.Hidden;
             refreshAnimation.Spin = false;
         }

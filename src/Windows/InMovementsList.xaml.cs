@@ -92,8 +92,8 @@ namespace Mediatheque.Windows
         }
 
         /// <summary>
-        /// ToExcel runs on a worker task; the header labels are read here on the UI thread first,
-        /// and the spinner is shown until the task ends.
+        /// ToExcel runs on a worker task; the header labels and the rows are read here on the UI
+        /// thread first, and the spinner is shown until the task ends.
         /// </summary>
         private async void ExportXLS(object sender, RoutedEventArgs e)
         {
@@ -108,7 +108,8 @@ namespace Mediatheque.Windows
                 header.Add(Convert.ToString(this.MovementsList.Columns[c].Header));
             }
 
-            System.Threading.Tasks.Task export = new System.Threading.Tasks.Task(() => { ToExcel(header, this.MovementsList.Items); });
+            List<object> items = this.MovementsList.Items.Cast<object>().ToList();
+            System.Threading.Tasks.Task export = new System.Threading.Tasks.Task(() => { ToExcel(header, items); });
             export.Start();
             await export;
 

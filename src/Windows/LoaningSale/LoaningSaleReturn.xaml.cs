@@ -170,8 +170,10 @@ namespace Mediatheque.Windows.LoaningSale
 
                 try
                 {
-                    var sqLiteTransaction = ConnectionSQLite.getDbInstance().getTransaction();
+                    // The wallet transaction is opened first, so an unreachable wallet database leaves
+                    // no local transaction open.
                     var mySqlTransaction = ConnectionSQL.getDbInstance("jallevia").getTransaction();
+                    var sqLiteTransaction = ConnectionSQLite.getDbInstance().getTransaction();
 
                     // Both transactions are opened even when only SQLite is written.
                     if (amount != 0)
@@ -328,21 +330,24 @@ namespace Mediatheque.Windows.LoaningSale
                 sale.updatedAt = DateTime.Now;
                 sale.updatedBy = session.userConnected.beneficiary;
 
-                // New data 
+                // New data; the quantity is put back when the return is not saved.
                 sale.quantity -= Int32.Parse(textBoxQuantity.Text);
 
                 try
                 {
-                    var sqLiteTransaction = ConnectionSQLite.getDbInstance().getTransaction();
+                    // The amount is read before the transaction opens, so an amount that is not a
+                    // number leaves no transaction open.
                     double _amount = Double.Parse(textBoxAmount.Text);
+                    var sqLiteTransaction = ConnectionSQLite.getDbInstance().getTransaction();
 
                     // A zero amount skips the wallet and only saves the sale. Any other amount is
                     // debited under "sale" as a refund to the buyer.
                     if (Double.Parse(textBoxAmount.Text) != 0)
                     {
+                        MySql.Data.MySqlClient.MySqlTransaction mySqlTransaction = null;
                         try
                         {
-                            var mySqlTransaction = ConnectionSQL.getDbInstance("jallevia").getTransaction();
+                            mySqlTransaction = ConnectionSQL.getDbInstance("jallevia").getTransaction();
                             long id = JalleviaSynchronizer.DebitCE(selectedBeneficiairy, _amount, "sale", mySqlTransaction);
                             JalleviaSynchronizer.DebitCEAccountingEntry(selectedBeneficiairy, _amount, sale, id, mySqlTransaction);
 
@@ -367,7 +372,14 @@ namespace Mediatheque.Windows.LoaningSale
                         }
                         catch
                         {
+                            sale.quantity += Int32.Parse(textBoxQuantity.Text);
                             MessageBox.Show("Une erreur est survenue lors du crédit du porte-monnaie.\nLe retour n'a pas pu être pris en compte.", "Information");
+                        }
+                        finally
+                        {
+                            // Disposing rolls back whichever transaction was not committed.
+                            sqLiteTransaction.Dispose();
+                            mySqlTransaction?.Dispose();
                         }
                     }
                     else
@@ -390,6 +402,7 @@ namespace Mediatheque.Windows.LoaningSale
                 }
                 catch
                 {
+                    sale.quantity += Int32.Parse(textBoxQuantity.Text);
                     MessageBox.Show("Une erreur est survenue.\nLe retour n'a pas pu être pris en compte.", "Information");
                 }
             }
@@ -665,6 +678,8 @@ namespace Mediatheque.Windows.LoaningSale
             {
                 if (((ComboBox)sender).SelectedItem is Loaning)
                 {
+                    // A penalty refused for another loan does not carry over to this one.
+                    resWindowPenal = resWindowPenal && ((ComboBox)sender).SelectedItem.Equals(loaning);
                     loaning = (Loaning)((ComboBox)sender).SelectedItem;
                     selectedBeneficiairy = loaning.tenant;
 
@@ -709,6 +724,7 @@ namespace Mediatheque.Windows.LoaningSale
             {
                 if (((ComboBox)sender).SelectedItem is Loaning)
                 {
+                    resWindowPenal = resWindowPenal && ((ComboBox)sender).SelectedItem.Equals(loaning);
                     loaning = (Loaning)((ComboBox)sender).SelectedItem;
                     sale = null;
                     selectedBeneficiairy = loaning.tenant;

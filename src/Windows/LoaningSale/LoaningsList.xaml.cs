@@ -562,11 +562,12 @@ namespace Mediatheque.Windows.LoaningSale
 			{
 				header.Add(Convert.ToString(LoaningList.Columns[i].Header));
 			}
-			// The export runs on a worker task so the spinner keeps turning; the grid Items
-			// collection is passed across threads as is.
+			// The export runs on a worker task so the spinner keeps turning; the grid's items are
+			// copied here first, on the UI thread that owns the grid.
+			List<object> items = LoaningList.Items.Cast<object>().ToList();
 			Task t = new Task(() =>
 			{
-				ToExcel(header, LoaningList.Items);
+				ToExcel(header, items);
 			});
 			t.Start();
 			await t;			

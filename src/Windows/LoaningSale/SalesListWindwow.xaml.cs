@@ -184,6 +184,8 @@ namespace Mediatheque.Windows.LoaningSale
                 // category and medium to the reference's own values, with both boxes locked.
                 refSelected = (Reference)((System.Windows.Controls.ComboBox)sender).SelectedItem;
                 comboBoxBarCode.ItemsSource = refSelected.copies.OrderBy(x => x.bareCode).ToList();
+                // A copy of another reference leaves the barcode list, and its filter with it.
+                if (!refSelected.copies.Contains(copySelected)) { copySelected = null; }
                 this.comboBoxCategory.IsEnabled = false;
                 // Setting SelectedValue on a disabled box does not fire its LostFocus handler, so
                 // categorySelect and mediumSelect are set here too.
@@ -196,9 +198,9 @@ namespace Mediatheque.Windows.LoaningSale
                 refSelected = null;
                 categorySelect = null;
                 mediumSelect = null;
+                copySelected = null;
                 // Clearing the reference puts back the full barcode list of sale copies and clears
-                // and unlocks the category and medium boxes. A copy that was already picked stays
-                // set until the barcode box loses focus.
+                // it, and clears and unlocks the category and medium boxes, with their filters.
                 this.comboBoxBarCode.ItemsSource = copies.OrderBy(x => x.bareCode).ToList();
                 this.comboBoxBarCode.SelectedIndex = -1;
                 this.comboBoxCategory.IsEnabled = true;
@@ -243,10 +245,11 @@ namespace Mediatheque.Windows.LoaningSale
                 header.Add((Convert.ToString(SaleList.Columns[i].Header)));
 
             }
-            // The grid's Items collection is handed to a background task. While the task runs,
-            // this handler yields and the spinner keeps turning, and once the export is done the
-            // spinner is hidden again.
-            await Task.Factory.StartNew(() => ToExcel(header, this.SaleList.Items));
+            // The grid's items are copied here, on the UI thread, and handed to a background task.
+            // While the task runs, this handler yields and the spinner keeps turning, and once the
+            // export is done the spinner is hidden again.
+            List<object> items = this.SaleList.Items.Cast<object>().ToList();
+            await Task.Factory.StartNew(() => ToExcel(header, items));
             refreshAnimation.Visibility = Visibility.Hidden;
             refreshAnimation.Spin = false;
         }

@@ -66,8 +66,8 @@ namespace Mediatheque.Windows.Menus
         {
             if (currentSession.isAuthorized("LOANING_SELL"))
             {
-                // Unlike the other buttons, this window is only created and never shown here. The
-                // list refresh runs straight away.
+                // Unlike the other windows, this one shows itself modally from its constructor, so
+                // the list refresh runs once it is closed.
                 LoaningSaleManager loaningSaleManager = new LoaningSaleManager();
                 refresh();
             }

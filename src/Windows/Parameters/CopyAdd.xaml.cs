@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
@@ -86,15 +87,16 @@ namespace Mediatheque.Windows.Parameters
             foreach (Tag tag in lTags)
             {
                 Label label = new Label();
-                // '/' is swapped for '_' because WPF rejects it in an element Name.
-                label.Name = "labelTag" + tag.name.Replace("/", "_");
+                // Any character other than a letter, a digit or '_', such as '/' or a space, is
+                // swapped for '_' because WPF rejects it in an element Name.
+                label.Name = "labelTag" + Regex.Replace(tag.name, @"[^\p{L}\p{Nd}_]", "_");
                 label.Content = tag.name;
                 label.Height = 30;
                 label.Width = 200;
                 label.Margin = new Thickness(10, 1, 0, 0);
 
                 TextBox textBox = new TextBox();
-                textBox.Name = "textBoxTag" + tag.name.Replace("/", "_");
+                textBox.Name = "textBoxTag" + Regex.Replace(tag.name, @"[^\p{L}\p{Nd}_]", "_");
                 textBox.IsReadOnly = true;
                 textBox.HorizontalAlignment = HorizontalAlignment.Left;
                 textBox.Height = 30;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
@@ -85,15 +86,16 @@ namespace Mediatheque.Windows.Parameters
             foreach (Tag tag in lTags)
             {
                 Label label = new Label();
-                // '/' is not allowed in a WPF Name.
-                label.Name = "labelTag" + tag.name.Replace("/", "_");
+                // Only letters, digits and '_' are allowed in a WPF Name; any other character, such
+                // as '/' or a space, is swapped for '_'.
+                label.Name = "labelTag" + Regex.Replace(tag.name, @"[^\p{L}\p{Nd}_]", "_");
                 label.Content = tag.name;
                 label.Height = 30;
                 label.Width = 200;
                 label.Margin = new Thickness(10, 1, 0, 0);
 
                 TextBox textBox = new TextBox();
-                textBox.Name = "textBoxTag" + tag.name.Replace("/", "_");
+                textBox.Name = "textBoxTag" + Regex.Replace(tag.name, @"[^\p{L}\p{Nd}_]", "_");
                 textBox.IsReadOnly = true;
                 textBox.HorizontalAlignment = HorizontalAlignment.Left;
                 textBox.Height = 30;
@@ -125,20 +127,17 @@ namespace Mediatheque.Windows.Parameters
             // The old barcode is kept to tell whether the user changed it.
             String oldBC = copy.bareCode;
 
-            // These fields change on the shared copy object before any check, so they stay changed
-            // even when the edit is rejected below.
-            copy.updatedAt = updatedDate;
-            copy.updatedBy = userUpdator;
-
             if (textBoxBareCode.Text == "") { MessageBox.Show("Le Code-barres est obligatoire.", "Erreur"); return; }
-            // The new barcode is written to the object before validation and stays there even if
-            // validation fails.
+            // The new barcode is written to the object for validation and the old one is put back
+            // if validation fails, so the shared copy object keeps only what is saved.
             this.copy.bareCode = textBoxBareCode.Text;
             String err = copy.IsValidated()[0];
             // Validation errors block the save only when the barcode was changed. An unchanged
             // barcode is saved whatever IsValidated returns.
-            if (err != "" && oldBC != this.copy.bareCode) { MessageBox.Show(err, "Erreur"); return; }
+            if (err != "" && oldBC != this.copy.bareCode) { this.copy.bareCode = oldBC; MessageBox.Show(err, "Erreur"); return; }
 
+            copy.updatedAt = updatedDate;
+            copy.updatedBy = userUpdator;
             this.copy.Save(null);
             // Copy.reset is called after every successful save.
             Copy.reset();

@@ -143,9 +143,10 @@ namespace Mediatheque.Windows.Parameters
                     // The local SQLite transaction is opened first and the accounting transaction
                     // second. The accounting side is committed before the local one.
                     var transaction = ConnectionSQLite.getDbInstance().getTransaction();
+                    MySql.Data.MySqlClient.MySqlTransaction transaction2 = null;
                     try
                     {
-                        var transaction2 = ConnectionSQL.getDbInstance("jallevia").getTransaction();
+                        transaction2 = ConnectionSQL.getDbInstance("jallevia").getTransaction();
 
                         // Kept in the public field so the caller can read the amount debited after
                         // the window closes.
@@ -167,6 +168,13 @@ namespace Mediatheque.Windows.Parameters
                     catch
                     {
                         MessageBox.Show("Une erreur est survenue lors du débit du porte-monnaie.\nLa prolongation n'a pas pu être prise en compte.", "Information");
+                    }
+                    finally
+                    {
+                        // Disposing rolls back whichever transaction was not committed, so neither
+                        // connection is left inside a transaction.
+                        transaction.Dispose();
+                        transaction2?.Dispose();
                     }
                 }
 

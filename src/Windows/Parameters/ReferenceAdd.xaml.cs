@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
@@ -56,13 +57,13 @@ namespace Mediatheque.Windows.Parameters
             foreach (Tag tag in lTag)
             {
                 Label label = new Label();
-                label.Name = "labelTag" + tag.name.Replace("/", "_");
+                label.Name = "labelTag" + Regex.Replace(tag.name, @"[^\p{L}\p{Nd}_]", "_");
                 label.Content = tag.name;
                 label.Height = 30;
                 label.Width = 200;
                 label.Margin = new Thickness(10,1,0,0);
                 TextBox textBox = new TextBox();
-                textBox.Name = "textBoxTag" + tag.name.Replace("/", "_");
+                textBox.Name = "textBoxTag" + Regex.Replace(tag.name, @"[^\p{L}\p{Nd}_]", "_");
                 textBox.HorizontalAlignment = HorizontalAlignment.Left;
                 textBox.Height = 30;
                 textBox.Width = 200;
@@ -371,11 +372,24 @@ namespace Mediatheque.Windows.Parameters
         private async void buttonSearch_Click(object sender, RoutedEventArgs e)
         {
             HttpClient client = new HttpClient();
-            var response = await client.GetAsync("http://lookup.example/search.php?code=" + this.textBoxCode.Text.Trim());
-            if (response.IsSuccessStatusCode)
+            JObject j = null;
+            // A failed request or a reply that is not a JSON object is reported and counts as a
+            // lookup that did not succeed.
+            try
             {
-                string responseString = await response.Content.ReadAsStringAsync();
-                JObject j = JObject.Parse(responseString);
+                var response = await client.GetAsync("http://lookup.example/search.php?code=" + this.textBoxCode.Text.Trim());
+                if (response.IsSuccessStatusCode)
+                {
+                    string responseString = await response.Content.ReadAsStringAsync();
+                    j = JObject.Parse(responseString);
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
+            if (j != null)
+            {
                 if (this.textBoxLabel.Text == "")
                 {
                     try
@@ -392,7 +406,8 @@ namespace Mediatheque.Windows.Parameters
                     }
                     catch { }
                 }
-                if (this.currentSession.media.enabled == true)
+                // With both modes enabled only the tag boxes of set "2" exist.
+                if (this.currentSession.media.enabled == true && this.currentSession.brico.enabled == false)
                 {
                     Tag tagEditor = new Tag(Mediatheque.Entity.Tag.publisherTagId);
                     // Tags are looked up by a new Tag built from the known Id, so this relies on

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
@@ -127,15 +128,16 @@ namespace Mediatheque.Windows.Parameters
             {
                 Label label = new Label();
                 label.Margin = new Thickness(10, 1, 0, 0);
-                // "/" is replaced because a WPF element Name must be a valid identifier, and
-                // setting a name containing "/" throws.
-                label.Name = "labelTag" + tag.name.Replace("/", "_");
+                // Any character other than a letter, a digit or "_", such as "/" or a space, is
+                // replaced because a WPF element Name must be a valid identifier, and setting a
+                // name containing one throws.
+                label.Name = "labelTag" + Regex.Replace(tag.name, @"[^\p{L}\p{Nd}_]", "_");
                 label.Content = tag.name;
                 label.Height = 30;
                 label.Width = 200;
 
                 TextBox textBox = new TextBox();
-                textBox.Name = "textBoxTag" + tag.name.Replace("/", "_");
+                textBox.Name = "textBoxTag" + Regex.Replace(tag.name, @"[^\p{L}\p{Nd}_]", "_");
                 textBox.HorizontalAlignment = HorizontalAlignment.Left;
                 textBox.Height = 30;
                 textBox.Width = 200;
@@ -231,6 +233,7 @@ namespace Mediatheque.Windows.Parameters
             /* l'image courante est stocké dans le memoryStream oldImage
              * avant de charger la nouvelle image
              */
+            oldImage = new MemoryStream();
             memoryStream.WriteTo(oldImage);
             // A fresh stream lets a cancelled dialog restore the previous picture from oldImage.
             memoryStream = new MemoryStream();
@@ -292,17 +295,29 @@ namespace Mediatheque.Windows.Parameters
             /***    Récupération du JSON   ***/
 
             HttpClient client = new HttpClient();
+            JObject json = null;
 
             // The code is trimmed before lookup. A non-success status leaves every field
-            // unchanged.
-            HttpResponseMessage response = await client.GetAsync("http://geocodes.example/search.php?code=" + textBoxCode.Text.Trim());
-
-            if (response.IsSuccessStatusCode)
+            // unchanged; a failed request or a reply that is not a JSON object is reported and
+            // leaves them unchanged too.
+            try
             {
-                String webContent = await response.Content.ReadAsStringAsync();
+                HttpResponseMessage response = await client.GetAsync("http://geocodes.example/search.php?code=" + textBoxCode.Text.Trim());
 
-                JObject json = JObject.Parse(webContent);
+                if (response.IsSuccessStatusCode)
+                {
+                    String webContent = await response.Content.ReadAsStringAsync();
 
+                    json = JObject.Parse(webContent);
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+            }
+
+            if (json != null)
+            {
                 /***   Alimentation des champs   ***/
 
                 if (textBoxLabel.Text == "")
@@ -318,7 +333,8 @@ namespace Mediatheque.Windows.Parameters
                     try { textBoxDescription.Text = json["description"].ToString(); } catch { }
                 }
 
-                if (currentSession.media.enabled)
+                // With both sections enabled only the brico tag boxes exist (see InitializeInterface).
+                if (currentSession.media.enabled && !currentSession.brico.enabled)
                 {
                     /***   Alimentation des champs supplémentaires pour la média   ***/
                     Tag tPub = new Tag(Entity.Tag.publisherTagId);
