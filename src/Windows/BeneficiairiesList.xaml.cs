@@ -193,7 +193,9 @@ namespace Mediatheque.Windows
 
             // ToExcel runs off the UI thread with the header gathered beforehand; the spinner
             // stays until the task ends.
-            System.Threading.Tasks.Task export = new System.Threading.Tasks.Task(() => { ToExcel(header, this.dataGrid.Items); });
+            // The grid's rows are copied here, on the UI thread that owns the grid.
+            List<object> items = this.dataGrid.Items.Cast<object>().ToList();
+            System.Threading.Tasks.Task export = new System.Threading.Tasks.Task(() => { ToExcel(header, items); });
             export.Start();
             await export;
 

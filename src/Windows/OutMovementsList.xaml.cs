@@ -103,7 +103,9 @@ namespace Mediatheque.Windows
                 header.Add(Convert.ToString(this.MovementsList.Columns[c].Header));
             }
 
-            System.Threading.Tasks.Task export = new System.Threading.Tasks.Task(() => { ToExcel(header, this.MovementsList.Items); });
+            // The grid's rows are copied here, on the UI thread that owns the grid.
+            List<object> items = this.MovementsList.Items.Cast<object>().ToList();
+            System.Threading.Tasks.Task export = new System.Threading.Tasks.Task(() => { ToExcel(header, items); });
             export.Start();
             await export;
 

@@ -155,7 +155,9 @@ namespace Mediatheque.Windows
 
             // The "most" tag tells ToExcel which list it is exporting; the other handler passes
             // "less".
-            Task task = new Task(() => { ToExcel(header, MostUsedReferencesList.Items, "most"); });
+            // The grid's rows are copied here, on the UI thread that owns the grid.
+            List<object> items = MostUsedReferencesList.Items.Cast<object>().ToList();
+            Task task = new Task(() => { ToExcel(header, items, "most"); });
             task.Start();
             await task;
             refreshAnimation.Visibility = Visibility.Hidden;
@@ -171,7 +173,9 @@ namespace Mediatheque.Windows
                 header.Add(Convert.ToString(LessUsedReferencesList.Columns[c].Header));
             }
 
-            Task task = new Task(() => { ToExcel(header, LessUsedReferencesList.Items, "less"); });
+            // The grid's rows are copied here, on the UI thread that owns the grid.
+            List<object> items = LessUsedReferencesList.Items.Cast<object>().ToList();
+            Task task = new Task(() => { ToExcel(header, items, "less"); });
             task.Start();
             await task;
             refreshAnimation.Visibility = Visibility.Hidden;

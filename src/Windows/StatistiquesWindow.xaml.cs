@@ -181,7 +181,9 @@ namespace Mediatheque.Windows
 
             // ToExcel runs on a pool thread so the spinner keeps turning. The await resumes on the
             // UI thread, where hiding it is allowed.
-            Task task = new Task(() => { ToExcel(header, BeneficiairyLoaningList.Items, "loanings"); });
+            // The grid's rows are copied here, on the UI thread that owns the grid.
+            List<object> items = BeneficiairyLoaningList.Items.Cast<object>().ToList();
+            Task task = new Task(() => { ToExcel(header, items, "loanings"); });
             task.Start();
             await task;
             refreshAnimation.Visibility = Visibility.Hidden;
