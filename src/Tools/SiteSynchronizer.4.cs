@@ -165,7 +165,7 @@ namespace Mediatheque.Tools
                     }
 
                     //on check si l'envoi s'est bien passé
-                    if (resp != null && resp.Content != "[]")
+                    if (resp.Content != "[]")
                     {
                         //On met à jour les id provenant du site
                         JObject json = JObject.Parse(resp.Content);
