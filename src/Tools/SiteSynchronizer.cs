@@ -5,10 +5,15 @@ using System.Windows;
 using Mediatheque.Entity;
 using Mediatheque.Entity.ConnectionSQL;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System.Data.SQLite;
 using RestSharp;
 
 namespace Mediatheque.Tools
 {
+    /// <summary>
+    /// Handle the data synchronization
+    /// </summary>
     partial class SiteSynchronizer
     {
         protected static ConnectionSQLite local;
