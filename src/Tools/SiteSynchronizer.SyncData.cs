@@ -73,24 +73,24 @@ namespace Mediatheque.Tools
                                 // on check qu'on a des changements venant du site
                                 if (importedTable != null)
                                 {
-                                    Dictionary<string, Dictionary<string, DateTime>> m1 = new Dictionary<string, Dictionary<string, DateTime>>();
+                                    Dictionary<string, Dictionary<string, DateTime>> importedIds = new Dictionary<string, Dictionary<string, DateTime>>();
                                     dynamic importedRows = JsonConvert.DeserializeObject(importedTable.ToString());
-                                    foreach (var m2 in importedRows)
+                                    foreach (var importedRow in importedRows)
                                     {
-                                        Guid id = m2.id;
+                                        Guid id = importedRow.id;
                                         // Site dates arrive as "dd/MM/yyyy HH:mm:ss" in the
                                         // invariant culture, e.g. "05/03/2024 14:07:09"; any other
                                         // format throws and the table is skipped. A duplicate id
                                         // in the payload also throws here.
-                                        m1.Add(id.ToString(), new Dictionary<string, DateTime>() { { "", DateTime.ParseExact(m2["date_update"].ToString(), "dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) } });
+                                        importedIds.Add(id.ToString(), new Dictionary<string, DateTime>() { { "", DateTime.ParseExact(importedRow["date_update"].ToString(), "dd/MM/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture) } });
                                     }
-                                    if (m1.Count > 0)
+                                    if (importedIds.Count > 0)
                                     {
                                         // For each site id, this gives the local keys to write
                                         // with their final modification date; every imported id
                                         // must be present in the result, or the lookup below
                                         // throws.
-                                        Dictionary<string, Dictionary<string, DateTime>> datesModifFinales = ExistsInLocal(tableName, last_update, m1);
+                                        Dictionary<string, Dictionary<string, DateTime>> datesModifFinales = ExistsInLocal(tableName, last_update, importedIds);
 
                                         //On parcours ce que nous disent le site
                                         foreach (var export in importedRows)
@@ -109,10 +109,10 @@ namespace Mediatheque.Tools
 
                                     // Local rows to send are those modified since the last sync or
                                     // never sent (no ws_id), minus the rows just received from the
-                                    // site (the keys of m1 are site ids, held locally in ws_id), so
+                                    // site (the keys of importedIds are site ids, held locally in ws_id), so
                                     // a row is not sent straight back.
                                     var reader = Mediatheque.Entity.Entity.GetAllSyncro(tableName, "(`date_update` >= '" + last_update.ToString("yyyy-MM-dd HH:mm:ss") + "' OR `ws_id` IS NULL) "
-                                        + (m1.Keys.Count > 0 ? " AND IFNULL(`ws_id`, '') NOT IN('" + string.Join("', '", m1.Keys) + "')" : "")
+                                        + (importedIds.Keys.Count > 0 ? " AND IFNULL(`ws_id`, '') NOT IN('" + string.Join("', '", importedIds.Keys) + "')" : "")
                                         );
 
                                     var constructor = entity.GetConstructor(new Type[] { typeof(string) });
