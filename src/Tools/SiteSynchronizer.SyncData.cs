@@ -60,7 +60,7 @@ namespace Mediatheque.Tools
                         {
                             Type entity = entityAndTables.Key;
                            
-                            MethodInfo setImportAttribMethod = entity.GetMethod("getObjectData");                           
+                            MethodInfo getObjectDataMethod = entity.GetMethod("getObjectData");                           
                             
                             
                             foreach (KeyValuePair<string, string[]> tableAndSyncFields in entityAndTables.Value)
@@ -125,7 +125,7 @@ namespace Mediatheque.Tools
                                         // string and a public getObjectData(bool) method;
                                         // otherwise this throws and the table is skipped.
                                         dynamic export = constructor.Invoke(new object[] { reader["id"] });
-                                        exports.Add(setImportAttribMethod.Invoke(export, new object[] { true }));
+                                        exports.Add(getObjectDataMethod.Invoke(export, new object[] { true }));
 
                                         if (entity == typeof(Reference))
                                         {
