@@ -54,11 +54,11 @@ namespace Mediatheque.Tools
             try
             {
                 
-                string digest = JsonConvert.SerializeObject(data);
+                string json = JsonConvert.SerializeObject(data);
                 
                 var request = buildRequest(string.Format(getWSPostUrl(), controller), Method.POST);
                 // The serialized JSON is sent as the raw request body.
-                request.AddParameter("application/json", digest, ParameterType.RequestBody);
+                request.AddParameter("application/json", json, ParameterType.RequestBody);
                 IRestResponse response = client.Execute(request);
                 // Only a 200 status counts as success. Any other status, or an exception, makes
                 // the caller get null.
