@@ -106,10 +106,10 @@ namespace Mediatheque.Tools
 
                             // The tablesName lookup takes priority over the default plural built
                             // by adding "s".
-                            string tableTow = (tablesName.ContainsKey(table) ? tablesName[table] : table + "s");
+                            string referencedTable = (tablesName.ContainsKey(table) ? tablesName[table] : table + "s");
 
                             // On récupère l'id local
-                            SQLiteDataReader reader = Entity.Entity.GetAllSyncro(tableTow, "`ws_id` = '" + item[column].ToString().Replace("'", "''") + "'");
+                            SQLiteDataReader reader = Entity.Entity.GetAllSyncro(referencedTable, "`ws_id` = '" + item[column].ToString().Replace("'", "''") + "'");
                             // When no local row has that ws_id, id stays null and the column is
                             // stored as NULL. When several rows match, the last one read wins.
                             string id = null;
@@ -206,10 +206,10 @@ namespace Mediatheque.Tools
                         if (table == "entity_group")
                             table = item["entity"].ToString();
 
-                        string tableTwo = (tablesName.ContainsKey(table) ? tablesName[table] : table + "s");
+                        string referencedTable = (tablesName.ContainsKey(table) ? tablesName[table] : table + "s");
 
                         // On récupère l'id local
-                        SQLiteDataReader reader = Entity.Entity.GetAllSyncro(tableTwo, "`ws_id` = '" + item[column].ToString().Replace("'", "''") + "'");
+                        SQLiteDataReader reader = Entity.Entity.GetAllSyncro(referencedTable, "`ws_id` = '" + item[column].ToString().Replace("'", "''") + "'");
                         // With no match the column stays NULL. With several matches the last row
                         // read wins.
                         string id = null;
