@@ -65,9 +65,9 @@ namespace Mediatheque.Tools
 
                         // When the keys landed in another control, that control is emptied and the
                         // code moves to the target box.
-                        if (sender is ComboBox && Combo != null && (ComboBox)sender != Combo)
+                        if (sender is ComboBox && Combo != null && sender != Combo)
                         { ((ComboBox)sender).Text = ""; Combo.Text = ScanValue; }
-                        else if (sender is TextBox && Textbox != null && (TextBox)sender != Textbox)
+                        else if (sender is TextBox && Textbox != null && sender != Textbox)
                         { ((TextBox)sender).Text = ""; Textbox.Text = ScanValue; }
                         else if (sender is TextBox && Combo != null) { ((TextBox)sender).Text = ""; Combo.Text = ScanValue; }
                         else if (sender is Window && Combo != null) { Combo.Text = ScanValue; }
