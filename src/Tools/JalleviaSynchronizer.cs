@@ -408,7 +408,7 @@ namespace Mediatheque.Tools
             string synchronizationDate = session.dateUpdate.value;
             // Holds the local jallevia_id values of users, used to choose between UPDATE and
             // INSERT.
-            List<long> listIdBenef = new List<long>();
+            List<long> listIdUser = new List<long>();
             // Maps central profile ids to local profile GUIDs. Local rows sharing a jallevia_id
             // (the seeded ones carry 0) keep the last one read.
             Dictionary<long, string> listIdProfile = new Dictionary<long, string>();
@@ -417,12 +417,12 @@ namespace Mediatheque.Tools
             // creating condition to actualize records in this table
             bool isFirstUpdate = false;
 
-            string beneficiairyJalleviaAccessCondition = "user.dateupdate > @dateUpdate And user.iscmsuser = 0 and user.idrefprofil is not null"; 
+            string userJalleviaAccessCondition = "user.dateupdate > @dateUpdate And user.iscmsuser = 0 and user.idrefprofil is not null"; 
 
             string from = "user";
 
             // execute request to know what is the maximum user to update
-            string requestForMax = "SELECT count(*) FROM " + from + " WHERE " + beneficiairyJalleviaAccessCondition;
+            string requestForMax = "SELECT count(*) FROM " + from + " WHERE " + userJalleviaAccessCondition;
 
             MySqlCommand maxCmd = sql_dbInstance.getSqlCmd(requestForMax);
             maxCmd.Parameters.Add(new MySqlParameter("@dateUpdate", synchronizationDate));
@@ -439,7 +439,7 @@ namespace Mediatheque.Tools
 
             while (sqliteReader.Read())
             {
-                listIdBenef.Add((long)sqliteReader["jallevia_id"]);
+                listIdUser.Add((long)sqliteReader["jallevia_id"]);
             }
             sqliteReader.Close();
 
@@ -466,7 +466,7 @@ namespace Mediatheque.Tools
             sqliteReader.Close();
 
 
-            mySqlReader = LoadJallevia(from, columns, beneficiairyJalleviaAccessCondition, new MySqlParameter("@dateUpdate", synchronizationDate));
+            mySqlReader = LoadJallevia(from, columns, userJalleviaAccessCondition, new MySqlParameter("@dateUpdate", synchronizationDate));
             sqlCmd = sqlite_dbConnection.getSqlLiteCmd();
 
             while (mySqlReader.Read())
@@ -478,7 +478,7 @@ namespace Mediatheque.Tools
                 // runs first); a person who is no local beneficiairy leaves beneficiary_id NULL.
                 string beneficiary_id;
                 listIdBeneficiairy.TryGetValue(long.Parse(mySqlReader["idperson"].ToString()), out beneficiary_id);
-                if (listIdBenef.IndexOf((int)mySqlReader["iduser"]) != -1)
+                if (listIdUser.IndexOf((int)mySqlReader["iduser"]) != -1)
                 {
                     // If an insert batch is still pending (more than the bare header), it is
                     // executed before the command is reused for an update, the same as in
@@ -594,12 +594,12 @@ namespace Mediatheque.Tools
             // creating condition to actualize records in this table
             bool isFirstUpdate = false;
 
-            string beneficiairyJalleviaAccessCondition = "dateupdate > @dateUpdate";
+            string profileJalleviaAccessCondition = "dateupdate > @dateUpdate";
 
             string from = "ref_profil";
 
             // execute request to know what is the maximum user to update
-            string requestForMax = "SELECT count(*) FROM " + from + " WHERE " + beneficiairyJalleviaAccessCondition;
+            string requestForMax = "SELECT count(*) FROM " + from + " WHERE " + profileJalleviaAccessCondition;
 
             MySqlCommand maxCmd = sql_dbInstance.getSqlCmd(requestForMax);
             maxCmd.Parameters.Add(new MySqlParameter("@dateUpdate", synchronizationDate));
@@ -621,7 +621,7 @@ namespace Mediatheque.Tools
             sqliteReader.Close();
 
 
-            mySqlReader = LoadJallevia(from, columns, beneficiairyJalleviaAccessCondition, new MySqlParameter("@dateUpdate", synchronizationDate));
+            mySqlReader = LoadJallevia(from, columns, profileJalleviaAccessCondition, new MySqlParameter("@dateUpdate", synchronizationDate));
             sqlCmd = sqlite_dbConnection.getSqlLiteCmd();
 
             while (mySqlReader.Read())
