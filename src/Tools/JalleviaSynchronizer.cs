@@ -183,7 +183,7 @@ namespace Mediatheque.Tools
             List<long> listIdBenef = new List<long>();
 
             // creating condition to actualize records in this table
-            bool isFirstUpdate = false;
+            bool lastWasUpdate = false;
 
             // Only people with a non-empty first and last name, a type, and a contract that has
             // started (or has no start date) are synchronised.
@@ -260,7 +260,7 @@ namespace Mediatheque.Tools
                     // first, with its trailing comma removed, so those rows are not lost when the
                     // command is replaced. A batch just flushed holds only the bare INSERT header
                     // and is not run.
-                    if (!isFirstUpdate)
+                    if (!lastWasUpdate)
                     {
                         if (current != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
                         {
@@ -299,19 +299,19 @@ namespace Mediatheque.Tools
 
                     // Marks that the last row handled was an update, so the next new row starts a
                     // fresh INSERT statement.
-                    isFirstUpdate = true;
+                    lastWasUpdate = true;
                     sqlCmd.ExecuteNonQuery();
                     sqlCmd = sqlite_dbConnection.getSqlLiteCmd();
                 }
                 else
                 {
-                    if (isFirstUpdate || current == 0)
+                    if (lastWasUpdate || current == 0)
                     {
                         // A new multi-row INSERT starts after an update or on the very first row.
                         // Otherwise the row is appended to the statement already open.
                         sqlCmd.CommandText = "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ";
                     }
-                    isFirstUpdate = false;
+                    lastWasUpdate = false;
                     // Each placeholder is prefixed with the running counter so that names stay
                     // unique inside one multi-row statement. For example, with current = 7 this
                     // appends "(@7id,@7jallevia_id,@7firstname,...),".
@@ -352,7 +352,7 @@ namespace Mediatheque.Tools
             // Runs a last partial batch only when rows were read, the final row was an insert,
             // and the command holds more than the bare INSERT header (a batch just flushed at a
             // multiple of 50 holds only the header). An empty header would be invalid SQL.
-            if (!isFirstUpdate && current != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
+            if (!lastWasUpdate && current != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
             {
                 sqlCmd.CommandText = sqlCmd.CommandText.Substring(0, sqlCmd.CommandText.Length - 1);
                 sqlCmd.ExecuteNonQuery();
@@ -415,7 +415,7 @@ namespace Mediatheque.Tools
             Dictionary<long, string> listIdBeneficiairy = new Dictionary<long, string>();
 
             // creating condition to actualize records in this table
-            bool isFirstUpdate = false;
+            bool lastWasUpdate = false;
 
             string userJalleviaAccessCondition = "user.dateupdate > @dateUpdate And user.iscmsuser = 0 and user.idrefprofil is not null"; 
 
@@ -483,7 +483,7 @@ namespace Mediatheque.Tools
                     // If an insert batch is still pending (more than the bare header), it is
                     // executed before the command is reused for an update, the same as in
                     // SyncBeneficiairies.
-                    if (!isFirstUpdate)
+                    if (!lastWasUpdate)
                     {
                         if (current != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
                         {
@@ -509,17 +509,17 @@ namespace Mediatheque.Tools
                     sqlCmd.Parameters.Add(new SQLiteParameter("@enabled", mySqlReader["enabled"]));
                     sqlCmd.Parameters.Add(new SQLiteParameter("@jallevia_id", mySqlReader["iduser"]));
 
-                    isFirstUpdate = true;
+                    lastWasUpdate = true;
                     sqlCmd.ExecuteNonQuery();
                     sqlCmd = sqlite_dbConnection.getSqlLiteCmd();
                 }
                 else
                 {
-                    if (isFirstUpdate || current == 0)
+                    if (lastWasUpdate || current == 0)
                     {
                         sqlCmd.CommandText = "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ";
                     }
-                    isFirstUpdate = false;
+                    lastWasUpdate = false;
                     // Placeholder names carry the counter prefix so they stay unique within the
                     // batch. For example, current = 3 gives "@3id,@3jallevia_id,...".
                     sqlCmd.CommandText += "(@" + current + "id,@" + current + String.Join(",@" + current, parameters) + "),";
@@ -548,7 +548,7 @@ namespace Mediatheque.Tools
 
             // Final partial batch, sent only if rows were read, it holds at least one row and the
             // last row was not an update.
-            if (!isFirstUpdate && current != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
+            if (!lastWasUpdate && current != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
             {
                 sqlCmd.CommandText = sqlCmd.CommandText.Substring(0, sqlCmd.CommandText.Length - 1);
                 sqlCmd.ExecuteNonQuery();
@@ -592,7 +592,7 @@ namespace Mediatheque.Tools
             List<long> listIdProfile = new List<long>();
 
             // creating condition to actualize records in this table
-            bool isFirstUpdate = false;
+            bool lastWasUpdate = false;
 
             string profileJalleviaAccessCondition = "dateupdate > @dateUpdate";
 
@@ -632,7 +632,7 @@ namespace Mediatheque.Tools
                 {
                     // An open insert batch (more than the bare header) is executed before the
                     // command is reused for an update.
-                    if (!isFirstUpdate)
+                    if (!lastWasUpdate)
                     {
                         if (current != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
                         {
@@ -652,17 +652,17 @@ namespace Mediatheque.Tools
                     sqlCmd.Parameters.Add(new SQLiteParameter("@enabled", mySqlReader["enabled"]));
                     sqlCmd.Parameters.Add(new SQLiteParameter("@jallevia_id", mySqlReader["idrefprofil"]));
 
-                    isFirstUpdate = true;
+                    lastWasUpdate = true;
                     sqlCmd.ExecuteNonQuery();
                     sqlCmd = sqlite_dbConnection.getSqlLiteCmd();
                 }
                 else
                 {
-                    if (isFirstUpdate || current == 0)
+                    if (lastWasUpdate || current == 0)
                     {
                         sqlCmd.CommandText = "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ";
                     }
-                    isFirstUpdate = false;
+                    lastWasUpdate = false;
                     // The counter prefix keeps each row's placeholders unique inside the multi-row
                     // INSERT.
                     sqlCmd.CommandText += "(@" + current + "id,@" + current + String.Join(",@" + current, parameters) + "),";
@@ -687,7 +687,7 @@ namespace Mediatheque.Tools
 
             // Sends the remaining rows, if rows were read, unless the command holds only the
             // bare INSERT header.
-            if (!isFirstUpdate && current != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
+            if (!lastWasUpdate && current != 0 && sqlCmd.CommandText != "INSERT INTO " + Table + " (id," + String.Join(",", parameters) + ") VALUES ")
             {
                 sqlCmd.CommandText = sqlCmd.CommandText.Substring(0, sqlCmd.CommandText.Length - 1);
                 sqlCmd.ExecuteNonQuery();
