@@ -181,7 +181,7 @@ namespace Mediatheque.Tools
                                     {
                                         // The minimal date with no sync fields makes the site's
                                         // response record only its new ids locally.
-                                        SendToLocal(champ, new string[] { }, tableAndSyncFields.Key, new DateTime(1, 1, 1, 0, 0, 0));
+                                        SendToLocal(champ, new string[] { }, tableAndSyncFields.Key, DateTime.MinValue);
 
                                         foreach (KeyValuePair<dynamic, byte[]> file in files)
                                         {
