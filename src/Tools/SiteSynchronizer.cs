@@ -5,10 +5,15 @@ using System.Windows;
 using Mediatheque.Entity;
 using Mediatheque.Entity.ConnectionSQL;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using System.Data.SQLite;
 using RestSharp;
 
 namespace Mediatheque.Tools
 {
+    /// <summary>
+    /// Handle the data synchronization
+    /// </summary>
     partial class SiteSynchronizer
     {
         protected static ConnectionSQLite local;
@@ -49,11 +54,11 @@ namespace Mediatheque.Tools
             try
             {
                 
-                string digest = JsonConvert.SerializeObject(data);
+                string json = JsonConvert.SerializeObject(data);
                 
                 var request = buildRequest(string.Format(getWSPostUrl(), controller), Method.POST);
                 // The serialized JSON is sent as the raw request body.
-                request.AddParameter("application/json", digest, ParameterType.RequestBody);
+                request.AddParameter("application/json", json, ParameterType.RequestBody);
                 IRestResponse response = client.Execute(request);
                 // Only a 200 status counts as success. Any other status, or an exception, makes
                 // the caller get null.
