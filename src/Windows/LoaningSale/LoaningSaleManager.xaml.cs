@@ -625,7 +625,7 @@ namespace Mediatheque.Windows.LoaningSale
             TextBox textBox = (TextBox)spinner.Content;
             int numberDuration = string.IsNullOrEmpty(textBox.Text) ? 0 : Convert.ToInt32(textBox.Text);
 
-            Loaning loaning = ((FrameworkElement)spinner).DataContext as Loaning;
+            Loaning loaning = spinner.DataContext as Loaning;
 
             // Free loans extend without any wallet check or price change. Reason Id "0" means the
             // loan is not free.
@@ -639,24 +639,24 @@ namespace Mediatheque.Windows.LoaningSale
                 {
                     // An extra cycle is allowed only when the wallet stays strictly above zero
                     // after paying for it. Exactly zero is refused.
-                    if (Math.Round(walletBefore - walletLoaningOrSale - ((Loaning)((FrameworkElement)(ButtonSpinner)sender).DataContext).copy.reference.price, 2) > 0)
+                    if (Math.Round(walletBefore - walletLoaningOrSale - ((Loaning)((ButtonSpinner)sender).DataContext).copy.reference.price, 2) > 0)
                     {
                         numberDuration++;
-                        walletLoaningOrSale += Math.Round(((Loaning)((FrameworkElement)(ButtonSpinner)sender).DataContext).copy.reference.price, 2);
+                        walletLoaningOrSale += Math.Round(((Loaning)((ButtonSpinner)sender).DataContext).copy.reference.price, 2);
                     }
                 }   
                 else if (numberDuration > 1)
                 {
                     numberDuration--;
-                    walletLoaningOrSale -= Math.Round(((Loaning)((FrameworkElement)(ButtonSpinner)sender).DataContext).copy.reference.price, 2);
+                    walletLoaningOrSale -= Math.Round(((Loaning)((ButtonSpinner)sender).DataContext).copy.reference.price, 2);
                 }
 
                 walletAfterValue.Content = Math.Round(walletBefore - walletLoaningOrSale, 2).ToString("C");
                 copyPriceValue.Content = walletLoaningOrSale.ToString("C");
             }   
 
-            ((Loaning)((FrameworkElement)(ButtonSpinner)sender).DataContext).durationNumber = numberDuration;
-            ((Loaning)((FrameworkElement)(ButtonSpinner)sender).DataContext).endDate = Loaning.ComputeLoaningEndDate(loaning.copy, numberDuration);
+            ((Loaning)((ButtonSpinner)sender).DataContext).durationNumber = numberDuration;
+            ((Loaning)((ButtonSpinner)sender).DataContext).endDate = Loaning.ComputeLoaningEndDate(loaning.copy, numberDuration);
 
             BeneficiairyLoanings.Items.Refresh();
 

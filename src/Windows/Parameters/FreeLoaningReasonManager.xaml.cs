@@ -80,7 +80,7 @@ namespace Mediatheque.Windows.Parameters
 
             // Each assignment replaces the last one, so the loop leaves the final (alphabetically
             // last) item selected; on an empty list nothing is selected.
-            foreach (FreeLoaningReason freeLoaningReason in (System.Collections.IEnumerable)this.dataGrid.ItemsSource)
+            foreach (FreeLoaningReason freeLoaningReason in this.dataGrid.ItemsSource)
             {
                 this.dataGrid.SelectedValue = freeLoaningReason;
             }

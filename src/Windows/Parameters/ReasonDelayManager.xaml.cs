@@ -78,7 +78,7 @@ namespace Mediatheque.Windows.Parameters
 
             // Only the last item of the sorted list remains selected after the loop; an empty list
             // selects nothing.
-            foreach (ReasonDelay reasonDelay in (System.Collections.IEnumerable)this.dataGrid.ItemsSource)
+            foreach (ReasonDelay reasonDelay in this.dataGrid.ItemsSource)
             {
                 this.dataGrid.SelectedValue = reasonDelay;
             }
