@@ -196,11 +196,8 @@ namespace Mediatheque.Windows.LoaningSale
                 beneficiairyLoanings = currentBeneficiairy.GetLoanings("AND return_date = '0001-01-01'");
                 beneficiairySales = currentBeneficiairy.GetSales();
 
-                var actualLoanings = beneficiairyLoanings;
-                var actualSales = beneficiairySales;
-
-                BeneficiairyLoanings.ItemsSource = actualLoanings;
-                BeneficiairySales.ItemsSource = actualSales;
+                BeneficiairyLoanings.ItemsSource = beneficiairyLoanings;
+                BeneficiairySales.ItemsSource = beneficiairySales;
 
                 // A loan counts as late in this warning only a full day after its end date. For
                 // example, an end date of the 10th shows as late from the 11th onward.

@@ -81,13 +81,13 @@ namespace Mediatheque.Windows.Parameters
                 }
                 catch
                 {
-                    var result = MessageBox.Show("Le numéro de chèque n'est pas correcte.", "Erreur");
+                    MessageBox.Show("Le numéro de chèque n'est pas correcte.", "Erreur");
                     return;
                 }
                 // A number of 0 is refused because 0 is the value stored for "no cheque".
                 if (this.beneficiairy.checkNumber == 0)
                 {
-                    var result = MessageBox.Show("Le numéro de chèque est obligatoire.", "Erreur");
+                    MessageBox.Show("Le numéro de chèque est obligatoire.", "Erreur");
                     return;
                 }
             }
@@ -104,7 +104,7 @@ namespace Mediatheque.Windows.Parameters
             // Lets the caller know a save happened after the dialog closes.
             this.statut = true;
 
-            var result2 = MessageBox.Show("Bénéficiaire modifié", "Information");
+            MessageBox.Show("Bénéficiaire modifié", "Information");
             this.Close();
         }
 
