@@ -351,10 +351,8 @@ namespace Mediatheque.Windows.LoaningSale
         {
             if (CanAddCopy())
             {
-                // This local flag shadows the loaningCheck field (the deposit cheque). It only
-                // records whether the sale or loan row was saved. The field is still reached
-                // through this.loaningCheck below.
-                bool loaningCheck = false;
+                // Records whether the sale or loan row was saved.
+                bool saved = false;
 
                 // SQLite
                 SQLiteTransaction transactionSQLite = connection.getTransaction();
@@ -398,7 +396,7 @@ namespace Mediatheque.Windows.LoaningSale
                         sale.copy.Status = Status.get("4");
                         if (sale.Save(transactionSQLite))
                         {
-                            loaningCheck = true;
+                            saved = true;
                             beneficiairySales.Add(sale);
                             BeneficiairySales.ItemsSource = beneficiairySales.ToList();
                             BeneficiairySales.Items.Refresh();
@@ -460,7 +458,7 @@ namespace Mediatheque.Windows.LoaningSale
                         loaning.copy.Status = Status.get("2");
                         if (loaning.Save(transactionSQLite))
                         {
-                            loaningCheck = true;
+                            saved = true;
                             beneficiairyLoanings.Add(loaning);
                             BeneficiairyLoanings.ItemsSource = beneficiairyLoanings.ToList();
                             BeneficiairyLoanings.Items.Refresh();
@@ -479,7 +477,7 @@ namespace Mediatheque.Windows.LoaningSale
                 // rethrown so that the outer catch rolls back SQLite.
                 try
                 {
-                    if (loaningCheck)
+                    if (saved)
                     {
                         // Si le prix total n'est pas nul
                         if (totalPriceValue != 0)
