@@ -143,10 +143,10 @@ namespace Mediatheque.Windows.Parameters
                     // The local SQLite transaction is opened first and the accounting transaction
                     // second. The accounting side is committed before the local one.
                     var transaction = ConnectionSQLite.getDbInstance().getTransaction();
-                    MySql.Data.MySqlClient.MySqlTransaction transaction2 = null;
+                    MySql.Data.MySqlClient.MySqlTransaction mySqlTransaction = null;
                     try
                     {
-                        transaction2 = ConnectionSQL.getDbInstance("jallevia").getTransaction();
+                        mySqlTransaction = ConnectionSQL.getDbInstance("jallevia").getTransaction();
 
                         // Kept in the public field so the caller can read the amount debited after
                         // the window closes.
@@ -154,12 +154,12 @@ namespace Mediatheque.Windows.Parameters
 
                         // The entry Id returned by the first call links the accounting entry
                         // written by the second call.
-                        long accountingEntry_id = JalleviaSynchronizer.CreditCE(loaning.tenant, amount, "loan", transaction2);
-                        JalleviaSynchronizer.CreditCEAccountingEntry(loaning.tenant, amount, loaning, accountingEntry_id, transaction2);
+                        long accountingEntry_id = JalleviaSynchronizer.CreditCE(loaning.tenant, amount, "loan", mySqlTransaction);
+                        JalleviaSynchronizer.CreditCEAccountingEntry(loaning.tenant, amount, loaning, accountingEntry_id, mySqlTransaction);
 
                         loaning.Save(transaction);
 
-                        transaction2.Commit();
+                        mySqlTransaction.Commit();
 
                         transaction.Commit();
 
@@ -174,7 +174,7 @@ namespace Mediatheque.Windows.Parameters
                         // Disposing rolls back whichever transaction was not committed, so neither
                         // connection is left inside a transaction.
                         transaction.Dispose();
-                        transaction2?.Dispose();
+                        mySqlTransaction?.Dispose();
                     }
                 }
 
