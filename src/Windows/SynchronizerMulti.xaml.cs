@@ -77,11 +77,11 @@ namespace Mediatheque.Windows
                         // ends at "Étape 3 / 3".
                         text = "Synchronisation des données multi-poste. Étape " + step++ + " / " + nbTotalStep + ". ";
                     }
-                    Parameter defaultValue = new Parameter("last_date_update", true);
+                    Parameter lastDateUpdate = new Parameter("last_date_update", true);
                     // The last update date is saved only when every controller has synced without
                     // throwing.
-                    defaultValue.value = (syncBeginDate).ToString("yyyy-MM-dd HH:mm:ss");
-                    defaultValue.Save(null);
+                    lastDateUpdate.value = (syncBeginDate).ToString("yyyy-MM-dd HH:mm:ss");
+                    lastDateUpdate.Save(null);
                 }
                 catch
                 {
