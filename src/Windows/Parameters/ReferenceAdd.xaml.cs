@@ -328,7 +328,7 @@ namespace Mediatheque.Windows.Parameters
             // the duplicate check in textBoxCopyBareCode_ListFocus uses to skip the copy itself.
             // Two rows added within the same second share an Id and are then not compared with
             // each other.
-            Int64 ticks = (Int64)((DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds);
+            Int64 seconds = (Int64)((DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0)).TotalSeconds);
             Copy copy = new Copy()
             {
                 bareCode = bareCode,
@@ -338,7 +338,7 @@ namespace Mediatheque.Windows.Parameters
                 updatedAt = updatedAtCopy,
                 Status = statusCopy,
                 site = siteCopy,
-                Id = (-ticks).ToString()
+                Id = (-seconds).ToString()
             };
             TextBox newTextBox = new TextBox();
             newTextBox.Width = 150;
@@ -372,7 +372,7 @@ namespace Mediatheque.Windows.Parameters
         private async void buttonSearch_Click(object sender, RoutedEventArgs e)
         {
             HttpClient client = new HttpClient();
-            JObject j = null;
+            JObject json = null;
             // A failed request or a reply that is not a JSON object is reported and counts as a
             // lookup that did not succeed.
             try
@@ -381,20 +381,20 @@ namespace Mediatheque.Windows.Parameters
                 if (response.IsSuccessStatusCode)
                 {
                     string responseString = await response.Content.ReadAsStringAsync();
-                    j = JObject.Parse(responseString);
+                    json = JObject.Parse(responseString);
                 }
             }
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message);
             }
-            if (j != null)
+            if (json != null)
             {
                 if (this.textBoxLabel.Text == "")
                 {
                     try
                     {
-                        this.textBoxLabel.Text = j["title"].ToString();
+                        this.textBoxLabel.Text = json["title"].ToString();
                     }
                     catch { }
                 }
@@ -402,7 +402,7 @@ namespace Mediatheque.Windows.Parameters
                 {
                     try
                     {
-                        this.textBoxDescription.Text = j["description"].ToString();
+                        this.textBoxDescription.Text = json["description"].ToString();
                     }
                     catch { }
                 }
@@ -417,7 +417,7 @@ namespace Mediatheque.Windows.Parameters
                     {
                         try
                         {
-                            this.lTextBoxTags[tagEditor].Text = j["publisher"].ToString();
+                            this.lTextBoxTags[tagEditor].Text = json["publisher"].ToString();
                         }
                         catch { }
                     }
@@ -426,7 +426,7 @@ namespace Mediatheque.Windows.Parameters
                     {
                         try
                         {
-                            this.lTextBoxTags[tagAuthor].Text = j["author"].ToString();
+                            this.lTextBoxTags[tagAuthor].Text = json["author"].ToString();
                         }
                         catch { }
                     }
@@ -437,8 +437,8 @@ namespace Mediatheque.Windows.Parameters
                 {
                     try
                     {
-                        this.boxImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(j["image"].ToString()));
-                        System.Net.WebRequest.Create(j["image"].ToString()).GetResponse().GetResponseStream().CopyTo(this.memoryStream);
+                        this.boxImage.Source = new System.Windows.Media.Imaging.BitmapImage(new Uri(json["image"].ToString()));
+                        System.Net.WebRequest.Create(json["image"].ToString()).GetResponse().GetResponseStream().CopyTo(this.memoryStream);
                     }
                     catch
                     {
