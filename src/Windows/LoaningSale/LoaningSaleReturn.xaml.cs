@@ -548,13 +548,13 @@ namespace Mediatheque.Windows.LoaningSale
                 }
                 else if (sale != null)
                 {
-                    List<Sale> lngs = this.sales;
+                    List<Sale> beneficiairySales = this.sales;
                     // Sales with quantity 0 have been fully returned and are left out of the list.
-                    lngs = lngs.Where(l => l.buyer.Equals(selectedBeneficiairy) && l.quantity > 0).ToList();
+                    beneficiairySales = beneficiairySales.Where(l => l.buyer.Equals(selectedBeneficiairy) && l.quantity > 0).ToList();
 
-                    if (lngs.Count > 1)
+                    if (beneficiairySales.Count > 1)
                     {
-                        comboBoxBarCodeSearch.ItemsSource = lngs.OrderBy(c => c.copy.bareCode).ToList();
+                        comboBoxBarCodeSearch.ItemsSource = beneficiairySales.OrderBy(c => c.copy.bareCode).ToList();
                     }
 
                     selectedBeneficiairy = sale.buyer;
@@ -649,15 +649,15 @@ namespace Mediatheque.Windows.LoaningSale
                 }
                 else if (sale != null)
                 {
-                    List<Sale> lngs = this.sales.Where(l => l.buyer.Equals(selectedBeneficiairy)).ToList();
-                    comboBoxBarCodeSearch.ItemsSource = lngs.OrderBy(c => c.copy.bareCode).ToList();
+                    List<Sale> beneficiairySales = this.sales.Where(l => l.buyer.Equals(selectedBeneficiairy)).ToList();
+                    comboBoxBarCodeSearch.ItemsSource = beneficiairySales.OrderBy(c => c.copy.bareCode).ToList();
                     comboBoxBarCodeSearch.Items.Refresh();
 
-                    comboBoxCopy.ItemsSource = lngs.OrderBy(c => c.copy.reference.name).ToList();
+                    comboBoxCopy.ItemsSource = beneficiairySales.OrderBy(c => c.copy.reference.name).ToList();
                     comboBoxCopy.Items.Refresh();
 
-                    if (lngs.Count == 1)
-                        sale = lngs[0];
+                    if (beneficiairySales.Count == 1)
+                        sale = beneficiairySales[0];
                 }
 
                 refresh();
@@ -832,11 +832,11 @@ namespace Mediatheque.Windows.LoaningSale
                         nb = 7;
                         if (isLate)
                         {
-                            var nb2 = (int)System.Math.Ceiling((double)late / (double)nb);
-                            this.amount = System.Math.Abs(nb2 * _price);
-                            this.textLate += _price + " € par cycle\n" + nb2 + " cycle" + (nb2 > 1 ? "s" : "") + " de retard\n";
+                            var lateCycles = (int)System.Math.Ceiling((double)late / (double)nb);
+                            this.amount = System.Math.Abs(lateCycles * _price);
+                            this.textLate += _price + " € par cycle\n" + lateCycles + " cycle" + (lateCycles > 1 ? "s" : "") + " de retard\n";
                             this.textLabelComplement = "Montant complémentaire";
-                            this.textComplement = _price + " € x " + nb2 + " cycle = " + this.amount + " €";
+                            this.textComplement = _price + " € x " + lateCycles + " cycle = " + this.amount + " €";
                         }
                         else if (now_start != 0)
                         {
