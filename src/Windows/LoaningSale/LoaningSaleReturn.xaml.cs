@@ -139,7 +139,7 @@ namespace Mediatheque.Windows.LoaningSale
                 isLate = (days > 0 && loaning.endDate < DateTime.Parse(DateTime.Now.ToString("yyyy-MM-dd")));
 
                 loaning.copy.site = session.site;
-                loaning.copy.Status = Status.get("1");
+                loaning.copy.Status = Status.get(Status.available);
                 loaning.updatedAt = DateTime.Now;
                 loaning.updatedBy = session.userConnected.beneficiary;
                 loaning.returnDate = DateTime.Now;
@@ -326,7 +326,7 @@ namespace Mediatheque.Windows.LoaningSale
                 }
 
                 sale.copy.site = session.site;
-                sale.copy.Status = Status.get("1");
+                sale.copy.Status = Status.get(Status.available);
                 sale.updatedAt = DateTime.Now;
                 sale.updatedBy = session.userConnected.beneficiary;
 

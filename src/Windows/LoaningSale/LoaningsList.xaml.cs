@@ -443,7 +443,7 @@ namespace Mediatheque.Windows.LoaningSale
 				if (loaning.returnDate == new DateTime(1, 1, 1))
 				{
 					// Status "1" is checked so that a loan whose copy is back is not cancelled.
-					if (!loaning.copy.status.Equals(Status.get("1")))
+					if (!loaning.copy.status.Equals(Status.get(Status.available)))
 					{
 						if (System.Windows.Forms.MessageBox.Show("Êtes-vous sûr de vouloir annuler la location?", "Confirmation",
 						System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question) == System.Windows.Forms.DialogResult.Yes)
@@ -529,7 +529,7 @@ namespace Mediatheque.Windows.LoaningSale
                 
 				// Undo return is offered for a returned loan whose copy has status "1"; cancel is
 				// offered only for an ongoing loan with copy status "2" started today.
-				if (loaning.returnDate != new DateTime(1, 1, 1) && loaning.copy.status.Equals(Status.get("1")))
+				if (loaning.returnDate != new DateTime(1, 1, 1) && loaning.copy.status.Equals(Status.get(Status.available)))
 				{
 					buttonCancelReturn.IsEnabled = true;
 				}

@@ -141,7 +141,7 @@ namespace Mediatheque.Windows.Parameters
                 updatedBy = userUpdator,
                 reference = this.reference,
                 site = currentSession.site,
-                Status = Status.get("1")
+                Status = Status.get(Status.available)
             };
             // Only the first message is checked. An empty string means the copy is valid.
             String err = copy.IsValidated()[0];

@@ -97,7 +97,7 @@ namespace Mediatheque.Windows.Parameters
             String type = comboBoxType.Text.ToString();
             Dictionary<Tag, String> tags = new Dictionary<Tag, String>();
             MemoryStream stream = new MemoryStream();
-            Status status = Status.get("1");
+            Status status = Status.get(Status.available);
             Site site = this.currentSession.site;
             foreach (StackPanel stackPanel in this.stackPanelBareCode.Children)
             {
@@ -322,7 +322,7 @@ namespace Mediatheque.Windows.Parameters
             DateTime updatedAtCopy = new DateTime(1, 1, 1, 1, 1, 1);
             Beneficiairy beneficiaryCreatedCopy = currentSession.userConnected.beneficiary;
             Beneficiairy beneficiaryUpdatedCopy = null;
-            Status statusCopy = Status.get("1");
+            Status statusCopy = Status.get(Status.available);
             Site siteCopy = currentSession.site;
             // Seconds since the Unix epoch, negated, give this unsaved copy a provisional Id that
             // the duplicate check in textBoxCopyBareCode_ListFocus uses to skip the copy itself.
