@@ -75,9 +75,9 @@ namespace Mediatheque.Windows {
                 comboBoxAuthor.Visibility = Visibility.Visible;
                 labelPublisher.Visibility = Visibility.Visible;
                 comboBoxPublisher.Visibility = Visibility.Visible;
-                var tagName = new Tag("1");
+                var tagName = new Tag(Entity.Tag.authorTagId);
                 comboBoxAuthor.ItemsSource = tagName.getValuesAllTags();
-                tagName = new Tag("3");
+                tagName = new Tag(Entity.Tag.publisherTagId);
                 comboBoxPublisher.ItemsSource = tagName.getValuesAllTags();
             }
 
@@ -222,13 +222,13 @@ namespace Mediatheque.Windows {
                 }
             } else if (currentSession.media.enabled) {
                 if (authorSelected != null) {
-                    references = references.Where(reference => reference.tags.ContainsKey(new Tag("1")) &&
-                        reference.tags[new Tag("1")].Contains(authorSelected)).ToList();
+                    references = references.Where(reference => reference.tags.ContainsKey(new Tag(Entity.Tag.authorTagId)) &&
+                        reference.tags[new Tag(Entity.Tag.authorTagId)].Contains(authorSelected)).ToList();
                 }
 
                 if (publisherSelected != null) {
-                    references = references.Where(reference => reference.tags.ContainsKey(new Tag("3")) &&
-                        reference.tags[new Tag("3")].Contains(publisherSelected)).ToList();
+                    references = references.Where(reference => reference.tags.ContainsKey(new Tag(Entity.Tag.publisherTagId)) &&
+                        reference.tags[new Tag(Entity.Tag.publisherTagId)].Contains(publisherSelected)).ToList();
                 }
             }
 
