@@ -306,7 +306,7 @@ namespace Mediatheque.Windows.LoaningSale
                 }
 
                 // Vérifier si le nombre de locations autorisées pour ce type de support est atteint ou non
-                List<Loaning> beneficiairyActualLoanings = currentBeneficiairy.GetLoanings(" AND `loanings`.`return_date` = '" + new DateTime(1, 1, 1).ToString("yyyy-MM-dd") + "' AND `loanings`.`start_date` != `loanings`.`return_date`");
+                List<Loaning> beneficiairyActualLoanings = currentBeneficiairy.GetLoanings(" AND `loanings`.`return_date` = '" + Loaning.defaultReturnDate.ToString("yyyy-MM-dd") + "' AND `loanings`.`start_date` != `loanings`.`return_date`");
                 // The per-medium limit is checked before the global limit from the session
                 // settings. Both use ">=", so with maxLoaning = 3 a fourth loan is refused.
                 if (beneficiairyActualLoanings.Where(loaning => loaning.copy.reference.medium == copy.reference.medium).Count() >= copy.reference.medium.maxLoaning)
@@ -321,7 +321,7 @@ namespace Mediatheque.Windows.LoaningSale
                 }
 
                 // Vérifier si le nombre de retards autorisés pour ce type de support est atteint ou non
-                List<Loaning> beneficiairyActualLatings = currentBeneficiairy.GetLoanings(" AND `loanings`.`return_date` = '" + new DateTime(1, 1, 1).ToString("yyyy-MM-dd") + "' AND `loanings`.`start_date` != `loanings`.`return_date` AND `loanings`.`end_date` < '" + DateTime.Today.ToString("yyyy-MM-dd") + "'");
+                List<Loaning> beneficiairyActualLatings = currentBeneficiairy.GetLoanings(" AND `loanings`.`return_date` = '" + Loaning.defaultReturnDate.ToString("yyyy-MM-dd") + "' AND `loanings`.`start_date` != `loanings`.`return_date` AND `loanings`.`end_date` < '" + DateTime.Today.ToString("yyyy-MM-dd") + "'");
                 if (beneficiairyActualLatings.Count() >= copy.reference.medium.maxLate)
                 {
                     MessageBox.Show("Le salarié n'est plus autorisé à louer (nombre maximum de retards atteint pour le support " + copy.reference.MediumView + ").");

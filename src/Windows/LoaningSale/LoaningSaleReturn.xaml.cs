@@ -55,7 +55,7 @@ namespace Mediatheque.Windows.LoaningSale
             if (selectedEntity is Loaning)
             {
                 loaning = selectedEntity as Loaning;
-                loanings = Loaning.GetAll("(`return_date` = '" + new DateTime(1, 1, 1).ToString("yyyy-MM-dd") + "' OR `return_date` IS NULL)");
+                loanings = Loaning.GetAll("(`return_date` = '" + Loaning.defaultReturnDate.ToString("yyyy-MM-dd") + "' OR `return_date` IS NULL)");
                 // A loan from a beneficiary's list (LoaningSaleManager) comes without its deposit
                 // cheques; the same loan in this list has them.
                 loaning = loanings.Where(l => l.Equals(loaning)).DefaultIfEmpty(loaning).First();
@@ -97,7 +97,7 @@ namespace Mediatheque.Windows.LoaningSale
 
                 queryBeneficiaries = "(EXISTS ( SELECT `id` FROM `loanings` WHERE (`loanings`.`return_date` = '0001-01-01' OR `loanings`.`return_date` IS NULL ) AND `beneficiairies`.`id` = `loanings`.`beneficiary_id`) OR EXISTS ( SELECT `id` FROM `sales` WHERE `beneficiairies`.`id` = `sales`.`beneficiary_id` ))";
 
-                loanings = Loaning.GetAll("(`return_date` = '" + new DateTime(1, 1, 1).ToString("yyyy-MM-dd") + "' OR `return_date` IS NULL)");
+                loanings = Loaning.GetAll("(`return_date` = '" + Loaning.defaultReturnDate.ToString("yyyy-MM-dd") + "' OR `return_date` IS NULL)");
                 comboBoxBarCodeSearch.ItemsSource = loanings.OrderBy(c => c.copy.bareCode);
                 comboBoxCopy.ItemsSource = loanings.OrderBy(c => c.NameCopy);
             }

@@ -62,7 +62,7 @@ namespace Mediatheque.Windows.LoaningSale
             // Only ongoing loans are loaded up front; the 0001-01-01 sentinel in return_date marks
             // a loan not yet returned. Finished and cancelled loans are appended lazily by the
             // checkbox handlers.
-            loanings = Loaning.GetAll("return_date = '" + new DateTime(1, 1, 1, 0, 0, 0).ToString("yyyy-MM-dd") + "'"); //retourne toutes les locations non terminées
+            loanings = Loaning.GetAll("return_date = '" + Loaning.defaultReturnDate.ToString("yyyy-MM-dd") + "'"); //retourne toutes les locations non terminées
 			List<Beneficiairy> beneficiairies = Beneficiairy.GetAll().OrderBy(x => x.lastname).ToList();
 			beneficiairies.Insert(0, new Beneficiairy() { lastname = "Aucun" });
 			beneficiairiesAutoComplete.Provider = new Mediatheque.AutoComplete.BeneficiairiesSuggestionProvider();
@@ -134,11 +134,11 @@ namespace Mediatheque.Windows.LoaningSale
             // loan has the 0001-01-01 return date and is late once its end date is before today.
             if (allDelay == 1)
             {
-                selectedLoanings = selectedLoanings.Where(l => l.endDate >= (l.returnDate == new DateTime(1, 1, 1) ? DateTime.Today : l.returnDate)).ToList<Loaning>();
+                selectedLoanings = selectedLoanings.Where(l => l.endDate >= (l.returnDate == Loaning.defaultReturnDate ? DateTime.Today : l.returnDate)).ToList<Loaning>();
             }
             else if (allDelay == 2)
             {
-                selectedLoanings = selectedLoanings.Where(l => l.endDate < (l.returnDate == new DateTime(1, 1, 1) ? DateTime.Today : l.returnDate)).ToList<Loaning>();
+                selectedLoanings = selectedLoanings.Where(l => l.endDate < (l.returnDate == Loaning.defaultReturnDate ? DateTime.Today : l.returnDate)).ToList<Loaning>();
             }
             if (copySelected != null)
             {
@@ -155,15 +155,15 @@ namespace Mediatheque.Windows.LoaningSale
             // unfiltered; none checked yields an empty list.
             if (nowLoaning && !cancelLoaning && !endLoaning)
             {
-                selectedLoanings = selectedLoanings.Where(l => l.returnDate == new DateTime(1, 1, 1)).ToList<Loaning>();
+                selectedLoanings = selectedLoanings.Where(l => l.returnDate == Loaning.defaultReturnDate).ToList<Loaning>();
             }
             else if (nowLoaning && cancelLoaning && !endLoaning)
             {
-                selectedLoanings = selectedLoanings.Where(l => l.returnDate == new DateTime(1, 1, 1) || (l.startDate == l.returnDate)).ToList<Loaning>();
+                selectedLoanings = selectedLoanings.Where(l => l.returnDate == Loaning.defaultReturnDate || (l.startDate == l.returnDate)).ToList<Loaning>();
             }
             else if (nowLoaning && !cancelLoaning && endLoaning)
             {
-                selectedLoanings = selectedLoanings.Where(l => l.startDate != l.returnDate && ((l.returnDate == new DateTime(1, 1, 1)) || (l.returnDate != new DateTime(1, 1, 1)))).ToList<Loaning>();
+                selectedLoanings = selectedLoanings.Where(l => l.startDate != l.returnDate && ((l.returnDate == Loaning.defaultReturnDate) || (l.returnDate != Loaning.defaultReturnDate))).ToList<Loaning>();
             }
             else if (!nowLoaning && cancelLoaning && !endLoaning)
             {
@@ -171,11 +171,11 @@ namespace Mediatheque.Windows.LoaningSale
             }
             else if (!nowLoaning && cancelLoaning && endLoaning)
             {
-                selectedLoanings = selectedLoanings.Where(l => (l.startDate == l.returnDate) || (l.returnDate != new DateTime(1, 1, 1))).ToList<Loaning>();
+                selectedLoanings = selectedLoanings.Where(l => (l.startDate == l.returnDate) || (l.returnDate != Loaning.defaultReturnDate)).ToList<Loaning>();
             }
             else if (!nowLoaning && !cancelLoaning && endLoaning)
             {
-                selectedLoanings = selectedLoanings.Where(l => l.returnDate != new DateTime(1, 1, 1) && l.startDate != l.returnDate).ToList<Loaning>();
+                selectedLoanings = selectedLoanings.Where(l => l.returnDate != Loaning.defaultReturnDate && l.startDate != l.returnDate).ToList<Loaning>();
             }
             else if(nowLoaning && cancelLoaning && endLoaning)
             {
@@ -217,7 +217,7 @@ namespace Mediatheque.Windows.LoaningSale
 				// filter in refreshData is what hides these rows again when the box is unchecked.
 				// The start_date != return_date clause keeps cancelled loans out so they are not
 				// added twice.
-				loanings.AddRange(Loaning.GetAll("return_date <> '" + new DateTime(1, 1, 1).ToString("yyyy-MM-dd") + "' AND start_date != return_date"));
+				loanings.AddRange(Loaning.GetAll("return_date <> '" + Loaning.defaultReturnDate.ToString("yyyy-MM-dd") + "' AND start_date != return_date"));
 				firstLoadEndLoaning = true;
 			}
 			endLoaning = true;
@@ -393,7 +393,7 @@ namespace Mediatheque.Windows.LoaningSale
 			Loaning loaning = LoaningList.SelectedItem as Loaning;
 			if (loaning != null)
 			{
-				if (loaning.returnDate != new DateTime(1, 1, 1))
+				if (loaning.returnDate != Loaning.defaultReturnDate)
 				{
 					// Other loans of the same copy are collected before saving, so they can be
 					// pointed at the updated copy object after Copy.reset().
@@ -440,7 +440,7 @@ namespace Mediatheque.Windows.LoaningSale
 			Loaning loaning = LoaningList.SelectedItem as Loaning;
 			if (loaning != null)
 			{
-				if (loaning.returnDate == new DateTime(1, 1, 1))
+				if (loaning.returnDate == Loaning.defaultReturnDate)
 				{
 					// Status "1" is checked so that a loan whose copy is back is not cancelled.
 					if (!loaning.copy.status.Equals(Status.get(Status.available)))
@@ -529,11 +529,11 @@ namespace Mediatheque.Windows.LoaningSale
                 
 				// Undo return is offered for a returned loan whose copy has status "1"; cancel is
 				// offered only for an ongoing loan with copy status "2" started today.
-				if (loaning.returnDate != new DateTime(1, 1, 1) && loaning.copy.status.Equals(Status.get(Status.available)))
+				if (loaning.returnDate != Loaning.defaultReturnDate && loaning.copy.status.Equals(Status.get(Status.available)))
 				{
 					buttonCancelReturn.IsEnabled = true;
 				}
-				else if (loaning.returnDate == new DateTime(1, 1, 1) && loaning.copy.status.Equals(Status.get("2"))
+				else if (loaning.returnDate == Loaning.defaultReturnDate && loaning.copy.status.Equals(Status.get("2"))
                     && loaning.startDate == DateTime.Parse(DateTime.Now.ToString("yyyy-MM-dd")))
 				{
 					buttonCancelLoaning.IsEnabled = true;

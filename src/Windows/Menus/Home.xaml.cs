@@ -135,9 +135,9 @@ namespace Mediatheque.Windows.Menus
             // A return_date equal to DateTime(1,1,1), written as 0001-01-01, marks a loan not yet
             // returned. Loans due today match end_date exactly, while the next line takes those
             // already past it. Both dates use the yyyy-MM-dd format so they compare as dates.
-            this.listBoxReturn.ItemsSource = Loaning.GetAll(" return_date = '" + new DateTime(1, 1, 1).ToString("yyyy-MM-dd") + "' AND end_date = '" + DateTime.Now.ToString("yyyy-MM-dd") + "'", "").OrderBy(x => x.ReferenceCopy).ToList();
+            this.listBoxReturn.ItemsSource = Loaning.GetAll(" return_date = '" + Loaning.defaultReturnDate.ToString("yyyy-MM-dd") + "' AND end_date = '" + DateTime.Now.ToString("yyyy-MM-dd") + "'", "").OrderBy(x => x.ReferenceCopy).ToList();
 
-            this.listBoxDelay.ItemsSource = Loaning.GetAll(" return_date = '" + new DateTime(1, 1, 1).ToString("yyyy-MM-dd") + "' AND end_date < '" + DateTime.Now.ToString("yyyy-MM-dd") + "'", "").OrderBy(x => x.ReferenceCopy).ToList();
+            this.listBoxDelay.ItemsSource = Loaning.GetAll(" return_date = '" + Loaning.defaultReturnDate.ToString("yyyy-MM-dd") + "' AND end_date < '" + DateTime.Now.ToString("yyyy-MM-dd") + "'", "").OrderBy(x => x.ReferenceCopy).ToList();
             // Each button is disabled without its right. The click handlers check the same right
             // again, so a click does nothing when the right is missing.
             if (!currentSession.isAuthorized("PARAMETER")) this.buttonParameters.IsEnabled = false;
