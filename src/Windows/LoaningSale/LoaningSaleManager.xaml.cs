@@ -196,11 +196,8 @@ namespace Mediatheque.Windows.LoaningSale
                 beneficiairyLoanings = currentBeneficiairy.GetLoanings("AND return_date = '0001-01-01'");
                 beneficiairySales = currentBeneficiairy.GetSales();
 
-                var actualLoanings = beneficiairyLoanings;
-                var actualSales = beneficiairySales;
-
-                BeneficiairyLoanings.ItemsSource = actualLoanings;
-                BeneficiairySales.ItemsSource = actualSales;
+                BeneficiairyLoanings.ItemsSource = beneficiairyLoanings;
+                BeneficiairySales.ItemsSource = beneficiairySales;
 
                 // A loan counts as late in this warning only a full day after its end date. For
                 // example, an end date of the 10th shows as late from the 11th onward.
@@ -309,7 +306,7 @@ namespace Mediatheque.Windows.LoaningSale
                 }
 
                 // Vérifier si le nombre de locations autorisées pour ce type de support est atteint ou non
-                List<Loaning> beneficiairyActualLoanings = currentBeneficiairy.GetLoanings(" AND `loanings`.`return_date` = '" + new DateTime(1, 1, 1).ToString("yyyy-MM-dd") + "' AND `loanings`.`start_date` != `loanings`.`return_date`");
+                List<Loaning> beneficiairyActualLoanings = currentBeneficiairy.GetLoanings(" AND `loanings`.`return_date` = '" + Loaning.defaultReturnDate.ToString("yyyy-MM-dd") + "' AND `loanings`.`start_date` != `loanings`.`return_date`");
                 // The per-medium limit is checked before the global limit from the session
                 // settings. Both use ">=", so with maxLoaning = 3 a fourth loan is refused.
                 if (beneficiairyActualLoanings.Where(loaning => loaning.copy.reference.medium == copy.reference.medium).Count() >= copy.reference.medium.maxLoaning)
@@ -324,7 +321,7 @@ namespace Mediatheque.Windows.LoaningSale
                 }
 
                 // Vérifier si le nombre de retards autorisés pour ce type de support est atteint ou non
-                List<Loaning> beneficiairyActualLatings = currentBeneficiairy.GetLoanings(" AND `loanings`.`return_date` = '" + new DateTime(1, 1, 1).ToString("yyyy-MM-dd") + "' AND `loanings`.`start_date` != `loanings`.`return_date` AND `loanings`.`end_date` < '" + DateTime.Today.ToString("yyyy-MM-dd") + "'");
+                List<Loaning> beneficiairyActualLatings = currentBeneficiairy.GetLoanings(" AND `loanings`.`return_date` = '" + Loaning.defaultReturnDate.ToString("yyyy-MM-dd") + "' AND `loanings`.`start_date` != `loanings`.`return_date` AND `loanings`.`end_date` < '" + DateTime.Today.ToString("yyyy-MM-dd") + "'");
                 if (beneficiairyActualLatings.Count() >= copy.reference.medium.maxLate)
                 {
                     MessageBox.Show("Le salarié n'est plus autorisé à louer (nombre maximum de retards atteint pour le support " + copy.reference.MediumView + ").");
@@ -354,10 +351,8 @@ namespace Mediatheque.Windows.LoaningSale
         {
             if (CanAddCopy())
             {
-                // This local flag shadows the loaningCheck field (the deposit cheque). It only
-                // records whether the sale or loan row was saved. The field is still reached
-                // through this.loaningCheck below.
-                bool loaningCheck = false;
+                // Records whether the sale or loan row was saved.
+                bool saved = false;
 
                 // SQLite
                 SQLiteTransaction transactionSQLite = connection.getTransaction();
@@ -401,7 +396,7 @@ namespace Mediatheque.Windows.LoaningSale
                         sale.copy.Status = Status.get("4");
                         if (sale.Save(transactionSQLite))
                         {
-                            loaningCheck = true;
+                            saved = true;
                             beneficiairySales.Add(sale);
                             BeneficiairySales.ItemsSource = beneficiairySales.ToList();
                             BeneficiairySales.Items.Refresh();
@@ -463,7 +458,7 @@ namespace Mediatheque.Windows.LoaningSale
                         loaning.copy.Status = Status.get("2");
                         if (loaning.Save(transactionSQLite))
                         {
-                            loaningCheck = true;
+                            saved = true;
                             beneficiairyLoanings.Add(loaning);
                             BeneficiairyLoanings.ItemsSource = beneficiairyLoanings.ToList();
                             BeneficiairyLoanings.Items.Refresh();
@@ -482,7 +477,7 @@ namespace Mediatheque.Windows.LoaningSale
                 // rethrown so that the outer catch rolls back SQLite.
                 try
                 {
-                    if (loaningCheck)
+                    if (saved)
                     {
                         // Si le prix total n'est pas nul
                         if (totalPriceValue != 0)
@@ -625,7 +620,7 @@ namespace Mediatheque.Windows.LoaningSale
             TextBox textBox = (TextBox)spinner.Content;
             int numberDuration = string.IsNullOrEmpty(textBox.Text) ? 0 : Convert.ToInt32(textBox.Text);
 
-            Loaning loaning = ((FrameworkElement)spinner).DataContext as Loaning;
+            Loaning loaning = spinner.DataContext as Loaning;
 
             // Free loans extend without any wallet check or price change. Reason Id "0" means the
             // loan is not free.
@@ -639,24 +634,24 @@ namespace Mediatheque.Windows.LoaningSale
                 {
                     // An extra cycle is allowed only when the wallet stays strictly above zero
                     // after paying for it. Exactly zero is refused.
-                    if (Math.Round(walletBefore - walletLoaningOrSale - ((Loaning)((FrameworkElement)(ButtonSpinner)sender).DataContext).copy.reference.price, 2) > 0)
+                    if (Math.Round(walletBefore - walletLoaningOrSale - ((Loaning)((ButtonSpinner)sender).DataContext).copy.reference.price, 2) > 0)
                     {
                         numberDuration++;
-                        walletLoaningOrSale += Math.Round(((Loaning)((FrameworkElement)(ButtonSpinner)sender).DataContext).copy.reference.price, 2);
+                        walletLoaningOrSale += Math.Round(((Loaning)((ButtonSpinner)sender).DataContext).copy.reference.price, 2);
                     }
                 }   
                 else if (numberDuration > 1)
                 {
                     numberDuration--;
-                    walletLoaningOrSale -= Math.Round(((Loaning)((FrameworkElement)(ButtonSpinner)sender).DataContext).copy.reference.price, 2);
+                    walletLoaningOrSale -= Math.Round(((Loaning)((ButtonSpinner)sender).DataContext).copy.reference.price, 2);
                 }
 
                 walletAfterValue.Content = Math.Round(walletBefore - walletLoaningOrSale, 2).ToString("C");
                 copyPriceValue.Content = walletLoaningOrSale.ToString("C");
             }   
 
-            ((Loaning)((FrameworkElement)(ButtonSpinner)sender).DataContext).durationNumber = numberDuration;
-            ((Loaning)((FrameworkElement)(ButtonSpinner)sender).DataContext).endDate = Loaning.ComputeLoaningEndDate(loaning.copy, numberDuration);
+            ((Loaning)((ButtonSpinner)sender).DataContext).durationNumber = numberDuration;
+            ((Loaning)((ButtonSpinner)sender).DataContext).endDate = Loaning.ComputeLoaningEndDate(loaning.copy, numberDuration);
 
             BeneficiairyLoanings.Items.Refresh();
 
