@@ -52,10 +52,10 @@ namespace Mediatheque.Entity
                     cmd.Transaction = tr;
                 }
                 cmd.CommandText = "UPDATE " + this.TableName + " set ";
-                foreach (var loka in param.Keys)
+                foreach (var key in param.Keys)
                 {
-                    cmd.CommandText += "`" + loka + "` = @" + loka + ",";
-                    cmd.Parameters.Add(new SQLiteParameter("@" + loka, param[loka]));
+                    cmd.CommandText += "`" + key + "` = @" + key + ",";
+                    cmd.Parameters.Add(new SQLiteParameter("@" + key, param[key]));
                 }
                 // Drops the trailing comma left by the loop.
                 cmd.CommandText = cmd.CommandText.Substring(0, cmd.CommandText.Length - 1);
@@ -85,10 +85,10 @@ namespace Mediatheque.Entity
                 // The id column is listed by hand and also returned by getObjectData, so it is
                 // named twice; both parameters carry the same Guid.
                 cmd.CommandText = "INSERT INTO " + this.TableName + " (`id`, `" + string.Join("`,`", param.Keys) + "`) VALUES (@id,";
-                foreach (var lel in param.Keys)
+                foreach (var key in param.Keys)
                 {
-                    cmd.CommandText += "@" + lel + ",";
-                    cmd.Parameters.Add(new SQLiteParameter("@" + lel, param[lel]));
+                    cmd.CommandText += "@" + key + ",";
+                    cmd.Parameters.Add(new SQLiteParameter("@" + key, param[key]));
                 }
                 cmd.Parameters.Add(new SQLiteParameter("@id", this.id));
                 cmd.CommandText = cmd.CommandText.Substring(0, cmd.CommandText.Length - 1);
