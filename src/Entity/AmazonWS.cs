@@ -40,17 +40,17 @@ namespace Mediatheque.Entity
         {
             // This is not a copy. Extra parameters and Signature are written into the shared
             // static dictionary and remain for later queries.
-            Dictionary<string, string> p2 = _parameters;
+            Dictionary<string, string> parameters = _parameters;
 
             foreach (KeyValuePair<string, string> pa in extraparams)
             {
-                p2[pa.Key] = pa.Value;
+                parameters[pa.Key] = pa.Value;
             }
 
-            MessageBox.Show(String.Join(",", p2.Keys));
+            MessageBox.Show(String.Join(",", parameters.Keys));
 
             // Sort the request to make the signature
-            var paramsKeyList = p2.Keys.ToList();
+            var paramsKeyList = parameters.Keys.ToList();
             // The canonical string needs keys in ordinal byte order. List.Sort uses culture-aware
             // comparison, which can order mixed case differently.
             paramsKeyList.Sort();// sort the list
@@ -61,7 +61,7 @@ namespace Mediatheque.Entity
             {
                 // Keys and values are RFC 3986 percent-encoded before signing, for example a space
                 // becomes %20.
-                vs.Add(Uri.EscapeDataString(s) + "=" + Uri.EscapeDataString(p2[s]));
+                vs.Add(Uri.EscapeDataString(s) + "=" + Uri.EscapeDataString(parameters[s]));
             }
             string keyValue = String.Join("&", vs);
 
@@ -73,17 +73,17 @@ namespace Mediatheque.Entity
 
             // Final execution query
             //Signature
-            string awsCall = Uri.EscapeDataString(Convert.ToBase64String(hmacsha256.ComputeHash(encoding.GetBytes(data))));
-            p2["Signature"] = awsCall;
+            string signature = Uri.EscapeDataString(Convert.ToBase64String(hmacsha256.ComputeHash(encoding.GetBytes(data))));
+            parameters["Signature"] = signature;
 
             // The key list is sorted again, because Signature was just added to the dictionary.
-            paramsKeyList = p2.Keys.ToList();
+            paramsKeyList = parameters.Keys.ToList();
             paramsKeyList.Sort();// sort the list
 
             var queries = new System.Collections.Specialized.NameValueCollection();
             foreach (string s in paramsKeyList)
             {
-                queries.Add(s, p2[s]);
+                queries.Add(s, parameters[s]);
             }
 
             string result = "https://" + host + uri + "?" + this.ToQueryString(queries);
