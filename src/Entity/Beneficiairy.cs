@@ -263,7 +263,7 @@ namespace Mediatheque.Entity
         /* Get All Beneficiairys */
         public static List<Beneficiairy> GetAll(string condition = "", string tableJoin = "", bool fromAutoComplete = false)
         {
-            List<Beneficiairy> user = new List<Beneficiairy>();
+            List<Beneficiairy> beneficiairies = new List<Beneficiairy>();
             Beneficiairy u;
 
             var cmd = dbInstance.getSqlLiteCmd();
@@ -285,7 +285,7 @@ namespace Mediatheque.Entity
                 {
                     u = LoadFromReader(reader);
                     u.fromAutoComplete = fromAutoComplete;
-                    user.Add(u);
+                    beneficiairies.Add(u);
                 }
                 reader.Close();
             }
@@ -296,7 +296,7 @@ namespace Mediatheque.Entity
                 MessageBox.Show(ex.Message);
             }
 
-            return user;
+            return beneficiairies;
         }
 
         public List<Loaning> GetLoanings(string condition = "")
@@ -461,13 +461,13 @@ namespace Mediatheque.Entity
             if (response.IsSuccessStatusCode)
             {
                 var responseBeneficiaire = await response.Content.ReadAsStringAsync();
-                Newtonsoft.Json.Linq.JObject o1 = Newtonsoft.Json.Linq.JObject.Parse(responseBeneficiaire);
+                Newtonsoft.Json.Linq.JObject json = Newtonsoft.Json.Linq.JObject.Parse(responseBeneficiaire);
                 bool isActive = false;
                 try
                 {
                     // Any missing key in Beneficiaire/Porte-Monnaie/Actif is reported as "wallet
                     // not found".
-                    isActive = o1["Beneficiaire"]["Porte-Monnaie"]["Actif"].ToString() == "True";
+                    isActive = json["Beneficiaire"]["Porte-Monnaie"]["Actif"].ToString() == "True";
                 } catch
                 {
                     throw new Exception("Le porte-monnaie du bénéficiaire n'a pas été trouvé.");
@@ -482,7 +482,7 @@ namespace Mediatheque.Entity
                     {
                         // en-GB uses "." as decimal separator, so "12.50" gives 12.5 whatever the
                         // machine culture is; an unreadable balance is returned as 0.
-                        wallet = Double.Parse(o1["Beneficiaire"]["Porte-Monnaie"]["Solde"].ToString(), CultureInfo.CreateSpecificCulture("en-GB"));
+                        wallet = Double.Parse(json["Beneficiaire"]["Porte-Monnaie"]["Solde"].ToString(), CultureInfo.CreateSpecificCulture("en-GB"));
                     } catch
                     {
                         wallet = 0.0;
