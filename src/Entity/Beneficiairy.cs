@@ -139,7 +139,7 @@ namespace Mediatheque.Entity
         {
             // Check number 0 and date 0001-01-01 are what CheckNumberView and CheckDateView show
             // as "no cheque".
-            this.init(matricule, jalleviaId, firstname, lastname, privateEmail, exitDate, contractType, (long)0, false, new DateTime(1, 1, 1), idWallet, delete, lastUpdate, isActive, fromAutoComplete);
+            this.init(matricule, jalleviaId, firstname, lastname, privateEmail, exitDate, contractType, 0, false, new DateTime(1, 1, 1), idWallet, delete, lastUpdate, isActive, fromAutoComplete);
         }
 
         private Beneficiairy(string matricule, long jalleviaId, string firstname, string lastname, string privateEmail, DateTime exitDate, string contractType, long checkNumber, bool depositCheck, DateTime checkDate, long idWallet, int delete, DateTime lastUpdate, bool isActive, bool fromAutoComplete, string id = "-1")

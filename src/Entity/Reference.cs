@@ -630,7 +630,7 @@ namespace Mediatheque.Entity
         public bool Equals(Reference other)
         {
             // If parameter is null return false:
-            if ((object)other == null)
+            if (other == null)
             {
                 return false;
             }

@@ -125,7 +125,7 @@ namespace Mediatheque.Entity
 
             // Si l'objet comparé est celui en cours -> il est forcement 
             // egal à ce même objet
-            if ((Object)this == obj) { return true; }
+            if (this == obj) { return true; }
 
             // Est ce que l'objet comparé est un status ?
             if (obj.GetType() != typeof(Status)) { return false; }
@@ -144,7 +144,7 @@ namespace Mediatheque.Entity
 
             // Si l'objet comparé est celui en cours -> il est forcement 
             // egal à ce même objet
-            if ((Object)this == other) { return true; }
+            if (this == other) { return true; }
 
             // Est ce que l'identifiant est le même ?
             // c'est ce qui permet de dire si les statuss sont égaux
