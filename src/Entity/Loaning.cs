@@ -65,7 +65,7 @@ namespace Mediatheque.Entity
             Copy copy = null;
             ReasonDelay reasonDelay = null;
             FreeLoaningReason freeLoaningReason = null;
-            double purchasePrice = 0;
+            double durationPrice = 0;
 
             if (reader.Read())
             {
@@ -159,7 +159,7 @@ namespace Mediatheque.Entity
                 }
                 // duration_price is stored with a "." decimal separator, so it is parsed with
                 // en-GB, matching the way getObjectData writes it.
-                purchasePrice = Double.Parse(reader["duration_price"].ToString(), CultureInfo.CreateSpecificCulture("en-GB"));
+                durationPrice = Double.Parse(reader["duration_price"].ToString(), CultureInfo.CreateSpecificCulture("en-GB"));
 
                 // The checks are queried by this.id, which init sets again below.
                 this.id = reader["id"].ToString();
@@ -172,7 +172,7 @@ namespace Mediatheque.Entity
                     sqliteDate = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                 int delete = Int32.Parse(reader["delete"].ToString());
 
-                init(createdAt, createdBy, updatedAt, updatedBy, startDate, endDate, reclaimDate, expectedReturnDate, returnDate, tenant, ref copy, ref reasonDelay, ref freeLoaningReason, reader["comment"].ToString(), reader["delay_comment"].ToString(), (Int64)reader["duration_number"], purchasePrice, loaningChecks, sqliteDate, delete, reader["id"].ToString(), reader["ws_id"] != null ? reader["ws_id"].ToString() : null);
+                init(createdAt, createdBy, updatedAt, updatedBy, startDate, endDate, reclaimDate, expectedReturnDate, returnDate, tenant, ref copy, ref reasonDelay, ref freeLoaningReason, reader["comment"].ToString(), reader["delay_comment"].ToString(), (Int64)reader["duration_number"], durationPrice, loaningChecks, sqliteDate, delete, reader["id"].ToString(), reader["ws_id"] != null ? reader["ws_id"].ToString() : null);
             }
             reader.Close();
         }
@@ -278,7 +278,7 @@ namespace Mediatheque.Entity
             Copy copy = null;
             ReasonDelay reasonDelay = null;
             FreeLoaningReason freeLoaningReason = null;
-            double purchasePrice = 0;
+            double durationPrice = 0;
 
 
             if (reader["created_at"].ToString() != null && reader["created_at"].ToString() != "")
@@ -370,7 +370,7 @@ namespace Mediatheque.Entity
             {
                 copy = Copy.get(reader["copy_id"].ToString());
             }
-            purchasePrice = Double.Parse(reader["duration_price"].ToString(), CultureInfo.CreateSpecificCulture("en-GB"));
+            durationPrice = Double.Parse(reader["duration_price"].ToString(), CultureInfo.CreateSpecificCulture("en-GB"));
             string id = reader["id"].ToString();
             DateTime sqliteDate = new DateTime(1, 1, 1, 1, 1, 1);
             if (reader["date_update"].ToString() != null && reader["date_update"].ToString() != "")
@@ -379,7 +379,7 @@ namespace Mediatheque.Entity
 
             // loaningChecks is left as the empty list from the default constructor; GetAllSyncro
             // fills it afterwards.
-            return new Loaning { delete = delete, dateUpdate = sqliteDate, createdAt = createdAt, createdBy = createdBy, updatedAt = updatedAt, updatedBy = updatedBy, startDate = startDate, endDate = endDate, reclaimDate = reclaimDate, expectedReturnDate = expectedReturnDate, returnDate = returnDate, tenant = tenant, copy = copy, reasonDelay = reasonDelay, freeLoaningReason = freeLoaningReason, comment = reader["comment"].ToString(), delayComment = reader["delay_comment"].ToString(), durationNumber = (Int64)reader["duration_number"], durationPrice = purchasePrice, Id = id, wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null };
+            return new Loaning { delete = delete, dateUpdate = sqliteDate, createdAt = createdAt, createdBy = createdBy, updatedAt = updatedAt, updatedBy = updatedBy, startDate = startDate, endDate = endDate, reclaimDate = reclaimDate, expectedReturnDate = expectedReturnDate, returnDate = returnDate, tenant = tenant, copy = copy, reasonDelay = reasonDelay, freeLoaningReason = freeLoaningReason, comment = reader["comment"].ToString(), delayComment = reader["delay_comment"].ToString(), durationNumber = (Int64)reader["duration_number"], durationPrice = durationPrice, Id = id, wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null };
         }
 
         /// <summary>
@@ -420,13 +420,13 @@ namespace Mediatheque.Entity
         public bool Save(SQLiteTransaction tr = null)
         {
             dateUpdate = DateTime.Now;
-            bool isTransaction = base.Save(tr);
+            bool valid = base.Save(tr);
             foreach (LoaningCheck loaningCheck in this.loaningChecks)
             {
                 loaningCheck.loaning = this;
-                isTransaction = isTransaction && loaningCheck.Save(tr);
+                valid = valid && loaningCheck.Save(tr);
             }
-            return isTransaction && this.copy.Save(tr);
+            return valid && this.copy.Save(tr);
         }
 
         public override string TableName
@@ -982,8 +982,8 @@ namespace Mediatheque.Entity
             double totalPrice = Math.Round(this.durationNumber * this.durationPrice, 2);
             if (freeLoaningReason == null || freeLoaningReason.Id == "-1")
             {
-                long id =Mediatheque.Tools.JalleviaSynchronizer.DebitCE(this.tenant,totalPrice,"cancellation",trMySql);
-                Mediatheque.Tools.JalleviaSynchronizer.DebitCEAccountingEntry(this.tenant, totalPrice, this,id,trMySql);
+                long debitId =Mediatheque.Tools.JalleviaSynchronizer.DebitCE(this.tenant,totalPrice,"cancellation",trMySql);
+                Mediatheque.Tools.JalleviaSynchronizer.DebitCEAccountingEntry(this.tenant, totalPrice, this,debitId,trMySql);
             }
             this.copy.Status = Status.get("1");
             this.copy.site = CurrentSession.getInstance().site;
@@ -1190,7 +1190,7 @@ namespace Mediatheque.Entity
             Loaning loaning = null;
             Reservation reservation = null;
 
-            var operationId = "";
+            var operationType = "";
             bool exemption = false;
 
             if ((sale = entity as Sale) != null)
@@ -1199,14 +1199,14 @@ namespace Mediatheque.Entity
             }
             else if ((loaning = entity as Loaning) != null)
             {
-                operationId = "loaning";
+                operationType = "loaning";
                 // "-1" stands for "no reason" in the free-reason list, so it does not grant an
                 // exemption.
                 exemption = loaning.freeLoaningReason != null && loaning.freeLoaningReason.Id != "-1";
             }
             else if ((reservation = entity as Reservation) != null)
             {
-                operationId = "reservation";
+                operationType = "reservation";
                 exemption = reservation.freeLoaningReason != null && reservation.freeLoaningReason.Id != "-1";
             }
             double returnPrice = 0;
@@ -1214,7 +1214,7 @@ namespace Mediatheque.Entity
             {
                 // The id is quoted by doubling single quotes, because Operation.GetAll takes a raw
                 // condition string. A null Id becomes an empty string.
-                var operations = Operation.GetAll("`out_id` = '" + (entity.Id ?? "").Replace("'", "''") + "' AND `operation_type` = '" + operationId + "'");
+                var operations = Operation.GetAll("`out_id` = '" + (entity.Id ?? "").Replace("'", "''") + "' AND `operation_type` = '" + operationType + "'");
                 if (operations.Count > 0)
                 {
                     returnPrice = operations.Sum(operation => operation.durationAmount * operation.durationNumber);
