@@ -628,13 +628,13 @@ namespace Mediatheque.Entity
 
                     return "Annulé";
                 }
-                else if (returnDate != new DateTime(1, 1, 1))
+                else if (returnDate != defaultReturnDate)
                 {
                     //Closed
 
                     return "Terminé";
                 }
-                else if ((returnDate == new DateTime(1, 1, 1)))
+                else if ((returnDate == defaultReturnDate))
                 {
                     //Encours
 
@@ -752,7 +752,7 @@ namespace Mediatheque.Entity
             get
             {
                 // 0001-01-01 is the "not returned" sentinel, shown as blank.
-                return (returnDate == new DateTime(1, 1, 1, 0, 0, 0)) ? "" : returnDate.ToString("dd/MM/yyyy");
+                return (returnDate == defaultReturnDate) ? "" : returnDate.ToString("dd/MM/yyyy");
             }
         }
 
@@ -834,13 +834,13 @@ namespace Mediatheque.Entity
             get
             {
                 //If not deliver the day before end date
-                if (returnDate > endDate || returnDate == new DateTime(1, 1, 1))
+                if (returnDate > endDate || returnDate == defaultReturnDate)
                 {
                     //If the copy have not been returned
                     TimeSpan difference;
                     // An open loan is measured against today at midnight, so the time of day does
                     // not change the day count. A returned loan uses its return date.
-                    if (returnDate != new DateTime(1, 1, 1))
+                    if (returnDate != defaultReturnDate)
                         difference = returnDate - endDate;
                     else
                         difference = DateTime.Parse(DateTime.Now.ToString("yyyy-MM-dd")) - endDate;
@@ -960,7 +960,7 @@ namespace Mediatheque.Entity
             {
                 loaningCheck.returned = false;
             }
-            this.returnDate = new DateTime(1, 1, 1);
+            this.returnDate = defaultReturnDate;
             this.updatedAt = DateTime.Now;
             this.updatedBy = CurrentSession.getInstance().userConnected.beneficiary;
             this.reasonDelay = null;
