@@ -347,7 +347,7 @@ namespace Mediatheque.Entity
             {
                 // Unlike CanDelete, this runs no queries and only requires status id "1", making
                 // it cheap enough for list bindings.
-                return CurrentSession.getInstance().isAuthorized("COPY_DELETE") && this.status.Id == "1";
+                return CurrentSession.getInstance().isAuthorized("COPY_DELETE") && this.status.Id == Mediatheque.Entity.Status.available;
             }
         }
 

@@ -985,7 +985,7 @@ namespace Mediatheque.Entity
                 long debitId =Mediatheque.Tools.JalleviaSynchronizer.DebitCE(this.tenant,totalPrice,"cancellation",trMySql);
                 Mediatheque.Tools.JalleviaSynchronizer.DebitCEAccountingEntry(this.tenant, totalPrice, this,debitId,trMySql);
             }
-            this.copy.Status = Status.get("1");
+            this.copy.Status = Status.get(Status.available);
             this.copy.site = CurrentSession.getInstance().site;
             this.updatedBy = CurrentSession.getInstance().userConnected.beneficiary;
             this.updatedAt = DateTime.Now;
