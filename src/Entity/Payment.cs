@@ -16,12 +16,12 @@ namespace Mediatheque.Entity
         public const string reimbursement = "reimbursement";
         public const string penalty = "penalty";
         public const string defaultPaymentType = "payment";
-        public static Dictionary<string, string> paymentTypes = new Dictionary<string, string> { { "payment", "Paiement" }, { extend, "Extension" }, { reimbursement, "Remboursement" }, { penalty, "Pénalité" } };
+        public static Dictionary<string, string> paymentTypes = new Dictionary<string, string> { { payment, "Paiement" }, { extend, "Extension" }, { reimbursement, "Remboursement" }, { penalty, "Pénalité" } };
         public const string creditCard = "credit card";
         public const string cheque = "cheque";
         public const string cash = "cash";
         public const string defaultPaymentMethod = "credit card";
-        public static Dictionary<string, string> paymentMethods = new Dictionary<string, string> { { "credit card", "CB" }, { cheque, "Chèque" }, { cash, "Espèces" } };
+        public static Dictionary<string, string> paymentMethods = new Dictionary<string, string> { { creditCard, "CB" }, { cheque, "Chèque" }, { cash, "Espèces" } };
         public const string loaningEntity = "loaning";
         public const string saleEntity = "sale";
         public static Dictionary<string, string> entitiesLabel = new Dictionary<string, string> { { loaningEntity, "Location" }, { saleEntity, "Vente" } };
