@@ -462,7 +462,7 @@ namespace Mediatheque.Entity
                     case loaningEntity:
                         return Loaning.GetAll("`group_id` = '" + EscapeLiteral(this.entityGroupId) + "'").Select(tmpLoaning => tmpLoaning.tenant).FirstOrDefault();
                     case saleEntity:
-                        return Sale.GetAll("`group_id` = '" + EscapeLiteral(this.entityGroupId) + "'").Select(tmpLoaning => tmpLoaning.buyer).FirstOrDefault();
+                        return Sale.GetAll("`group_id` = '" + EscapeLiteral(this.entityGroupId) + "'").Select(tmpSale => tmpSale.buyer).FirstOrDefault();
                     default:
                         return null;
                 }
