@@ -278,10 +278,10 @@ namespace Mediatheque.Entity
                                 statusData.Close();
                                 var siteData = Entity.Load(siteValue, "`sites`", " AND `delete` = 0", "`name`");
                                 siteData.Read();
-                                Site locationSeat;
+                                Site site;
                                 if (siteData.HasRows)
                                 {
-                                    locationSeat = Site.LoadFromReader(siteData);
+                                    site = Site.LoadFromReader(siteData);
                                 }
                                 else
                                 {
@@ -305,7 +305,7 @@ namespace Mediatheque.Entity
                                         updatedAt = now,
                                         updatedBy = currentUserBeneficiary,
                                         reference = reference,
-                                        site = locationSeat,
+                                        site = site,
                                         Status = status
                                     };
                                     article.Save();
