@@ -54,18 +54,18 @@ namespace Mediatheque.Entity
 
                 // Fallback timestamp 0001-01-01 01:01:01 when date_update is empty, so a missing
                 // date still yields a valid DateTime that sorts before any real one.
-                DateTime fileTime = new DateTime(1, 1, 1, 1, 1, 1);
+                DateTime lastUpdate = new DateTime(1, 1, 1, 1, 1, 1);
 
                 if (!string.IsNullOrEmpty(reader["date_update"].ToString()))
                 {
                     // The format must match the one written by getObjectData; a stored value in
                     // any other layout throws FormatException here.
-                    fileTime = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                    lastUpdate = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
                 }
 
                 // ws_id is kept as null only when the column value itself is null; a database NULL
                 // comes back as DBNull and turns into an empty string.
-                init(int.Parse(reader["value"].ToString()), reference, beneficiairy, fileTime, reader["id"].ToString(), reader["ws_id"] != null ? reader["ws_id"].ToString() : null);
+                init(int.Parse(reader["value"].ToString()), reference, beneficiairy, lastUpdate, reader["id"].ToString(), reader["ws_id"] != null ? reader["ws_id"].ToString() : null);
             }
             // The reader is closed even when no row matched, in which case the rating keeps its
             // default field values.
@@ -147,11 +147,11 @@ namespace Mediatheque.Entity
             if (reader["beneficiary_id"].ToString() != "-1")
                 beneficiairy = Beneficiairy.get(reader["beneficiary_id"].ToString());
 
-            DateTime fileTime = new DateTime(1,1,1,1,1,1);
+            DateTime lastUpdate = new DateTime(1,1,1,1,1,1);
 
             if (!string.IsNullOrEmpty(reader["date_update"].ToString()))
             {
-                fileTime = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+                lastUpdate = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             }
 
             // Builds the object directly instead of through init, so the two loading paths must be
@@ -161,7 +161,7 @@ namespace Mediatheque.Entity
                 value           = int.Parse(reader["value"].ToString()),
                 beneficiary     = beneficiairy,
                 reference       = reference,
-                dateUpdate              = fileTime,
+                dateUpdate              = lastUpdate,
                 id              = reader["id"].ToString(),
                 wsId            = reader["ws_id"]       != null ? reader["ws_id"].ToString()       : null
             };
