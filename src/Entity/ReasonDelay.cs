@@ -58,13 +58,13 @@ namespace Mediatheque.Entity
         /// </summary>
         public override Dictionary<string, string> getObjectData(bool withWsFields = false)
         {
-            string secondID = enabled == true ? "1" : "0";
+            string intEnabled = enabled == true ? "1" : "0";
             Dictionary<String, String> data = new Dictionary<String, String>
                                     {
                                         {"id",this.Id},
                                         {"name",name},
                                         {"code_reason",this.code},
-                                        {"enabled",secondID},
+                                        {"enabled",intEnabled},
                                         {"delete",this.delete.ToString()},
                                         {"date_update",this.dateUpdate.ToString("yyyy-MM-dd HH:mm:ss")}
                                     };
