@@ -154,7 +154,7 @@ namespace Mediatheque.Entity
 
 		public override Dictionary<string, string> getObjectData(bool withWsFields = false)
 		{
-			int checkCautionMep = this.checkCaution ? 1 : 0;
+			int intCheckCaution = this.checkCaution ? 1 : 0;
             Dictionary<string, string> objectData = new Dictionary<string, string> {
                 { "id", this.id },
 				{ "name", this.name },
@@ -169,7 +169,7 @@ namespace Mediatheque.Entity
 				{ "medium_id", this.medium.Id.ToString() },
 				{ "linked_reference_id", linkReference != null ? linkReference.id : null },
 				{ "category_id", category != null ? this.category.Id.ToString() : "0" },
-				{ "check_enabled", checkCautionMep.ToString() },
+				{ "check_enabled", intCheckCaution.ToString() },
                 { "type", this.type },
                 { "delete", delete.ToString() },
                 { "date_update", dateUpdateView }
