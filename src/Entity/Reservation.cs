@@ -820,13 +820,13 @@ namespace Mediatheque.Entity
                         CurrentSession currentSession = CurrentSession.getInstance();
                         // A loan blocks a copy from its reclaim date until its expected return
                         // plus the session's reloaning grace period in days.
-                        List<Copy> references = reference.GetReferenceCopiesNotRent("(('" + reclaimDate.ToString("yyyy-MM-dd") +
+                        List<Copy> copies = reference.GetReferenceCopiesNotRent("(('" + reclaimDate.ToString("yyyy-MM-dd") +
                                         "' BETWEEN `loanings`.`reclaim_date` AND DATE(`loanings`.`expected_return_date`, '+" + currentSession.reloaningPeriodDaysNumber.value + " day')) OR " +
                                         "('" + returnDate.ToString("yyyy-MM-dd") + "' BETWEEN `loanings`.`reclaim_date` AND DATE(`loanings`.`expected_return_date`, '+" + currentSession.reloaningPeriodDaysNumber.value + " day')))");
                         
                         // Example: 3 free copies, 2 reserved ahead, quantity 1 gives priority.
                         // With 2 reserved ahead and quantity 4, it does not.
-                        if (references.Count >= referenceNumberReserved + quantity)
+                        if (copies.Count >= referenceNumberReserved + quantity)
                             return true;
                     }
                 }
