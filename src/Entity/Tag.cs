@@ -223,11 +223,11 @@ namespace Mediatheque.Entity
         /// <summary>
         /// Returns an open reader; the caller must close it.
         /// </summary>
-        private SQLiteDataReader Load(string code)
+        private SQLiteDataReader Load(string name)
         {
             SQLiteCommand cmd = dbInstance.getSqlLiteCmd();
             cmd.CommandText = "SELECT * FROM `tags` WHERE name = @name AND `delete` = 0";
-            cmd.Parameters.Add(new SQLiteParameter("@name", code));
+            cmd.Parameters.Add(new SQLiteParameter("@name", name));
             return cmd.ExecuteReader();
         }
         /// <summary>
