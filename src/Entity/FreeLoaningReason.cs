@@ -98,7 +98,7 @@ namespace Mediatheque.Entity
             }
             int delete = int.Parse(reader["delete"].ToString());
 
-            FreeLoaningReason lr = new FreeLoaningReason()
+            return new FreeLoaningReason()
             {
                 delete = delete,
                 dateUpdate = lastUpdate,
@@ -108,8 +108,6 @@ namespace Mediatheque.Entity
                 id = reader["id"].ToString(),
                 wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null
             };
-
-            return lr;
         }
 
         /// <summary>

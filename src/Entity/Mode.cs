@@ -83,15 +83,13 @@ namespace Mediatheque.Entity
         public override Dictionary<string, string> getObjectData(bool withWsFields = false)
         {
             string intEnabled = this.enabled ? "1" : "0";
-            Dictionary<string, string> ret = new Dictionary<string, string>()
+            return new Dictionary<string, string>()
                 {
                     { "name", name },
                     { "code", code },
                     { "enabled", intEnabled },
                     { "payment_code", paymentCode }
                 };
-
-            return ret;
         }
         public override string TableName { get { return tableName; } }
 

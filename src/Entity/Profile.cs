@@ -119,7 +119,7 @@ namespace Mediatheque.Entity
                 lastUpdate = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             }
 
-            Profile p = new Profile()
+            return new Profile()
             {
                 name = reader["name"].ToString(),
                 enabled = enabled,
@@ -129,8 +129,6 @@ namespace Mediatheque.Entity
                 id = reader["id"].ToString(),
                 wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null
             };
-
-            return p;
         }
 
         /// <summary>

@@ -86,7 +86,7 @@ namespace Mediatheque.Entity
             {
                 lastUpdate = DateTime.ParseExact(reader["date_update"].ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             }
-            ProfileRight pr = new ProfileRight()
+            return new ProfileRight()
             {
                 dateUpdate = lastUpdate,
                 profile = new Profile(reader["profile_id"].ToString()),
@@ -95,8 +95,6 @@ namespace Mediatheque.Entity
                 id = reader["id"].ToString(),
                 wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null
             };
-
-            return pr;
         }
 
         /// <summary>

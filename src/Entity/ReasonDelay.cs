@@ -103,7 +103,7 @@ namespace Mediatheque.Entity
             }
             int delete = int.Parse(reader["delete"].ToString());
 
-            ReasonDelay lr = new ReasonDelay()
+            return new ReasonDelay()
             {
                 delete = delete,
                 dateUpdate = lastUpdate,
@@ -113,8 +113,6 @@ namespace Mediatheque.Entity
                 id = reader["id"].ToString(),
                 wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null
             };
-
-            return lr;
         }
 
         /// <summary>

@@ -547,9 +547,7 @@ namespace Mediatheque.Entity
 			referenceTagCommand.CommandText = "SELECT * FROM `reference_tags` WHERE `reference_id` = @id  AND `delete` = 0";
 			referenceTagCommand.Parameters.Add(new SQLiteParameter("@id", id));
 
-			SQLiteDataReader reader = referenceTagCommand.ExecuteReader();
-
-			return reader;
+			return referenceTagCommand.ExecuteReader();
 		}
 
 		protected void SaveImage(SQLiteTransaction tr = null)

@@ -228,7 +228,7 @@ namespace Mediatheque.Entity
             p = Double.Parse(reader["price"].ToString());
             q = Int32.Parse(reader["quantity"].ToString());
 
-            Sale sale = new Sale
+            return new Sale
             {
                 delete = delete,
                 dateUpdate = dateUpdate,
@@ -245,8 +245,6 @@ namespace Mediatheque.Entity
                 Id = reader["id"].ToString(),
                 wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null
             };
-
-            return sale;
         }
 
         /// <summary>

@@ -167,7 +167,7 @@ namespace Mediatheque.Entity
             int delete = Int32.Parse(reader["delete"].ToString());
 
 
-            Site site = new Site
+            return new Site
             {
                 enabled = reader["enabled"].ToString() == "1",
                 dateUpdate = dateUpdate,
@@ -176,8 +176,6 @@ namespace Mediatheque.Entity
                 name = reader["name"].ToString(),
                 wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null
             };
-
-            return site;
         }
 
         /// <summary>
