@@ -58,13 +58,13 @@ namespace Mediatheque.Entity
         /// </summary>
         public override Dictionary<string, string> getObjectData(bool withWsFields = false)
         {
-            string secondID = enabled == true ? "1" : "0";
+            string intEnabled = enabled == true ? "1" : "0";
             Dictionary<String, String> data = new Dictionary<String, String>
                                     {
                                         {"id",this.Id},
                                         {"name",name},
                                         {"code_reason",this.code},
-                                        {"enabled",secondID},
+                                        {"enabled",intEnabled},
                                         {"delete",this.delete.ToString()},
                                         {"date_update",this.dateUpdate.ToString("yyyy-MM-dd HH:mm:ss")}
                                     };
@@ -103,7 +103,7 @@ namespace Mediatheque.Entity
             }
             int delete = int.Parse(reader["delete"].ToString());
 
-            ReasonDelay lr = new ReasonDelay()
+            return new ReasonDelay()
             {
                 delete = delete,
                 dateUpdate = lastUpdate,
@@ -113,8 +113,6 @@ namespace Mediatheque.Entity
                 id = reader["id"].ToString(),
                 wsId = reader["ws_id"] != null ? reader["ws_id"].ToString() : null
             };
-
-            return lr;
         }
 
         /// <summary>

@@ -154,7 +154,7 @@ namespace Mediatheque.Entity
 
 		public override Dictionary<string, string> getObjectData(bool withWsFields = false)
 		{
-			int checkCautionMep = this.checkCaution ? 1 : 0;
+			int intCheckCaution = this.checkCaution ? 1 : 0;
             Dictionary<string, string> objectData = new Dictionary<string, string> {
                 { "id", this.id },
 				{ "name", this.name },
@@ -169,7 +169,7 @@ namespace Mediatheque.Entity
 				{ "medium_id", this.medium.Id.ToString() },
 				{ "linked_reference_id", linkReference != null ? linkReference.id : null },
 				{ "category_id", category != null ? this.category.Id.ToString() : "0" },
-				{ "check_enabled", checkCautionMep.ToString() },
+				{ "check_enabled", intCheckCaution.ToString() },
                 { "type", this.type },
                 { "delete", delete.ToString() },
                 { "date_update", dateUpdateView }
@@ -547,9 +547,7 @@ namespace Mediatheque.Entity
 			referenceTagCommand.CommandText = "SELECT * FROM `reference_tags` WHERE `reference_id` = @id  AND `delete` = 0";
 			referenceTagCommand.Parameters.Add(new SQLiteParameter("@id", id));
 
-			SQLiteDataReader reader = referenceTagCommand.ExecuteReader();
-
-			return reader;
+			return referenceTagCommand.ExecuteReader();
 		}
 
 		protected void SaveImage(SQLiteTransaction tr = null)
@@ -630,7 +628,7 @@ namespace Mediatheque.Entity
         public bool Equals(Reference other)
         {
             // If parameter is null return false:
-            if ((object)other == null)
+            if (other == null)
             {
                 return false;
             }
