@@ -42,10 +42,6 @@ namespace Mediatheque.Tools
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
                 dynamic importedData = SimpleJson.DeserializeObject(response.Content);
-                
-                var SQLiteCMD = local.getSqlLiteCmd();
-                              
-                var jsser = new JavaScriptSerializer();
 
                 foreach (Dictionary<Type, Dictionary<string, string[]>> dbToListTable in controller.Value)
                 {
